@@ -1,0 +1,16 @@
+using System;
+
+namespace VirtFsService.VirtualFs
+{
+    /// <summary>
+    /// Snapshot of file times, size and attributes.
+    /// </summary>
+    public class CachedAttributes
+    {
+        public DateTime CreationTime { get; set; }
+        public DateTime LastAcessTime { get; set; }
+        public DateTime LastWriteTime { get; set; }
+        public long EndOfFile { get; set; }
+        public uint FileAttributes { get; set; }
+    }
+}
