@@ -16,7 +16,6 @@ using VirtFsService.Api;
 using VirtFsService.Appstream;
 using VirtFsService.Bundle;
 using VirtFsService.Crypto;
-using VirtFsService.Db;
 using VirtFsService.Util;
 using VirtFsService.VirtualFs;
 using VirtFsService.VirtualFs.DiskShadow;
@@ -426,8 +425,7 @@ namespace VirtFsService
             {
                 // Nothing changes when GetDirectoryName returns null, such as for a path with no
                 // directory part.
-                var procPath = Process.GetCurrentProcess().MainModule.FileName;
-                procPath = Path.GetDirectoryName(procPath);
+                var procPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
                 if (procPath != null)
                 {
                     Directory.SetCurrentDirectory(procPath);

@@ -120,8 +120,25 @@ namespace VirtFsService {
             Logger.Info(string.Format("{0} {1}", "Version:".PadRight(10, ' '), version));
         }
 
+	    /// <summary>
+	    /// Sends every log line to the console and to logs/VirtFsService.log beside the exe.
+	    /// </summary>
 	    private static void SetupMappings()
 	    {
+	        var layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
+	        layout.ActivateOptions();
+	        var console = new ConsoleAppender { Layout = layout };
+	        console.ActivateOptions();
+	        var file = new RollingFileAppender
+	        {
+	            File = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "VirtFsService.log"),
+	            AppendToFile = true,
+	            MaxSizeRollBackups = 5,
+	            MaximumFileSize = "10MB",
+	            Layout = layout
+	        };
+	        file.ActivateOptions();
+	        BasicConfigurator.Configure(console, file);
 	    }
 	}
 }

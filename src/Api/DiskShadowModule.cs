@@ -155,7 +155,7 @@ namespace VirtFsService.Api
                 {
                     if (key.StartsWith(shadow.HashKey))
                     {
-                        _cacheManager.Cache.Remove(key, false);
+                        _cacheManager.Cache.Remove(key);
                     }
                 }
 

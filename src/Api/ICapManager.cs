@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using VirtFsService.Common;
 using VirtFsService.Model;
 
 namespace VirtFsService.Api

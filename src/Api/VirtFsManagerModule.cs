@@ -39,7 +39,7 @@ namespace VirtFsService.Api
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly ICertMgr _certMgr;
 
-        private readonly ISelfHost _selfHost;
+        private readonly VirtFsService.ISelfHost _selfHost;
         private readonly IAppstreamClient _appstreamClient;
         private readonly IVirtualFsManager _fsManager;
         private readonly IVirtualRegManager _regManager;
@@ -51,7 +51,7 @@ namespace VirtFsService.Api
         private static MemoryStream _currentCapStream;
 
         public VirtFsManagerModule(
-            ISelfHost selfHost,
+            VirtFsService.ISelfHost selfHost,
             IAppstreamClient appstreamClient,
             ICertMgr certMgr,
             IVirtualFsManager fsManager,

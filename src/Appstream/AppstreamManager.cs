@@ -130,7 +130,7 @@ namespace VirtFsService.Appstream
             }
 
             Logger.Debug($"Determining if there are any active sessions on the system because Appstream does not support machine-level assignments.");
-            List<SessionUtil.SessionInfo> sessionList = VirtFsService.Util.Native.SessionUtil.ListSessions();
+            List<SessionUtil.SessionInfo> sessionList = SessionUtil.ListSessions();
             // A state value of 0 is treated as an active session.
             sessionList.RemoveAll(s => (uint)s.State != 0); // only active sessions
             // Session 0 is excluded, along with ids above 6553.
@@ -142,7 +142,7 @@ namespace VirtFsService.Appstream
             // results in an extreme delay in the file system driver, which can block other operations. This spreads out the process
             // of "authorizing" users not in real-time with a delay mechanism if the session isn't found to be active.
             if (!sessionList.Any(sess =>
-                VirtFsService.Util.Native.SessionUtil.GetUserSid((uint) sess.SessionId)
+                SessionUtil.GetUserSid((uint) sess.SessionId)
                     .Equals(userSid, StringComparison.InvariantCultureIgnoreCase)))
             {
                 Logger.Info($"Could not find an active session matching SID: {userSid}. Delaying Appstream " +
@@ -217,7 +217,7 @@ namespace VirtFsService.Appstream
                 retryAttempt => 
                     // slow our role in attempt to resolve transient error
                     TimeSpan.FromMilliseconds(Math.Pow(2, retryAttempt - 1) * Settings.Default.AppstreamWaitIntervalBaseMs),
-                (exception, span, context) =>
+                (exception, span) =>
                 {
                     Logger.Warn("AppstreamServerException gotten on app submittal." +
                         $" Appstream probably isn't ready because they don't handle thread synchronization well. Retrying in: {span.TotalMilliseconds} ms.");

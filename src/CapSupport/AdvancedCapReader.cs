@@ -112,33 +112,33 @@ namespace VirtFsService.CapSupport
                     // and ends the loop.
                     while (nextHeader.Offset > 0 && nextHeader.Offset < (ulong) inputStream.Length)
                     {
-                        if ((EntryType) nextHeader.EntryType == EntryType.Map)
+                        if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Map)
                         {
                             var mapEntry = GetMapEntry(inputStream, nextHeader);
 
                             mapEntryList.Add(mapEntry);
                         }
-                        else if ((EntryType) nextHeader.EntryType == EntryType.Reg)
+                        else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Registry)
                         {
                             var registryEntry = GetRegistryEntry(inputStream, nextHeader);
 
                             registryEntryList.Add(registryEntry);
                         }
-                        else if ((EntryType) nextHeader.EntryType == EntryType.Service)
+                        else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Service)
                         {
                             Logger.Debug("Reading service entry.");
 
                             var service = GetServiceEntry(inputStream, nextHeader);
                             serviceEntryList.Add(service);
                         }
-                        else if ((EntryType) nextHeader.EntryType == EntryType.PrinterDriver)
+                        else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.PrinterDriver)
                         {
                             Logger.Debug("Reading printer driver entry.");
 
                             var driver = GetPrinterDriverEntry(inputStream, nextHeader);
                             printerDriverEntryList.Add(driver);
                         }
-                        else if ((EntryType) nextHeader.EntryType == EntryType.Printer)
+                        else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Printer)
                         {
                             Logger.Debug("Reading printer entry.");
 
@@ -220,19 +220,19 @@ namespace VirtFsService.CapSupport
 
                         while (nextHeader.Offset > 0 && nextHeader.Offset < (ulong) readStream.Length)
                         {
-                            if ((EntryType) nextHeader.EntryType == EntryType.Map)
+                            if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Map)
                             {
                                 var mapEntry = GetMapEntry(readStream, nextHeader);
                                 processor.ProcessMap(mapEntry);
                             }
 
-                            else if ((EntryType) nextHeader.EntryType == EntryType.Reg)
+                            else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Registry)
                             {
                                 var registryEntry = GetRegistryEntry(readStream, nextHeader);
                                 processor.ProcessRegistry(registryEntry);
                             }
 
-                            else if ((EntryType) nextHeader.EntryType == EntryType.Service)
+                            else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Service)
                             {
                                 Logger.Debug("Reading service entry.");
 
@@ -240,7 +240,7 @@ namespace VirtFsService.CapSupport
                                 processor.ProcessService(service);
                             }
 
-                            else if ((EntryType) nextHeader.EntryType == EntryType.PrinterDriver)
+                            else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.PrinterDriver)
                             {
                                 Logger.Debug("Reading printer driver entry.");
 
@@ -248,7 +248,7 @@ namespace VirtFsService.CapSupport
                                 processor.ProcessPrinterDriver(driver);
                             }
 
-                            else if ((EntryType) nextHeader.EntryType == EntryType.Printer)
+                            else if ((CapFileStream.EntryKind) nextHeader.EntryType == CapFileStream.EntryKind.Printer)
                             {
                                 Logger.Debug("Reading printer entry.");
 
@@ -813,9 +813,9 @@ namespace VirtFsService.CapSupport
             // String types, and an empty multi-string, get two zero bytes appended. These form a
             // UTF-16 NUL terminator, so the data ends in a terminator even when the stored bytes
             // do not. For example, 10 data bytes become 12, and data_size becomes 12 to match.
-            if (regEntry.data_type == (uint) CapFileStream.DataTypes.REG_SZ ||
-                regEntry.data_type == (uint) CapFileStream.DataTypes.REG_EXPAND_SZ ||
-                (regEntry.data_type == (uint) CapFileStream.DataTypes.REG_MULTI_SZ && regEntry.data_size == 0))
+            if (regEntry.data_type == (uint) CapFileStream.RegKind.String ||
+                regEntry.data_type == (uint) CapFileStream.RegKind.ExpandSz ||
+                (regEntry.data_type == (uint) CapFileStream.RegKind.MultiString && regEntry.data_size == 0))
             {
                 Array.Resize(ref regEntry.data, (int) regEntry.data_size + 2);
                 regEntry.data_size += 2;
@@ -849,7 +849,7 @@ namespace VirtFsService.CapSupport
             var depBytes = new byte[service.dependencies_size];
             binReader.Read(depBytes, 0, depBytes.Length);
             // If the dependency bytes do not yield a string array, dependencies is left unset.
-            var dependencies = VirtualRegValue.GetValueFromByteArray((uint) CapFileStream.DataTypes.REG_MULTI_SZ, depBytes) as string[];
+            var dependencies = VirtualRegValue.GetValueFromByteArray((int) CapFileStream.RegKind.MultiString, depBytes) as string[];
 
             if (dependencies != null)
             {

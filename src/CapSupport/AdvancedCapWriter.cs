@@ -232,7 +232,7 @@ namespace VirtFsService.CapSupport
             {
                 var mapHeader = new EntryHeader
                 {
-                    EntryType = (uint) CapEntryType.DriveLetterMapping,
+                    EntryType = (uint) CapFileStream.EntryKind.Map,
                     DataSize =
                         (ulong) (4*Marshal.SizeOf(typeof (uint))) + map.target_size + map.orig_path_size,
                     Offset = (ulong) writer.BaseStream.Position
@@ -266,7 +266,7 @@ namespace VirtFsService.CapSupport
 
                 var driverEntryHeader = new EntryHeader
                 {
-                    EntryType = (uint) CapEntryType.PrintDriver,
+                    EntryType = (uint) CapFileStream.EntryKind.PrinterDriver,
                     DataSize = (ulong) (15*Marshal.SizeOf(typeof (uint)) + Marshal.SizeOf(typeof(FILETIME)) + Marshal.SizeOf(typeof(ulong))) + printerDriverEntry.name_size + printerDriverEntry.environment_size + printerDriverEntry.driver_path_size
                                       + printerDriverEntry.data_file_size +
                                       printerDriverEntry.config_file_size + printerDriverEntry.help_file_size +
@@ -332,7 +332,7 @@ namespace VirtFsService.CapSupport
 
                 var printerEntryHeader = new EntryHeader
                 {
-                    EntryType = (uint)CapEntryType.Printer,
+                    EntryType = (uint)CapFileStream.EntryKind.Printer,
                     DataSize = (ulong)(8 * Marshal.SizeOf(typeof(ulong)) + 13 * Marshal.SizeOf(typeof(uint))) +
                                printerEntry.server_name_size +
                                printerEntry.printer_name_size + printerEntry.share_name_size +
@@ -340,7 +340,7 @@ namespace VirtFsService.CapSupport
                                printerEntry.location_size + printerEntry.sep_file_size +
                                printerEntry.print_processor_size + printerEntry.data_type_size +
                                printerEntry.parameters_size + (ulong)Marshal.SizeOf(typeof(PrinterPortEntry)) +
-                               (ulong)Marshal.SizeOf(typeof(CapFileStream.Acl)) + (ulong)Marshal.SizeOf(typeof(DEVMODE)),
+                               (ulong)Marshal.SizeOf(typeof(CapFileStream.Acl)) + (ulong)Marshal.SizeOf(typeof(CapFileStream.DEVMODE)),
                     Offset = (ulong)writer.BaseStream.Position
                 };
                 writer.Write(printerEntryHeader.EntryType);
@@ -481,7 +481,7 @@ namespace VirtFsService.CapSupport
                 // data-size field itself.
                 var regHeader = new EntryHeader
                 {
-                    EntryType = (uint) CapEntryType.Registry,
+                    EntryType = (uint) CapFileStream.EntryKind.Registry,
                     DataSize =
                         (ulong) (4*Marshal.SizeOf(typeof (uint))) + x.key_name_size + x.value_name_size + x.data_size +
                         (ulong)Marshal.SizeOf(typeof(ulong)),
@@ -543,7 +543,7 @@ namespace VirtFsService.CapSupport
 
                 var serviceEntryHeader = new EntryHeader
                 {
-                    EntryType = (uint) CapEntryType.Service,
+                    EntryType = (uint) CapFileStream.EntryKind.Service,
                     DataSize = (ulong) (10*Marshal.SizeOf(typeof (uint))) + entry.service_name_size + dispNameSize +
                                entry.binary_path_size
                                + entry.load_order_group_size + entry.dependencies_size +

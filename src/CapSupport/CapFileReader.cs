@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
 using System.ServiceProcess;
-using VirtFsService.Common;
 using VirtFsService.Util;
 
 namespace VirtFsService.CapSupport
@@ -662,7 +661,8 @@ namespace VirtFsService.CapSupport
             Soft, // Unused
             Hard, 
             Shortcut, 
-            Copy
+            Copy,
+            FileLog
         };
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -1,4 +1,4 @@
-using Microsoft.Diagnostics.Tracing;
+using System.Diagnostics.Tracing;
 
 namespace VirtFsService.EventSource
 {
@@ -7,7 +7,7 @@ namespace VirtFsService.EventSource
     /// registered; changing it creates a different provider.
     /// </summary>
     [EventSource(Name = "AppStreamDynamicCatalog-Vendor-Renvetor")]
-    public sealed class EventLogEventSource : Microsoft.Diagnostics.Tracing.EventSource
+    public sealed class EventLogEventSource : System.Diagnostics.Tracing.EventSource
     {
         /// <summary>
         /// The single shared instance that all logging goes through.

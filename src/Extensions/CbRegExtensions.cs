@@ -6,7 +6,7 @@ using Microsoft.Win32.SafeHandles;
 using VirtFsService.CapSupport;
 using VirtFsService.Model;
 using VirtFsService.Util;
-using DataType = VirtFsService.CapSupport.DataType;
+using DataType = VirtFsService.CapSupport.CapFileStream.RegKind;
 
 namespace VirtFsService.Extensions {
 public static class CbRegExtensions
@@ -23,24 +23,24 @@ public static class CbRegExtensions
         switch (valueKind)
         {
             case RegistryValueKind.None:
-                return (int)DataType.NONE;
+                return (int)DataType.None;
             case RegistryValueKind.Unknown:
-                return (int)DataType.STRING;
+                return (int)DataType.String;
             case RegistryValueKind.String:
-                return (int)DataType.STRING;
+                return (int)DataType.String;
             case RegistryValueKind.ExpandString:
-                return (int)DataType.EXPANDSTRING;
+                return (int)DataType.ExpandSz;
             case RegistryValueKind.Binary:
-                return (int)DataType.BINARY;
+                return (int)DataType.Binary;
             case RegistryValueKind.DWord:
-                return (int)DataType.DWORD;
+                return (int)DataType.Dword;
             case RegistryValueKind.MultiString:
-                return (int)DataType.MULTISTRING;
+                return (int)DataType.MultiString;
             case RegistryValueKind.QWord:
-                return (int)DataType.QWORD;
+                return (int)DataType.Qword;
         }
 
-        return (int)DataType.NONE;
+        return (int)DataType.None;
     }
 }
 }

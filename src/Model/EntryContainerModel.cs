@@ -53,8 +53,8 @@ namespace VirtFsService.Model
 
                     target_path = f.TargetPath,
                     target_size = (uint)Encoding.Unicode.GetByteCount(f.TargetPath),
-                    link_kind = (int)LinkKind.FileLog,
-                    kind = (uint)(f.Directory ? EntryKind.Directory : EntryKind.File)
+                    link_kind = (int)CapFileStream.LinkKind.FileLog,
+                    kind = (uint)(f.Directory ? CapFileStream.MapKind.Directory : CapFileStream.MapKind.File)
                 };
                 // Computed after the initializer so it measures the orig_path value that was
                 // actually assigned.
@@ -92,7 +92,7 @@ namespace VirtFsService.Model
                             {
                                 data_size = 0,
                                 data_type = 0, // All other types
-                                operation = (uint)RegistryOperation.SecurityDescriptor,
+                                operation = (uint)CapFileStream.RegOperationKind.SetKeySecurity,
                                 key_name = regKey.GetUserRegPath(),
                             };
                             regEntry.key_name_size = (uint)Encoding.Unicode.GetByteCount(regEntry.key_name);
@@ -120,7 +120,7 @@ namespace VirtFsService.Model
                     {
                         data_size = 0,
                         data_type = 0,
-                        operation = (uint)RegistryOperation.CreateKey,
+                        operation = (uint)CapFileStream.RegOperationKind.Create,
                         key_name = regKey.GetUserRegPath(),
                     };
                     regEntry.key_name_size = (uint)Encoding.Unicode.GetByteCount(regEntry.key_name);
@@ -138,7 +138,7 @@ namespace VirtFsService.Model
                         {
                             data_size = 0,
                             data_type = (uint)v.Kind,
-                            operation = (uint)RegistryOperation.SetValue,
+                            operation = (uint)CapFileStream.RegOperationKind.SetValue,
                             key_name = regKey.GetUserRegPath(),
                             value_name = v.Name
                         };

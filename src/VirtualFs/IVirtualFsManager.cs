@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using VirtFsService.Model;
-using VirtFsService.Util.Filtering;
 
 namespace VirtFsService.VirtualFs
 {

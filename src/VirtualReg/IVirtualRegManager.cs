@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using VirtFsService.CapSupport;
 using VirtFsService.Model;
-using VirtFsService.Util.Filtering;
 using VirtFsService.Configuration;
 
 namespace VirtFsService.VirtualReg

@@ -46,11 +46,8 @@ namespace VirtFsService.Util.Native
               Directory.CreateDirectory(linkPath);
 
             
-            // Creates the COM object from its class id and casts it to WshShell. The cast fails if
-            // the id names another class.
-            WshShell shell =
-                (WshShell)Activator.CreateInstance(
-                    Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+            // The shell's COM object; the same class as the one registered under its class id.
+            WshShell shell = new WshShell();
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(lnkFile);
             shortcut.TargetPath = targetFile;
             if (!string.IsNullOrEmpty(arguments)) shortcut.Arguments = arguments;

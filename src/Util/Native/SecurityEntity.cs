@@ -1,8 +1,5 @@
 using System.Security.Principal;
 using VirtFsService.Configuration;
-using VirtFsService.Diagnostics;
-using VirtFsService.Exceptions;
-using VirtFsService.Services;
 using VirtFsService.Util.Native;
 using static VirtFsService.Util.Native.NativeMethods;
 

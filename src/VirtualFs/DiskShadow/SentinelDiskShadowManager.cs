@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using log4net;
 using VirtFsService.Api;
-using VirtFsService.Api.FileAccess;
 using VirtFsService.ErrorHandling;
 using VirtFsService.Properties;
 

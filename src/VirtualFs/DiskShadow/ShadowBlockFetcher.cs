@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Reflection;
 using log4net;
 using VirtFsService.Api;
-using VirtFsService.Api.FileAccess;
 using VirtFsService.Properties;
 
 namespace VirtFsService.VirtualFs.DiskShadow
