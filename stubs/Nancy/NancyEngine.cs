@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Nancy.Bootstrapper;
-using Newtonsoft.Json;
 
 namespace Nancy
 {
