@@ -282,9 +282,8 @@ namespace VirtFsService.CapSupport
         /// <summary>
         /// Reads the 28-byte footer at the end of the stream and, when its magic matches and the
         /// size fits, the UTF-16 JSON metadata just before it. Positions come from the length of
-        /// the file on disk, not from the stream. For an .opt file the disk length is the
-        /// compressed size, so the seek can land somewhere other than the footer of the expanded
-        /// data. The stream is left at position 0 on success. An empty file returns a default
+        /// the file on disk, not from the stream, except for an .opt file, whose expanded stream is
+        /// longer than the file. The stream is left at position 0 on success. An empty file returns a default
         /// footer with metadata null and does not move the stream.
         /// </summary>
         public static CapFooter GetFooterAndMetadata(string capFilePath, Stream sourceStream, out CapMetadata metadata)
@@ -293,7 +292,7 @@ namespace VirtFsService.CapSupport
 
             CapFooter capFooter;
 
-            var capFileSize = new FileInfo(capFilePath).Length;
+            var capFileSize = capFilePath.ToLower().EndsWith(".opt") ? sourceStream.Length : new FileInfo(capFilePath).Length;
 
             if (capFileSize == 0)
             {

@@ -383,27 +383,22 @@ namespace VirtFsService.CapSupport
         {
             // On 64-bit, the x86 Program Files and system folders are added as separate keys. The
             // case-insensitive comparer makes duplicate paths collide, so folders that resolve to
-            // the same path would throw on initialization.
-            if (Environment.Is64BitOperatingSystem)
-            {
-                _specialFolders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            // the same path would throw. A folder the platform does not have (an empty path) is
+            // left out.
+            var folders = Environment.Is64BitOperatingSystem
+                ? new[]
                 {
-                    { Environment.GetFolderPath(Environment.SpecialFolder.Windows), string.Empty },
-                    { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), string.Empty },
-                    { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), string.Empty },
-                    { Environment.GetFolderPath(Environment.SpecialFolder.System), string.Empty },
-                    { Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), string.Empty }
-                };
-            }
-            else
-            {
-                _specialFolders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+                    Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles,
+                    Environment.SpecialFolder.ProgramFilesX86, Environment.SpecialFolder.System,
+                    Environment.SpecialFolder.SystemX86
+                }
+                : new[]
                 {
-                    { Environment.GetFolderPath(Environment.SpecialFolder.Windows), string.Empty },
-                    { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), string.Empty },
-                    { Environment.GetFolderPath(Environment.SpecialFolder.System), string.Empty }
+                    Environment.SpecialFolder.Windows, Environment.SpecialFolder.ProgramFiles,
+                    Environment.SpecialFolder.System
                 };
-            }
+            _specialFolders = folders.Select(Environment.GetFolderPath).Where(path => path.Length > 0)
+                .ToDictionary(path => path, path => string.Empty, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
