@@ -143,7 +143,7 @@ namespace VirtFsService.Model
                 var shortPath = RuleSourceMaskShort;
 
                 masks.Add(normalPath);
-                if (!string.IsNullOrEmpty(shortPath) && !shortPath.Equals(RuleSourceMask, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(ShortPath) && !shortPath.Equals(RuleSourceMask, StringComparison.OrdinalIgnoreCase))
                 {
                     masks.Add(shortPath);
                 }

@@ -78,10 +78,10 @@ namespace VirtFsService.VirtualFs
             Logger.Debug("Deleting all rules for path: " + cleanPath + ".");
 
             // The -1 arguments are passed for every operation slot. Each of the path itself and
-            // path\* is deleted in turn.
+            // path\*.* (the sub directory mask HandleReparseDirectory adds) is deleted in turn.
             bool result = _filter.DeleteFilterRule(cleanPath, -1, -1, -1);
             Logger.Debug(String.Format("Delete result for path: {0}: {1}.", cleanPath, result));
-            cleanPath += "\\*";
+            cleanPath += "\\*.*";
             Logger.Debug("Deleting all rules for path: " + cleanPath + ".");
             result = _filter.DeleteFilterRule(cleanPath, -1, -1, -1);
             Logger.Debug(String.Format("Delete result for path: {0}: {1}.", cleanPath, result));
@@ -97,7 +97,7 @@ namespace VirtFsService.VirtualFs
             Logger.Debug("Deleting all rules for short path: " + shortPath + ".");
             result = _filter.DeleteFilterRule(shortPath, -1, -1, -1);
             Logger.Debug(String.Format("Delete result for path: {0}: {1}.", shortPath, result));
-            shortPath += "\\*";
+            shortPath += "\\*.*";
             Logger.Debug("Deleting all rules for path: " + shortPath + ".");
             result = _filter.DeleteFilterRule(shortPath, -1, -1, -1);
             Logger.Debug(String.Format("Delete result for path: {0}: {1}.", shortPath, result));
@@ -114,8 +114,7 @@ namespace VirtFsService.VirtualFs
 
             Logger.Debug("Deleting reparse mask: " + cleanPath + ".");
 
-            // Deletes using sourcePath as given, while cleanPath is only logged.
-            if (!(_filter.DeleteReparseRule(sourcePath, _productName)))
+            if (!(_filter.DeleteReparseRule(cleanPath, _productName)))
             {
                 return false;
             }
