@@ -16,6 +16,7 @@ namespace callback.CBFSFilter
     {
         Enum = 0x1,
         Reparse = 0x2,
+        Write = 0x4,
     }
 
     public class FilterRule
@@ -77,7 +78,7 @@ namespace callback.CBFSFilter
         public bool ProcessCachedIORequests { get; set; }
 
         /// <summary>
-        /// True once StartFilter has been called.
+        /// True from StartFilter to StopFilter. A stopped filter raises no event.
         /// </summary>
         public bool Active { get; private set; }
 
@@ -124,6 +125,11 @@ namespace callback.CBFSFilter
         public void StartFilter(int timeout)
         {
             Active = true;
+        }
+
+        public void StopFilter()
+        {
+            Active = false;
         }
 
         /// <summary>
@@ -279,7 +285,7 @@ namespace callback.CBFSFilter
                 throw new ArgumentNullException(nameof(e));
             }
 
-            if (handlers == null)
+            if (handlers == null || !Active)
             {
                 return;
             }

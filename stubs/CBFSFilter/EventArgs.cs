@@ -75,5 +75,11 @@ namespace callback.CBFSFilter
         /// The entry's size reported to the caller; a handler may replace it.
         /// </summary>
         public long Size { get; set; }
+
+        /// <summary>
+        /// True (the default) passes the entry on to the caller; a handler sets false to leave it
+        /// out of the listing.
+        /// </summary>
+        public bool ProcessRequest { get; set; } = true;
     }
 }

@@ -1,7 +1,8 @@
 /* Stand-in for the Windows API functions the service calls on its job paths: kernel32 (console
  * mode, sessions, LocalFree, CloseHandle), winspool.drv (printers, drivers, ports, monitors, print
  * processors), wtsapi32 (sessions, user token), advapi32 (service control manager, token SID),
- * kernel32 version, path and volume names, gdi32 AddFontResource and shell32 CommandLineToArgvW.
+ * kernel32 version, path, volume and process image names, gdi32 AddFontResource and shell32
+ * CommandLineToArgvW.
  * Built as libwinapi.so; the exe's config maps those dll names here with <dllmap>.
  * Everything is kept in memory. Errors are set in errno, which Mono hands to
  * Marshal.GetLastWin32Error for imports declared with SetLastError=true.
@@ -524,6 +525,28 @@ static uint32_t same_path(const wch *in, wch *out, uint32_t cch) {
 }
 uint32_t GetShortPathNameW(const wch *in, wch *out, uint32_t cch) { return same_path(in, out, cch); }
 uint32_t GetLongPathNameW(const wch *in, wch *out, uint32_t cch) { return same_path(in, out, cch); }
+
+/* QueryFullProcessImageName (ANSI, as the service declares it). The handle is the one Mono hands
+ * out for a Process: its own handle object (Mono 6.8, 64-bit: type 4 for a process first, and at
+ * offset 104 a pointer to the process data, which begins with the pid). The image is
+ * /proc/<pid>/exe, in Windows form: one under the current folder relative to it, as Mono reads
+ * "C:\x\app" as ./C:/x/app, and backslashes for slashes. */
+int32_t QueryFullProcessImageName(void *h, uint32_t flags, char *out, uint32_t *size) {
+    (void)flags;
+    if (!h || h == (void *)-1 || *(int32_t *)h != 4 || !out || !size) { errno = E_INVALID_HANDLE; return 0; }
+    char link[32], exe[PATH_MAX], cwd[PATH_MAX];
+    snprintf(link, sizeof link, "/proc/%d/exe", **(int32_t **)((char *)h + 104));
+    ssize_t n = readlink(link, exe, sizeof exe - 1);
+    if (n <= 0) { errno = 5; return 0; }   /* ERROR_ACCESS_DENIED: another user's process */
+    exe[n] = 0;
+    char *p = exe;
+    size_t c = getcwd(cwd, sizeof cwd) ? strlen(cwd) : 0;
+    if (c > 1 && !strncmp(exe, cwd, c) && exe[c] == '/') p += c + 1;
+    for (char *q = p; *q; q++) if (*q == '/') *q = '\\';
+    if (strlen(p) + 1 > *size) { errno = E_MORE; return 0; }
+    strcpy(out, p); *size = (uint32_t)strlen(p);
+    errno = 0; return 1;
+}
 
 /* The volume of a mount point, named from the device number of the folder it names. */
 int32_t GetVolumeNameForVolumeMountPointW(const wch *mount, wch *out, uint32_t cch) {
