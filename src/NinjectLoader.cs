@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Ninject;
 using Ninject.Extensions.Logging.Log4net;
@@ -70,7 +71,17 @@ namespace VirtFsService
             kernel.Bind<IBundleManager>().To<BundleManager>().InSingletonScope();
             kernel.Bind<IAppstreamClient>().To<AppstreamClient>().InSingletonScope();
             kernel.Bind<IVirtualFsManager>().To<VirtualFsManager>().InSingletonScope();
-            kernel.Bind<IVirtualRegManager>().To<VirtualRegManager>().InSingletonScope();
+            kernel.Bind<IVirtualRegManager>().To<VirtualRegManager>().InSingletonScope().OnActivation((ctx, manager) =>
+            {
+                // The system's own processes and hives are never virtualized; a user's classes hive
+                // (what HKCR merges for the user) is served from that user's Software\Classes.
+                manager.IgnoredProcesses = new[] { "smss.exe", "csrss.exe", "wininit.exe", "services.exe", "lsass.exe" };
+                manager.IncludedProcesses = new string[0];
+                manager.IgnoredRegPaths = new[] { @"HKLM\SAM", @"HKLM\SECURITY" };
+                manager.RegIsolationExcludes = new string[0];
+                manager.MergedRegKeys = new Dictionary<string, string> { { @"HKU\*_Classes", @"HKCU\Software\Classes" } };
+                manager.ConfigManager = ctx.Kernel.Get<IConfigurationManager>();
+            });
 
             Kernel = kernel;
             return kernel;
