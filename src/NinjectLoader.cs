@@ -73,13 +73,12 @@ namespace VirtFsService
             kernel.Bind<IVirtualFsManager>().To<VirtualFsManager>().InSingletonScope();
             kernel.Bind<IVirtualRegManager>().To<VirtualRegManager>().InSingletonScope().OnActivation((ctx, manager) =>
             {
-                // The system's own processes and hives are never virtualized; a user's classes hive
-                // (what HKCR merges for the user) is served from that user's Software\Classes.
-                manager.IgnoredProcesses = new[] { "smss.exe", "csrss.exe", "wininit.exe", "services.exe", "lsass.exe" };
+                // Nothing configures these lists yet: the module starts with none.
+                manager.IgnoredProcesses = new string[0];
                 manager.IncludedProcesses = new string[0];
-                manager.IgnoredRegPaths = new[] { @"HKLM\SAM", @"HKLM\SECURITY" };
+                manager.IgnoredRegPaths = new string[0];
                 manager.RegIsolationExcludes = new string[0];
-                manager.MergedRegKeys = new Dictionary<string, string> { { @"HKU\*_Classes", @"HKCU\Software\Classes" } };
+                manager.MergedRegKeys = new Dictionary<string, string>();
                 manager.ConfigManager = ctx.Kernel.Get<IConfigurationManager>();
             });
 
