@@ -243,7 +243,7 @@ namespace VirtFsService.Api
 
                                                    if (string.IsNullOrEmpty(jitCutModel.TargetBinary))
                                                    {
-                                                       var baseDir = Process.GetCurrentProcess().MainModule.FileName;
+                                                       var baseDir = AppDomain.CurrentDomain.BaseDirectory;
                                                        baseDir = Path.GetDirectoryName(baseDir);
                                                        baseDir = Path.GetDirectoryName(baseDir);
                                                        baseDir = Path.GetDirectoryName(baseDir);

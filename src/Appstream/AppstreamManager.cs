@@ -15,7 +15,7 @@ namespace VirtFsService.Appstream
 {
     public class AppstreamManager
     {
-        private static List<String> _allowedExtensions;
+        private static List<String> _allowedExtensions = new List<String> { ".exe" };
 
         /// <summary>
         /// Applications built for users with no active session. They are held here until a session
@@ -61,8 +61,6 @@ namespace VirtFsService.Appstream
                 }
                 // First determine if it is an app filetype we should add to Appstream.
                 bool allowed = false;
-                // _allowedExtensions is never assigned in this class. It must be set before this
-                // loop runs, or the foreach throws.
                 foreach (string ext in _allowedExtensions)
                 {
                     // Matching is a suffix test that ignores case, so each entry should include
