@@ -4,8 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using AppStream.ApplicationCatalogService.Model;
+using Ninject;
+using VirtFsService.Configuration;
 using VirtFsService.Model;
+using VirtFsService.Properties;
 using VirtFsService.Util;
+using VirtFsService.Util.Native;
 using Xunit;
 
 namespace VirtFsService.Tests
@@ -77,6 +82,60 @@ namespace VirtFsService.Tests
         public void SessionInfoAnswersTheUserSid()
         {
             Assert.StartsWith("S-1-5-21-", _api.Json<string>(HttpMethod.Get, "api/sessioninfo?sessionid=1"));
+        }
+    }
+
+    /// <summary>
+    /// The API host with the AppstreamMode setting on while its kernel and configuration are built.
+    /// </summary>
+    public sealed class AppstreamModeHost : IDisposable
+    {
+        public ApiHost Api { get; }
+
+        public AppstreamModeHost()
+        {
+            var before = Settings.Default.AppstreamMode;
+            Settings.Default["AppstreamMode"] = true;
+            try
+            {
+                Api = new ApiHost();
+                Api.Kernel.Get<IConfigurationManager>();
+            }
+            finally
+            {
+                Settings.Default["AppstreamMode"] = before;
+            }
+        }
+
+        public void Dispose()
+        {
+            Api.Dispose();
+        }
+    }
+
+    public class JitCutAppstreamTests : IClassFixture<AppstreamModeHost>
+    {
+        private readonly ApiHost _api;
+
+        public JitCutAppstreamTests(AppstreamModeHost host)
+        {
+            _api = host.Api;
+        }
+
+        [Fact]
+        public void AShortcutsApplicationIsAddedForTheActiveUserAndGoesWithDelete()
+        {
+            var desktop = Path.Combine(ApiHost.TempDir(), "Desktop");
+            var name = "Jit" + Guid.NewGuid().ToString("N");
+            var package = Path.Combine(desktop, "app.vhdx");
+            var sid = SessionUtil.GetUserSid(1);
+
+            _api.Text(HttpMethod.Post, "api/jitcuts", new JitCut { PackagePath = package,
+                Shortcuts = { new ShortCutInfo { ShortcutLocation = Path.Combine(desktop, name + ".lnk") } } });
+            Assert.Contains(ApplicationCatalogStore.GetApplications(sid), a => a.DisplayName == name);
+
+            _api.Text(HttpMethod.Delete, "api/jitcuts", new JitCut { PackagePath = package });
+            Assert.DoesNotContain(ApplicationCatalogStore.GetApplications(sid), a => a.DisplayName == name);
         }
     }
 }
