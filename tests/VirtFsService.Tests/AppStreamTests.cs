@@ -25,7 +25,7 @@ namespace VirtFsService.Tests
 
         private static string NewSid()
         {
-            return "S-1-5-21-7-7-7-" + Environment.TickCount;
+            return "S-1-5-21-7-7-7-" + (uint)Guid.NewGuid().GetHashCode();
         }
 
         [Fact]
