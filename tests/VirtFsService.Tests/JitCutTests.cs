@@ -11,6 +11,7 @@ using VirtFsService.Model;
 using VirtFsService.Properties;
 using VirtFsService.Util;
 using VirtFsService.Util.Native;
+using VirtFsService.VirtualFs;
 using Xunit;
 
 namespace VirtFsService.Tests
@@ -43,6 +44,9 @@ namespace VirtFsService.Tests
             Assert.StartsWith(Path.GetDirectoryName(lnk.Target), AppDomain.CurrentDomain.BaseDirectory);
             Assert.Equal($"\"{package}\" 2", lnk.Arguments);
             Assert.True(File.Exists(Path.Combine(vendor, "Tool.lnk")));
+            // Cloaked: listed in its own session (and session 0) only.
+            var entry = _api.Kernel.Get<IVirtualFsManager>().GetByPath(Path.Combine(vendor, "Tool.lnk"));
+            Assert.Equal(new[] { 0, 1 }, entry.AllowedSessions.Keys.OrderBy(k => k));
             Assert.Contains(_api.Json<List<JitCut>>(HttpMethod.Get, "api/jitcuts"), j => j.PackagePath == package);
 
             _api.Text(HttpMethod.Post, "api/jitcutcleanrequests", new JitCut { PackagePath = package });
