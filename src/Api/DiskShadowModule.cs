@@ -52,8 +52,10 @@ namespace VirtFsService.Api
 
             Get["/diskshadows"] = x =>
             {
-                var currentList = _diskShadowManager.ListSpecs();
-                foreach (var item in currentList)
+                // Secrets, a composite's backings' too, are blanked on copies, so the kept specs can
+                // still reach their remotes.
+                var currentList = JsonConvert.DeserializeObject<List<DiskShadowSpec>>(JsonConvert.SerializeObject(_diskShadowManager.ListSpecs()));
+                foreach (var item in currentList.Concat(currentList.SelectMany(s => s.BackingList)))
                 {
                     item.AwsSecretKey = "";
                     item.AzureCredential = "";
@@ -92,7 +94,8 @@ namespace VirtFsService.Api
                 long cachedBlockCount = 0;
                 foreach (var key in allKeys)
                 {
-                    if (key.StartsWith(spec.HashKey))
+                    // The remote's length is kept beside the blocks under the same prefix.
+                    if (key.StartsWith(spec.HashKey) && !key.EndsWith("_Length"))
                     {
                         cachedBlockCount++;
                     }
@@ -101,7 +104,7 @@ namespace VirtFsService.Api
                     {
                         // This should give us datapoint
                         var end = (long)Math.Floor(Convert.ToInt64(s) / (decimal)blockSize);
-                        var match = $"{end}-{blockSize}";
+                        var match = $"{spec.HashKey}{end}{blockSize}";
                         return key.Contains(match);
                     });
                 }
@@ -112,7 +115,6 @@ namespace VirtFsService.Api
                     uncached.Add(Convert.ToInt64(s));
                 }
 
-                cachedBlockCount--;   // subtract out 1 as caches store the spec object in at offset 0
                 var percentCached = ((decimal)cachedBlockCount / (decimal)blockCount) * 100;
 
                 Logger.Debug($"{percentCached}% of the path: {localPath} is cached. Cached block count: {cachedBlockCount}");
@@ -144,7 +146,7 @@ namespace VirtFsService.Api
                 var spec = this.Bind<DiskShadowSpec>();
                 Logger.Debug($"DELETE => /api/diskshadows/cache. Spec: {JsonConvert.SerializeObject(spec)}");
 
-                var shadow = _diskShadowManager.Get(spec.LocalPath);
+                var shadow = _diskShadowManager.GetSpec(spec.LocalPath);
                 if (shadow == null)
                 {
                     return HttpStatusCode.NotFound;
@@ -185,12 +187,16 @@ namespace VirtFsService.Api
             {
                 var cacheSpec = this.Bind<CacheRequestSpec>();
                 Logger.Debug($"POST => /api/diskshadows/cache. JSON: {JsonConvert.SerializeObject(cacheSpec)}");
-                var shadow = _diskShadowManager.List().FirstOrDefault(s => s.RemotePath.Equals(cacheSpec.RemotePath, StringComparison.OrdinalIgnoreCase));
+                // The helper serves the disk; the blocks are read here through a shadow built from
+                // its spec, into the cache the helper shares.
+                var spec = _diskShadowManager.ListSpecs().FirstOrDefault(s => string.Equals(s.RemotePath, cacheSpec.RemotePath, StringComparison.OrdinalIgnoreCase));
 
-                if (shadow == null)
+                if (spec == null)
                 {
                     return HttpStatusCode.NotFound;
                 }
+
+                var shadow = DiskShadowFactory.CreateDiskShadow(_cacheManager, spec);
 
                 foreach (var offset in cacheSpec.Offsets)
                 {
@@ -209,6 +215,7 @@ namespace VirtFsService.Api
                     }
                 }
 
+                (shadow as IDisposable)?.Dispose();
                 return HttpStatusCode.OK;
             };
         }

@@ -20,7 +20,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
     /// answers reads from its IDiskShadow. Shadows are keyed by LocalPath ignoring case, so filter
     /// paths match regardless of casing.
     /// </summary>
-    public class DiskShadowManager : IDiskShadowManager
+    public class DiskShadowManager : IDiskShadowManager, IDisposable
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly ConcurrentDictionary<string, IDiskShadow> _diskShadows = new ConcurrentDictionary<string, IDiskShadow>(StringComparer.OrdinalIgnoreCase);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
+using Google.Api.Gax;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.Storage.V1;
 using log4net;
@@ -19,7 +20,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
     public class GoogleCloudDiskShadow : IDiskShadow
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        public string HashKey { get; }
+        public string HashKey => _hashKey;
         public string Id { get; }
         public DiskShadowKinds Kind => DiskShadowKinds.S3;
         public long LastModifiedTicks { get; }
@@ -46,7 +47,8 @@ namespace VirtFsService.VirtualFs.DiskShadow
         public GoogleCloudDiskShadow(IFileCacheManager cacheManager, string credentialJson, string localPath, string bucketNameName, string remoteKey)
         {
             var credential = GoogleCredential.FromJson(credentialJson);
-            _client = StorageClient.Create(credential);
+            // The builder takes the emulator (STORAGE_EMULATOR_HOST) when one is set.
+            _client = new StorageClientBuilder { GoogleCredential = credential, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
             BucketName = bucketNameName;
             _localPath = localPath;
             _key = remoteKey;

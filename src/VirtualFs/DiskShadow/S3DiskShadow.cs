@@ -21,7 +21,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
     public class S3DiskShadow : IDiskShadow
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        public string HashKey { get; }
+        public string HashKey => _hashKey;
         public string Id { get; }
         public DiskShadowKinds Kind => DiskShadowKinds.S3;
         public long LastModifiedTicks { get; }

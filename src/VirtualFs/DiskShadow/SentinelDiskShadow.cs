@@ -20,7 +20,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
     /// Every request is one written line answered by exactly one read line, so requests must keep
     /// this order and must not interleave.
     /// </summary>
-    public class SentinelDiskShadow : IDiskShadow
+    public class SentinelDiskShadow : IDiskShadow, IDisposable
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -254,7 +254,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
             // Redirecting the standard streams requires UseShellExecute to be false.
             info.UseShellExecute = false;
             info.WindowStyle = ProcessWindowStyle.Hidden;
-            info.FileName = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + @"\Sentinel\DormeRiaSentinel.exe";
+            info.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sentinel", "DormeRiaSentinel.exe");
             // Each argument is wrapped in brackets, giving "[kind] [region] [remote path]" with
             // their values.
             info.Arguments = string.Format("[{0}] [{1}] [{2}]", Kind, Region, RemotePath);

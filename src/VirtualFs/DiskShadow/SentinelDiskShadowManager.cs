@@ -16,7 +16,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
     /// helper. The dictionary holds one entry per helper, keyed by the LocalPath of the spec it was
     /// created for, so lookups by path search every helper's specs instead.
     /// </summary>
-    public class SentinelDiskShadowManager : IDiskShadowManager
+    public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -46,7 +46,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
                 byte[] blockData;
                 long currentBufferPosition = position;
-                while (bytesRead > 0)
+                while (bytesRead > 0 && currentBufferPosition < remoteSizeBytes)
                 {
                     
                    
@@ -110,15 +110,15 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     // From here, you add the read range the subtract the block size potentially offset by
                     // the readStart.
                     var readStart = currentBufferPosition % Settings.Default.DiskShadowBlockSizeBytes;
-                    // readEnd is the smaller of readStart plus the remaining count and the block's
-                    // length. Position 2,500,000 with 10,000 bytes gives readStart 402,848 and
-                    // readEnd 412,848.
-                    var readEnd = readStart + bytesRead < blockData.Length ? readStart + bytesRead
-                        : readStart + (blockData.Length - readStart);
+                    // readEnd is the smallest of readStart plus the remaining count, the block's
+                    // length and the end of the file within the block. Position 2,500,000 with
+                    // 10,000 bytes gives readStart 402,848 and readEnd 412,848.
+                    var readEnd = Math.Min(readStart + bytesRead < blockData.Length ? readStart + bytesRead
+                        : readStart + (blockData.Length - readStart), remoteSizeBytes - currentBufferPosition + readStart);
 
 
                     // EOF or there's nothing to read.
-                    if (readEnd >= remoteSizeBytes || readStart == readEnd)
+                    if (readStart == readEnd)
                     {
                         // Breaking leaves readCount below bytesToRead and the rest of the buffer
                         // zero.
