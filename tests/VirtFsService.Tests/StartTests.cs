@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+using VirtFsService.Api;
 using System.Net.Http;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -12,6 +16,26 @@ namespace VirtFsService.Tests
     /// </summary>
     public class StartTests
     {
+        /// <summary>
+        /// The process ids of the running Sentinel helpers that a process started.
+        /// </summary>
+        private static string[] Helpers(int parentId)
+        {
+            return Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)).Where(d =>
+            {
+                try
+                {
+                    var stat = File.ReadAllText(Path.Combine(d, "stat"));
+                    return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == parentId.ToString() &&
+                           File.ReadAllText(Path.Combine(d, "cmdline")).Contains("DormeRiaSentinel.exe");
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }).ToArray();
+        }
+
         [Fact]
         public void ConsoleHostServesApiAndStopsOnExit()
         {
@@ -37,11 +61,20 @@ namespace VirtFsService.Tests
             {
                 ApiHost.WaitForApi(client, service.Process);
                 Assert.Contains("starting in service mode", service.Output);
+                var remote = Path.Combine(ApiHost.TempDir(), "remote.img");
+                File.WriteAllBytes(remote, new byte[1000]);
+                var spec = new DiskShadowSpec { Kind = "cifs", RemotePath = remote, LocalPath = Path.Combine(ApiHost.TempDir(), "local.img") };
+                Assert.True(client.PostAsync("api/diskshadows", new StringContent(JsonConvert.SerializeObject(spec),
+                    Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode, service.Output);
+                var helpers = Helpers(service.Process.Id);
+                Assert.NotEmpty(helpers);
 
                 System.Diagnostics.Process.Start("kill", "-TERM " + service.Process.Id).WaitForExit();
                 Assert.True(service.WaitForExit(), service.Output);
                 Assert.Contains("Stop service request received", service.Output);
                 Assert.Contains("Wait executed. Shutting down.", service.Output);
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(helpers, Directory.Exists);
             }
         }
 
