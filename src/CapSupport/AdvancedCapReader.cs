@@ -77,7 +77,8 @@ namespace VirtFsService.CapSupport
             var printerDriverEntryList = new List<PrinterDriverEntry>();
             var printerEntryList = new List<PrinterEntry>();
 
-            using (var mmf = MemoryMappedFile.CreateFromFile(_filePath, FileMode.Open))
+            // Mono maps a backslash in a path to its separator for FileStream only (no change on Windows).
+            using (var mmf = MemoryMappedFile.CreateFromFile(_filePath.Replace('\\', Path.DirectorySeparatorChar), FileMode.Open))
             {
                 using (var fileStream = mmf.CreateViewStream())
                 {
@@ -292,7 +293,8 @@ namespace VirtFsService.CapSupport
 
             CapFooter capFooter;
 
-            var capFileSize = capFilePath.ToLower().EndsWith(".opt") ? sourceStream.Length : new FileInfo(capFilePath).Length;
+            // Mono maps a backslash in a path to its separator for FileStream only (no change on Windows).
+            var capFileSize = capFilePath.ToLower().EndsWith(".opt") ? sourceStream.Length : new FileInfo(capFilePath.Replace('\\', Path.DirectorySeparatorChar)).Length;
 
             if (capFileSize == 0)
             {
@@ -550,7 +552,9 @@ namespace VirtFsService.CapSupport
             printerDriverEntry.data_file = GetString(stream, printerDriverEntry.data_file_size);
             printerDriverEntry.config_file = GetString(stream, printerDriverEntry.config_file_size);
             printerDriverEntry.help_file = GetString(stream, printerDriverEntry.help_file_size);
-            printerDriverEntry.dependent_files = GetString(stream, printerDriverEntry.dependent_files_size);
+            // A multi-string, read whole: GetString ends at the first NUL.
+            EnsureAvailable(stream, printerDriverEntry.dependent_files_size);
+            printerDriverEntry.dependent_files = Encoding.Unicode.GetString(binReader.ReadBytes((int) printerDriverEntry.dependent_files_size));
             printerDriverEntry.monitor_name = GetString(stream, printerDriverEntry.monitor_name_size);
             printerDriverEntry.default_data = GetString(stream, printerDriverEntry.default_data_size);
             printerDriverEntry.previous_names = GetString(stream, printerDriverEntry.previous_names_size);
@@ -589,6 +593,14 @@ namespace VirtFsService.CapSupport
             var depStr = VirtualRegManager.StringArrayToMultiString(fixedDependents);
 
             printerDriverEntry.dependent_files = depStr;
+
+            // The sizes follow the rewritten strings: AdvancedCapWriter writes an entry by them (a
+            // capture exports the printer drivers it installed).
+            printerDriverEntry.driver_path_size = printerDriverEntry.driver_path.GetByteCount();
+            printerDriverEntry.data_file_size = printerDriverEntry.data_file.GetByteCount();
+            printerDriverEntry.config_file_size = printerDriverEntry.config_file.GetByteCount();
+            printerDriverEntry.help_file_size = printerDriverEntry.help_file.GetByteCount();
+            printerDriverEntry.dependent_files_size = printerDriverEntry.dependent_files.GetByteCount();
 
             return printerDriverEntry;
         }
@@ -763,6 +775,7 @@ namespace VirtFsService.CapSupport
             processorDir = VirtualFsEntry.GetRedirectPath(_sourceMatch, processorDir);
 
             printerEntry.print_processor = Path.Combine(processorDir, printerEntry.print_processor + ".dll");
+            printerEntry.print_processor_size = printerEntry.print_processor.GetByteCount();
             
             // monitor_dll is stored as a bare file name. It is resolved against the system
             // directory before being redirected under the package root.
@@ -858,6 +871,8 @@ namespace VirtFsService.CapSupport
                 }
 
                 service.dependencies = VirtualRegManager.StringArrayToMultiString(dependencies);
+                // The size follows the repacked string: AdvancedCapWriter writes an entry by it.
+                service.dependencies_size = service.dependencies.GetByteCount();
             }
 
             service.service_start_name = GetString(stream, service.service_start_name_size);

@@ -236,7 +236,8 @@ namespace VirtFsService.CapSupport
             var tasksDir = ScheduledTaskManager.GetTasksDirName(AdvancedCapReader.CapRegex.Match(_currentCapFile).Value);
             Logger.Debug("Tasks directory calculated to be: " + tasksDir + ".");
 
-            var taskFiles = DirectoryUtil.GetFiles(tasksDir, SearchOption.AllDirectories, false);
+            // Mono's Directory calls take a backslash as part of a name (no change on Windows).
+            var taskFiles = DirectoryUtil.GetFiles(tasksDir.Replace('\\', Path.DirectorySeparatorChar), SearchOption.AllDirectories, false);
 
             Logger.Debug($"Located: { taskFiles.Count } task backup files.");
 
@@ -441,14 +442,16 @@ namespace VirtFsService.CapSupport
                         Logger.Debug("Located directory entry in start menu: " + me.orig_path);
                         AddLnkEntry(me);
 
-                        foreach (var file in Directory.GetFiles(me.target_path))
+                        // Mono's Directory calls take a backslash as part of a name: the folder is given,
+                        // and its files come back, with the platform's separator (no change on Windows).
+                        foreach (var file in Directory.GetFiles(me.target_path.Replace('\\', Path.DirectorySeparatorChar)))
                         {
                             if (file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
                             {
                                 Logger.Debug("Found LNK file: " + file + " in start menu");
                                 AddLnkEntry(new MapEntry
                                 {
-                                    orig_path = VirtualFsEntry.GetOriginalPath(file)
+                                    orig_path = VirtualFsEntry.GetOriginalPath(file.Replace(Path.DirectorySeparatorChar, '\\'))
                                 });
                             }
                         }
