@@ -301,6 +301,7 @@ namespace VirtFsService.Api
 
                         #region CAP File Parsing
 
+                        var activations = new List<Task>();
                         foreach (var capPath in cd.Paths)
                         {
                             Logger.Debug($"Loading CAP from path: {capPath}. Manager hash: {_capManager.GetHashCode()}.");
@@ -310,7 +311,7 @@ namespace VirtFsService.Api
 
                             _capManager.AddOrUpdateCapInfo(capPath, cd.Session, out info);
 
-                            #region Already exists - refcount and return
+                            #region Already exists - refcount and answer its startup commands
                             if (info != null)
                             {
                                 if (info.AllowedSessions.Contains(-1))
@@ -373,8 +374,8 @@ namespace VirtFsService.Api
                                     RefreshSessions(cd.Session);
                                 }
 
-                                resultList = info.StartupCommands;
-                                return Response.AsJson(resultList);
+                                lock (resultList) resultList.AddRange(info.StartupCommands);
+                                continue;
                             }
                             #endregion
 
@@ -382,50 +383,62 @@ namespace VirtFsService.Api
 
                             #region Normal CAP parsing
 
-                            reader.Process(callback, cd.IgnoreDependencies);
-
-                            resultList = callback.StartupCommands;
-                        
-                            _capManager.AddStartupCommands(capPath, resultList);
-
-                            _capManager.AddLnkFiles(capPath, callback.LnkEntries.Select((entry, i) => entry.orig_path).ToList());
-
-                            _capManager.SetState(capPath, "Activated");
-
-                            if (_configurationManager.CurrentConfig.AppstreamMode)
+                            // A CAP waits for the CAPs it depends on (CapProcessor.StartProcessing), and they may
+                            // come later in the list: each CAP plays on a thread of its own.
+                            activations.Add(Task.Run(() =>
                             {
-                                if (!callback.LnkEntries.Any())
+                                reader.Process(callback, cd.IgnoreDependencies);
+
+                                lock (resultList) resultList.AddRange(callback.StartupCommands);
+
+                                _capManager.AddStartupCommands(capPath, callback.StartupCommands);
+
+                                _capManager.AddLnkFiles(capPath, callback.LnkEntries.Select((entry, i) => entry.orig_path).ToList());
+
+                                _capManager.SetState(capPath, "Activated");
+
+                                if (_configurationManager.CurrentConfig.AppstreamMode)
                                 {
-                                    Logger.Debug($"There were no LNK files found in CAP: {capPath}. Skipping Appstream processing.");
-                                }
-                                else
-                                {
-                                    var lnkFiles = callback.LnkEntries.Select(x => x.orig_path).ToList();
-
-
-                                    var lnkFilesWithSessions = lnkFiles.Select(l => new Tuple<string, int>(l, -1)).ToList();
-                                double msElapsed = (DateTime.Now - start).TotalMilliseconds;
-                                EventLogEventSource.LogInstance.RequestStart(3, "AppVirtualization_Time");
-                                EventLogEventSource.LogInstance.Log($"[Log] [AppVirtualization_Success] [Processed {cd.Paths.Count} CAP files. First one: {cd.Paths?.First()}]");
-                                EventLogEventSource.LogInstance.Metric($"[Metric] [AppVirtualization_Time] [{msElapsed}]");
-                                EventLogEventSource.LogInstance.RequestStop(3);
-
-
-                                    AppstreamManager.HandleAppstream(_appstreamClient, cd.UserSid, _fsManager.StartMenuDir, lnkFilesWithSessions, cd.Session);
-
-
-
-                                    _capManager.AddOrUpdateCapInfo(capPath, cd.Session, out info);
-                                    if (info != null)
+                                    if (!callback.LnkEntries.Any())
                                     {
-                                        Logger.Debug($"Adding {lnkFiles.Count} LNK files to associate with CAP: {capPath}. First one: {lnkFiles.First()}");
-                                        info.LnkFiles = lnkFiles;
+                                        Logger.Debug($"There were no LNK files found in CAP: {capPath}. Skipping Appstream processing.");
+                                    }
+                                    else
+                                    {
+                                        var lnkFiles = callback.LnkEntries.Select(x => x.orig_path).ToList();
+
+
+                                        var lnkFilesWithSessions = lnkFiles.Select(l => new Tuple<string, int>(l, -1)).ToList();
+                                    double msElapsed = (DateTime.Now - start).TotalMilliseconds;
+                                    EventLogEventSource.LogInstance.RequestStart(3, "AppVirtualization_Time");
+                                    EventLogEventSource.LogInstance.Log($"[Log] [AppVirtualization_Success] [Processed {cd.Paths.Count} CAP files. First one: {cd.Paths?.First()}]");
+                                    EventLogEventSource.LogInstance.Metric($"[Metric] [AppVirtualization_Time] [{msElapsed}]");
+                                    EventLogEventSource.LogInstance.RequestStop(3);
+
+
+                                        AppstreamManager.HandleAppstream(_appstreamClient, cd.UserSid, _fsManager.StartMenuDir, lnkFilesWithSessions, cd.Session);
+
+
+
+                                        _capManager.AddOrUpdateCapInfo(capPath, cd.Session, out info);
+                                        if (info != null)
+                                        {
+                                            Logger.Debug($"Adding {lnkFiles.Count} LNK files to associate with CAP: {capPath}. First one: {lnkFiles.First()}");
+                                            info.LnkFiles = lnkFiles;
+                                        }
                                     }
                                 }
-                            }
+                            }));
 
-                            
                             #endregion
+                        }
+
+                        // A CAP that fails answers at once: the CAPs waiting for it would wait on.
+                        while (activations.Count > 0)
+                        {
+                            var done = activations[Task.WaitAny(activations.ToArray())];
+                            activations.Remove(done);
+                            done.Wait();
                         }
 
                         #endregion

@@ -188,6 +188,11 @@ namespace VirtFsService.VirtualReg
                 try
                 {
                     AddPrinterPort(printer.port);
+                    // The CAP reader gives the print processor as its DLL under the CAP's root: it is
+                    // added under its name, which the printer then names.
+                    var processor = System.IO.Path.GetFileNameWithoutExtension(printer.print_processor);
+                    _logger.Debug($"Adding print processor: {processor}. Result: " +
+                                  PrinterUtil.AddPrintProcessor(printer.port.monitor_environemnt, processor, printer.print_processor));
                     if (printer.devmode_present == 1)
                     {
                         devMode = Marshal.AllocHGlobal(Marshal.SizeOf(printer.dev_mode));
@@ -198,7 +203,7 @@ namespace VirtFsService.VirtualReg
                     {
                         pPrinterName = printer.printer_name, pShareName = printer.share_name, pPortName = printer.port_name,
                         pDriverName = printer.driver_name, pComment = printer.comment, pLocation = printer.location,
-                        pDevMode = devMode, pSepFile = printer.sep_file, pPrintProcessor = printer.print_processor,
+                        pDevMode = devMode, pSepFile = printer.sep_file, pPrintProcessor = processor,
                         pDatatype = printer.data_type, pParameters = printer.parameters, Attributes = (uint)printer.attributes,
                         Priority = (uint)printer.priority, DefaultPriority = (uint)printer.default_priority,
                         StartTime = (uint)printer.start_time, UntilTime = (uint)printer.until_time
