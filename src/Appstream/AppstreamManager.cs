@@ -45,7 +45,7 @@ namespace VirtFsService.Appstream
             List<Application> appList = new List<Application>();
             foreach (Tuple<string, int> tLinkPath in filteredLnkList)
             {
-                if (!System.IO.File.Exists(tLinkPath.Item1))
+                if (!System.IO.File.Exists(tLinkPath.Item1.Replace('\\', System.IO.Path.DirectorySeparatorChar)))
                 {
                     Logger.Debug($"The path: {tLinkPath.Item1} does not appear to exist, skipping.");
                     continue;

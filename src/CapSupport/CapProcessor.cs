@@ -32,7 +32,7 @@ namespace VirtFsService.CapSupport
         /// <summary>
         /// Shared by every processor: set each time a CAP finishes, so processors waiting on
         /// dependencies re-check the processed list. Being auto-reset, one Set wakes only one
-        /// waiter.
+        /// waiter, so waiters also re-check every second.
         /// </summary>
         public static AutoResetEvent ProcessedEvent { get; set; } = new AutoResetEvent(false);
         /// <summary>
@@ -303,7 +303,7 @@ namespace VirtFsService.CapSupport
                     {
                         Logger.Debug("Waiting for CAP with ID " + dependentCap.Id + " to be activated prior to " +
                         "activating this CAP. Path: " + capFile + ", ID: " + _metadata.Id + ".");
-                        ProcessedEvent.WaitOne(-1);
+                        ProcessedEvent.WaitOne(1000);
                     }
                 }
             }

@@ -55,26 +55,14 @@ namespace IWshRuntimeLibrary
                 throw new ArgumentException("A shortcut path is required.", nameof(pathLink));
             }
 
+            // The shell takes Windows paths: their backslashes are this machine's separators.
             var shortcut = new WshShortcut(pathLink);
-            if (File.Exists(pathLink))
+            if (File.Exists(pathLink.Replace('\\', Path.DirectorySeparatorChar)))
             {
                 shortcut.Load();
             }
 
             return shortcut;
-        }
-
-        /// <summary>
-        /// Reads a shortcut file written by Save; throws FileNotFoundException when it is absent.
-        /// </summary>
-        public static IWshShortcut LoadShortcut(string path)
-        {
-            if (!File.Exists(path))
-            {
-                throw new FileNotFoundException("Shortcut file not found.", path);
-            }
-
-            return (IWshShortcut) new WshShell().CreateShortcut(path);
         }
     }
 

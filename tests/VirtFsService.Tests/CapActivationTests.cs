@@ -14,6 +14,9 @@ using Ninject;
 using VirtFsService.Api;
 using VirtFsService.CapSupport;
 using VirtFsService.Model;
+using VirtFsService.Properties;
+using VirtFsService.Appstream;
+using AppStream.ApplicationCatalogService.Model;
 using VirtFsService.Util;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualFs;
@@ -45,12 +48,12 @@ namespace VirtFsService.Tests
         private string AppRoot => $@"C:\caps\App{_id}2024-01-01UTC-2\";
         private string Programs => _fs.StartMenuDir + $@"\Programs\App{_id}";
 
-        private static string Local(string path) => path.Replace('\\', '/');
+        internal static string Local(string path) => path.Replace('\\', '/');
 
         /// <summary>
         /// Sets each string's size field (name_size, or target_size for target_path) to its UTF-16 byte count.
         /// </summary>
-        private static T Sized<T>(T entry)
+        internal static T Sized<T>(T entry)
         {
             object boxed = entry;
             foreach (var field in typeof(T).GetFields().Where(f => f.FieldType == typeof(string)))
@@ -61,10 +64,10 @@ namespace VirtFsService.Tests
             return (T)boxed;
         }
 
-        private static MapEntry Map(string orig, bool directory = false) => Sized(new MapEntry
+        internal static MapEntry Map(string orig, bool directory = false) => Sized(new MapEntry
             { orig_path = orig, target_path = Recorded + @"Volumes\C" + orig.Substring(2), kind = directory ? 1u : 0u });
 
-        private static RegistryEntry Reg(Op op, string key, string value = null, string data = null) => Sized(new RegistryEntry
+        internal static RegistryEntry Reg(Op op, string key, string value = null, string data = null) => Sized(new RegistryEntry
         {
             operation = (uint)op, key_name = key, value_name = value, data_type = data == null ? 0u : 1u,
             data = data == null ? null : Encoding.Unicode.GetBytes(data), data_size = (ulong)(data ?? "").Length * 2
@@ -82,7 +85,7 @@ namespace VirtFsService.Tests
         /// <summary>
         /// Writes a CAP and its metadata; an ".opt" path is then packed in LZ4 blocks.
         /// </summary>
-        private static void WriteCap(string path, CapMetadata metadata, List<RegistryEntry> regs, List<MapEntry> maps = null,
+        internal static void WriteCap(string path, CapMetadata metadata, List<RegistryEntry> regs, List<MapEntry> maps = null,
             List<ServiceEntry> services = null, List<PrinterEntry> printers = null, List<PrinterDriverEntry> drivers = null)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Local(path)));
@@ -312,6 +315,68 @@ namespace VirtFsService.Tests
             }
             new AdvancedCapReader(plain).GetEntriesByType(out var after, out _, out _, out _, out _);
             Assert.Single(after);
+        }
+    }
+
+    /// <summary>
+    /// In AppstreamMode a CAP's Start Menu shortcuts to programs go to the catalog, for the user
+    /// the descriptor names, or wait for that user's logon.
+    /// </summary>
+    public class CapAppstreamTests : IClassFixture<AppstreamModeHost>
+    {
+        private readonly ApiHost _api;
+
+        public CapAppstreamTests(AppstreamModeHost host)
+        {
+            _api = host.Api;
+        }
+
+        /// <summary>
+        /// A CAP whose Start Menu folder holds a shortcut to a program, which the filter would show
+        /// at the shortcut's own path: the stand-in filter shows nothing, so it is written there too.
+        /// </summary>
+        private string WriteCap(string name)
+        {
+            var root = $@"C:\caps\{name}2024-02-01UTC-3\";
+            var programs = _api.Kernel.Get<IVirtualFsManager>().StartMenuDir + @"\Programs\" + name;
+            foreach (var folder in new[] { root + @"Volumes\C" + programs.Substring(2), programs })
+            {
+                Directory.CreateDirectory(CapActivationTests.Local(folder));
+                ShortcutUtil.CreateShortcut(CapActivationTests.Local(folder + @"\" + name + ".lnk"), null, @"C:\Apps", name + ".exe", null, null, 0, null);
+            }
+            CapActivationTests.WriteCap(root + "app.cap", new CapMetadata(), new List<RegistryEntry>(),
+                new List<MapEntry> { CapActivationTests.Map(programs, true) });
+            return root + "app.cap";
+        }
+
+        [Fact]
+        public void ShortcutsGoToTheCatalogOrWaitForTheUsersLogon()
+        {
+            var name = "Tool" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var sid = SessionUtil.GetUserSid(1);
+            _api.Text(HttpMethod.Post, "api/capfiles", new CapDescriptor { Paths = { WriteCap(name) }, UserSid = sid });
+            Assert.Contains(ApplicationCatalogStore.GetApplications(sid), a => a.DisplayName == name);
+
+            // A user with no session: the application waits, and goes to whoever logs on next.
+            var later = "Later" + name;
+            _api.Text(HttpMethod.Post, "api/capfiles", new CapDescriptor { Paths = { WriteCap(later) }, UserSid = "S-1-5-21-9-9-9-1001" });
+            Assert.DoesNotContain(ApplicationCatalogStore.GetApplications(sid), a => a.DisplayName == later);
+            Settings.Default["AppstreamMode"] = true;
+            try
+            {
+                SessionTests.Deliver(_api.Kernel.Get<VirtFsService>(), System.ServiceProcess.SessionChangeReason.SessionLogon, 1);
+                var deadline = DateTime.Now.AddSeconds(10);
+                while (!ApplicationCatalogStore.GetApplications(sid).Any(a => a.DisplayName == later) && DateTime.Now < deadline)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Contains(ApplicationCatalogStore.GetApplications(sid), a => a.DisplayName == later);
+            }
+            finally
+            {
+                Settings.Default["AppstreamMode"] = false;
+                while (AppstreamManager.DelayedApplications.TryTake(out _)) { }
+            }
         }
     }
 }

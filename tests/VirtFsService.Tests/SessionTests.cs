@@ -11,8 +11,10 @@ using AppStream.ApplicationCatalogService.Model;
 using log4net.Appender;
 using log4net.Config;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Ninject;
 using VirtFsService.Api;
+using VirtFsService.CapSupport;
 using VirtFsService.Appstream;
 using VirtFsService.Model;
 using VirtFsService.Properties;
@@ -23,25 +25,42 @@ using Xunit;
 namespace VirtFsService.Tests
 {
     /// <summary>
+    /// What the service logs in this process.
+    /// </summary>
+    internal static class TestLog
+    {
+        private static readonly MemoryAppender Log = new MemoryAppender();
+
+        static TestLog()
+        {
+            BasicConfigurator.Configure(Log);
+        }
+
+        public static void Clear()
+        {
+            Log.Clear();
+        }
+
+        public static string Text()
+        {
+            return string.Join("\n", Log.GetEvents().Select(e => e.RenderedMessage));
+        }
+    }
+
+    /// <summary>
     /// Session events and the stop, delivered to the service the kernel builds, as Windows would
     /// deliver them.
     /// </summary>
     public class SessionTests : IClassFixture<ApiHost>
     {
-        private static readonly MemoryAppender Log = new MemoryAppender();
         private readonly ApiHost _api;
         private readonly VirtFsService _service;
-
-        static SessionTests()
-        {
-            BasicConfigurator.Configure(Log);
-        }
 
         public SessionTests(ApiHost api)
         {
             _api = api;
             _service = api.Kernel.Get<VirtFsService>();
-            Log.Clear();
+            TestLog.Clear();
         }
 
         private void Deliver(SessionChangeReason reason, int session)
@@ -59,7 +78,7 @@ namespace VirtFsService.Tests
 
         internal static string Logged()
         {
-            return string.Join("\n", Log.GetEvents().Select(e => e.RenderedMessage));
+            return TestLog.Text();
         }
 
         private static string ListProfile(string sid)
@@ -78,17 +97,25 @@ namespace VirtFsService.Tests
         {
             var sid = SessionUtil.GetUserSid(2);
             var profile = ListProfile(sid);
-            var capManager = _api.Kernel.Get<ICapManager>();
-            capManager.AddOrUpdateCapInfo(@"C:\caps\App2026-01-01UTC-1\app.cap", 2, out _);
-            _api.Kernel.Get<IVirtualFsManager>().AddEntry(new VirtualFsEntry(2) { Path = profile + @"\App\app.exe", TargetPath = profile + @"\Cap\app.exe" });
+            var root = $@"C:\caps\Session{Guid.NewGuid():N}2026-01-01UTC-1\";
+            var file = $@"C:\Program Files\Session{Guid.NewGuid():N}\app.exe";
+            var key = $@"HKLM\SOFTWARE\Session{Guid.NewGuid():N}";
+            CapActivationTests.WriteCap(root + "app.cap", new CapMetadata(),
+                new List<RegistryEntry> { CapActivationTests.Reg(CapFileStream.RegOperationKind.SetValue, key, "Color", "blue") },
+                new List<MapEntry> { CapActivationTests.Map(file) });
+            _api.Text(HttpMethod.Post, "api/capfiles", new CapDescriptor { Paths = { root + "app.cap" }, Session = 2 });
             _api.Text(HttpMethod.Post, "api/reparse", new { Path = profile, TargetPath = ApiHost.TempDir() });
 
             Deliver(SessionChangeReason.SessionLogon, 2);
             Assert.Contains("Profile image path resolved to value: " + profile, Logged());
 
             Deliver(SessionChangeReason.SessionLogoff, 2);
-            Assert.DoesNotContain(2, capManager.GetAllInfo().Single().AllowedSessions);
-            Assert.DoesNotContain(2, _api.Kernel.Get<IVirtualFsManager>().GetByPath(profile + @"\App\app.exe").AllowedSessions);
+            var cap = _api.Json<List<ActiveCapInfo>>(HttpMethod.Get, "api/activecapfiles").Single(c => c.CapFilePath == root + "app.cap");
+            Assert.Equal(new[] { 0 }, cap.AllowedSessions);
+            Assert.Equal(new[] { 0 }, _api.Kernel.Get<IVirtualFsManager>().GetByPath(file).AllowedSessions.Keys);
+            var kernelKey = @"\REGISTRY\MACHINE" + key.Substring(4);
+            Assert.DoesNotContain(2, JObject.Parse(_api.Text(HttpMethod.Get, "api/virtualizedkeys"))["Keys"]
+                .Single(k => (string)k["Path"] == kernelKey)["AllowedSessions"].Values<int>());
             Assert.DoesNotContain(profile, _api.Text(HttpMethod.Get, "api/reparse").Replace(@"\\", @"\"));
 
             // A session the service never saw log on: nothing to withdraw, nothing breaks.
@@ -135,36 +162,27 @@ namespace VirtFsService.Tests
         {
             _api = api;
             _service = api.Kernel.Get<VirtFsService>();
+            TestLog.Clear();
         }
 
         [Fact]
-        public void InAppstreamModeLogonSubmitsDelayedApplicationsAndStopClearsTheCatalog()
+        public void StopEndsTheHostAndInAppstreamModeClearsTheCatalog()
         {
+            var sid = SessionUtil.GetUserSid(1);
+            _api.Text(HttpMethod.Post, "api/AppStream", new { UserSid = sid, Id = "stop-1", DisplayName = "Stop",
+                LaunchPath = @"C:\Apps\stop.exe" });
             Settings.Default["AppstreamMode"] = true;
             try
             {
-                var app = new Application("delayed-1", "Delayed", @"C:\Apps\delayed.exe", null);
-                AppstreamManager.DelayedApplications.Add(app);
-                var sid = SessionUtil.GetUserSid(1);
-
-                SessionTests.Deliver(_service, SessionChangeReason.SessionLogon, 1);
-                var deadline = DateTime.Now.AddSeconds(10);
-                while (!ApplicationCatalogStore.GetApplications(sid).Any(a => a.Id == "delayed-1") && DateTime.Now < deadline)
-                {
-                    Thread.Sleep(100);
-                }
-                Assert.Contains(ApplicationCatalogStore.GetApplications(sid), a => a.Id == "delayed-1");
-
                 typeof(VirtFsService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_service, null);
-                Assert.Empty(ApplicationCatalogStore.GetApplications(sid));
-                Assert.True(_api.SelfHost.Stop);
-                Assert.Contains("Wait executed. Shutting down.", SessionTests.Logged());
             }
             finally
             {
                 Settings.Default["AppstreamMode"] = false;
-                while (AppstreamManager.DelayedApplications.TryTake(out _)) { }
             }
+            Assert.Empty(ApplicationCatalogStore.GetApplications(sid));
+            Assert.True(_api.SelfHost.Stop);
+            Assert.Contains("Wait executed. Shutting down.", SessionTests.Logged());
         }
     }
 }
