@@ -62,6 +62,19 @@ namespace VirtFsService.Tests
             }
         }
 
+        /// <summary>
+        /// Waits up to ten seconds for something the service does in the background.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> condition)
+        {
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (!condition() && DateTime.Now < deadline)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         public HttpResponseMessage Send(HttpMethod method, string path, object body = null)
         {
             var request = new HttpRequestMessage(method, path);

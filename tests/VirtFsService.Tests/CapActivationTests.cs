@@ -365,12 +365,7 @@ namespace VirtFsService.Tests
             try
             {
                 SessionTests.Deliver(_api.Kernel.Get<VirtFsService>(), System.ServiceProcess.SessionChangeReason.SessionLogon, 1);
-                var deadline = DateTime.Now.AddSeconds(10);
-                while (!ApplicationCatalogStore.GetApplications(sid).Any(a => a.DisplayName == later) && DateTime.Now < deadline)
-                {
-                    System.Threading.Thread.Sleep(100);
-                }
-                Assert.Contains(ApplicationCatalogStore.GetApplications(sid), a => a.DisplayName == later);
+                Assert.True(ApiHost.WaitUntil(() => ApplicationCatalogStore.GetApplications(sid).Any(a => a.DisplayName == later)));
             }
             finally
             {

@@ -139,14 +139,9 @@ namespace VirtFsService.Tests
             {
                 Deliver(SessionChangeReason.ConsoleConnect, 0);
                 Assert.Contains("Got console connect for user: S-1-5-18.", Logged());
-                var deadline = DateTime.Now.AddSeconds(10);
-                while (!Logged().Contains("Launching bundle processes for user: S-1-5-18 in user's session: 0.") && DateTime.Now < deadline)
-                {
-                    Thread.Sleep(100);
-                }
+                Assert.True(ApiHost.WaitUntil(() => Logged().Contains("Launching bundle processes for user: S-1-5-18 in user's session: 0.")));
                 process.Kill();
             }
-            Assert.Contains("Launching bundle processes for user: S-1-5-18 in user's session: 0.", Logged());
         }
     }
 
