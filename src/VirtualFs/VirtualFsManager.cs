@@ -23,8 +23,6 @@ namespace VirtFsService.VirtualFs
     /// </summary>
     public class VirtualFsManager : IVirtualFsManager
     {
-        private const int TokenSessionId = 12;
-
         private readonly ILogger _logger;
         private readonly IConfigurationManager _configManager;
         private readonly Cbfilter _filter = new Cbfilter();
@@ -50,10 +48,6 @@ namespace VirtFsService.VirtualFs
         /// </summary>
         private readonly ConcurrentDictionary<string, CachedAttributes> _attributes =
             new ConcurrentDictionary<string, CachedAttributes>(StringComparer.OrdinalIgnoreCase);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool GetTokenInformation(IntPtr tokenHandle, int tokenInformationClass,
-            out int sessionId, int tokenInformationLength, out int returnLength);
 
         public VirtualFsManager(ILogger logger, IConfigurationManager configManager)
         {
@@ -516,10 +510,8 @@ namespace VirtFsService.VirtualFs
         /// </summary>
         private static bool IsVisible(VirtualFsEntry entry, long token)
         {
-            int session, length;
-            return entry.AllowedSessions.ContainsKey(-1) ||
-                   (token != -1 && GetTokenInformation(new IntPtr(token), TokenSessionId, out session, sizeof(int), out length) &&
-                    entry.AllowedSessions.ContainsKey(session));
+            var session = token == -1 ? null : SessionUtil.GetTokenSessionId(new IntPtr(token));
+            return entry.AllowedSessions.ContainsKey(-1) || (session != null && entry.AllowedSessions.ContainsKey(session.Value));
         }
 
         /// <summary>
