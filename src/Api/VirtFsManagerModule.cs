@@ -119,7 +119,7 @@ namespace VirtFsService.Api
                 Logger.Debug($"Getting CAP metadata for path: {path}");
                 CapMetadata md;
 
-                using (var mmf = MemoryMappedFile.CreateFromFile(path, FileMode.Open))
+                using (var mmf = MemoryMappedFile.CreateFromFile(((string)path).Replace('\\', Path.DirectorySeparatorChar), FileMode.Open))
                 using (var stream = mmf.CreateViewStream())
                 {
                     AdvancedCapReader.GetFooterAndMetadata(path, stream, out md);
@@ -511,7 +511,7 @@ namespace VirtFsService.Api
 
                         if (captureMode.Enabled)
                         {
-                            if (string.IsNullOrEmpty(captureMode.RedirectPath) || !Directory.Exists(captureMode.RedirectPath))
+                            if (string.IsNullOrEmpty(captureMode.RedirectPath) || !Directory.Exists(captureMode.RedirectPath.Replace('\\', Path.DirectorySeparatorChar)))
                             {
                                 return HttpStatusCode.NotModified;
                             }

@@ -197,23 +197,27 @@ namespace VirtFsService.VirtualFs
 
         /// <summary>
         /// Matched by Path. An entry without a target is the file itself (a cloaked shortcut), so
-        /// the file goes with it.
+        /// the file goes with it; so does the file of a path that has no entry (a JIT shortcut
+        /// that no session cloaks).
         /// </summary>
         public void RemoveEntry(VirtualFsEntry entry)
         {
             VirtualFsEntry removed;
-            if (!_entries.TryRemove(entry.Path, out removed))
+            if (_entries.TryRemove(entry.Path, out removed))
             {
-                _logger.Debug($"No entry to remove for path: {entry.Path}.");
-                return;
+                _attributes.TryRemove(removed.Path, out _);
+                _ruleManager.DeleteAllFilterRules(removed.Path);
+            }
+            else
+            {
+                _logger.Debug($"No entry registered for path: {entry.Path}.");
+                removed = entry;
             }
 
-            _attributes.TryRemove(removed.Path, out _);
-            _ruleManager.DeleteAllFilterRules(removed.Path);
-
-            if (string.IsNullOrEmpty(removed.TargetPath) && File.Exists(removed.Path))
+            var file = removed.Path.Replace('\\', Path.DirectorySeparatorChar);
+            if (string.IsNullOrEmpty(removed.TargetPath) && File.Exists(file))
             {
-                File.Delete(removed.Path);
+                File.Delete(file);
             }
         }
 
@@ -465,7 +469,7 @@ namespace VirtFsService.VirtualFs
 
             var data = new byte[args.BytesToWrite];
             Marshal.Copy(args.Buffer, data, 0, data.Length);
-            using (var stream = new FileStream(target, FileMode.OpenOrCreate, FileAccess.Write))
+            using (var stream = new FileStream(target.Replace('\\', Path.DirectorySeparatorChar), FileMode.OpenOrCreate, FileAccess.Write))
             {
                 stream.Position = args.Position;
                 stream.Write(data, 0, data.Length);

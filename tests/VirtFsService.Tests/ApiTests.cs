@@ -1,5 +1,5 @@
+using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using VirtFsService.CapSupport;
@@ -27,15 +27,11 @@ namespace VirtFsService.Tests
         [Fact]
         public void CapMetadataIsReadAndUpdated()
         {
-            var capFile = Path.Combine(ApiHost.TempDir(), "app.cap");
-            using (var stream = new AdvancedCapWriter().CreateFromEntries(new List<RegistryEntry>(), new List<MapEntry>(),
-                new List<ServiceEntry>(), new List<PrinterEntry>(), new List<PrinterDriverEntry>()))
-            {
-                File.WriteAllBytes(capFile, stream.ToArray());
-            }
+            // A Windows path, as POST /api/capfiles takes it.
+            var capFile = $@"C:\caps\Meta{Guid.NewGuid():N}2024-05-05UTC-1\app.cap";
+            CapActivationTests.WriteCap(capFile, new CapMetadata { Id = "app-1" }, new List<RegistryEntry>());
             var query = "api/capmetadata?path=" + WebUtility.UrlEncode(capFile);
-            var original = _api.Json<CapMetadata>(HttpMethod.Get, query);
-            Assert.NotNull(original.Id);
+            Assert.Equal("app-1", _api.Json<CapMetadata>(HttpMethod.Get, query).Id);
 
             var update = new CapMetadata { Id = "app-2", Name = "App",
                 DependentCaps = { new DependentCapDescriptor { Id = "base-1", Name = "Base", Priority = 1 } } };

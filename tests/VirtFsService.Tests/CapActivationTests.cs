@@ -230,8 +230,9 @@ namespace VirtFsService.Tests
         [Fact]
         public void CaptureModeExportsWhatWasCapturedAsACap()
         {
-            var redirect = ApiHost.TempDir();
-            Assert.Equal(HttpStatusCode.NotModified, _api.Send(HttpMethod.Put, "api/capturemode", new CaptureModeModel { Enabled = true, RedirectPath = redirect + "/none" }).StatusCode);
+            var redirect = $@"C:\capture\Rec{_id}2026-12-13UTC-1";
+            Directory.CreateDirectory(Local(redirect));
+            Assert.Equal(HttpStatusCode.NotModified, _api.Send(HttpMethod.Put, "api/capturemode", new CaptureModeModel { Enabled = true, RedirectPath = redirect + @"\none" }).StatusCode);
             _api.Text(HttpMethod.Put, "api/capturemode", new CaptureModeModel { Enabled = true, RedirectPath = redirect });
             var mode = _api.Json<ConfigModel>(HttpMethod.Get, "api/capturemode");
             Assert.True(mode.CaptureMode);

@@ -13,6 +13,7 @@ using VirtFsService.Util;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualFs;
 using Xunit;
+using static VirtFsService.Tests.CapActivationTests;
 
 namespace VirtFsService.Tests
 {
@@ -28,33 +29,44 @@ namespace VirtFsService.Tests
         [Fact]
         public void ShortcutsAreCreatedListedCleanedAndRemoved()
         {
-            var dir = ApiHost.TempDir();
-            var programs = Path.Combine(dir, "Programs");
-            Directory.CreateDirectory(programs);
-            var vendor = Path.Combine(programs, "Vendor");
-            var package = Path.Combine(dir, "app.vhdx");
+            // Windows paths, as a client sends them; Programs is there already, Vendor is made.
+            var dir = $@"C:\jit\{Guid.NewGuid():N}";
+            var programs = dir + @"\Programs";
+            Directory.CreateDirectory(Local(programs));
+            var vendor = programs + @"\Vendor";
+            var package = dir + @"\app.vhdx";
             var cut = new JitCut { PackagePath = package, Shortcuts = {
-                new ShortCutInfo { ShortcutLocation = Path.Combine(programs, "App.lnk"), IconIndex = 2 },
-                new ShortCutInfo { ShortcutLocation = Path.Combine(vendor, "Tool.lnk") } } };
+                new ShortCutInfo { ShortcutLocation = programs + @"\App.lnk", IconIndex = 2 },
+                new ShortCutInfo { ShortcutLocation = vendor + @"\Tool.lnk" } } };
 
-            var made = _api.Json<JitCut>(HttpMethod.Post, "api/jitcuts?sessionid=1", cut);
-            Assert.Equal(new[] { vendor }, made.Shortcuts[1].CleanupDirs);
-            var lnk = LnkFile.GetLnkData(Path.Combine(programs, "App.lnk"));
+            var made = _api.Json<JitCut>(HttpMethod.Post, "api/jitcuts?sessionid=2", cut);
+            Assert.Equal(new[] { Local(vendor) }, made.Shortcuts[1].CleanupDirs);
+            var lnk = LnkFile.GetLnkData(Local(programs + @"\App.lnk"));
             Assert.Equal("JitCut.exe", Path.GetFileName(lnk.Target));
             Assert.StartsWith(Path.GetDirectoryName(lnk.Target), AppDomain.CurrentDomain.BaseDirectory);
             Assert.Equal($"\"{package}\" 2", lnk.Arguments);
-            Assert.True(File.Exists(Path.Combine(vendor, "Tool.lnk")));
+            Assert.True(File.Exists(Local(vendor + @"\Tool.lnk")));
             // Cloaked: listed in its own session (and session 0) only.
-            var entry = _api.Kernel.Get<IVirtualFsManager>().GetByPath(Path.Combine(vendor, "Tool.lnk"));
-            Assert.Equal(new[] { 0, 1 }, entry.AllowedSessions.Keys.OrderBy(k => k));
+            var entry = _api.Kernel.Get<IVirtualFsManager>().GetByPath(vendor + @"\Tool.lnk");
+            Assert.Equal(new[] { 0, 2 }, entry.AllowedSessions.Keys.OrderBy(k => k));
             Assert.Contains(_api.Json<List<JitCut>>(HttpMethod.Get, "api/jitcuts"), j => j.PackagePath == package);
 
             _api.Text(HttpMethod.Post, "api/jitcutcleanrequests", new JitCut { PackagePath = package });
-            Assert.False(File.Exists(Path.Combine(programs, "App.lnk")));
-            Assert.False(Directory.Exists(vendor));
+            Assert.False(File.Exists(Local(programs + @"\App.lnk")));
+            Assert.True(Directory.Exists(Local(programs)));
+            Assert.False(Directory.Exists(Local(vendor)));
 
             Assert.Equal(made.Id, _api.Json<JitCut>(HttpMethod.Delete, "api/jitcuts", new JitCut { PackagePath = package }).Id);
             Assert.DoesNotContain(_api.Json<List<JitCut>>(HttpMethod.Get, "api/jitcuts"), j => j.PackagePath == package);
+
+            // Without a session id nothing cloaks the shortcut; DELETE takes it all the same.
+            var other = dir + @"\other.vhdx";
+            _api.Text(HttpMethod.Post, "api/jitcuts", new JitCut { PackagePath = other,
+                Shortcuts = { new ShortCutInfo { ShortcutLocation = programs + @"\Other.lnk" } } });
+            Assert.True(File.Exists(Local(programs + @"\Other.lnk")));
+            _api.Text(HttpMethod.Delete, "api/jitcuts", new JitCut { PackagePath = other });
+            Assert.False(File.Exists(Local(programs + @"\Other.lnk")));
+            Assert.True(Directory.Exists(Local(programs)));
         }
 
         [Fact]
