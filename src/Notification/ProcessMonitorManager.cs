@@ -396,7 +396,7 @@ namespace VirtFsService.Notification
             {
                 if (
                     _serviceManager.GetServiceStatus(requiredServiceName) !=
-                        Util.Native.ServiceState.Run)
+                        Common.ServiceState.Running)
                     {
                         _logManager.Debug("ProcessMonitorManager service not running!:" + requiredServiceName);
                         throw new Exception("lwluserapp service is not running");
@@ -413,7 +413,7 @@ namespace VirtFsService.Notification
             {
                 if (
                     _serviceManager.GetServiceStatus(requiredDriverName) !=
-                        Util.Native.ServiceState.Run)
+                        Common.ServiceState.Running)
                     {
                         _logManager.Debug("ProcessMonitorManager driver not running!:" + requiredDriverName);
                         throw new Exception("brisatec_proc_info driver is not running");
@@ -750,7 +750,7 @@ namespace VirtFsService.Notification
                     var processFullNameLength = Array.IndexOf(procInfo.ProcessName, '\0');
                     var processFullName = (processFullNameLength > 0 && processFullNameLength < procInfo.ProcessName.Length) ? new string(procInfo.ProcessName, 0, processFullNameLength) : new string(procInfo.ProcessName);
                     var processShortName = ToProcessShortName(processFullName);
-                    var processChangeType = procInfo.bCreate ? ProcessChangeType.Created : ProcessChangeType.Destroyed;
+                    var processChangeType = procInfo.bCreate ? ProcessChangeType.Created : ProcessChangeType.Terminated;
                     processChanges.Add(new ProcessChange
                     {
                         Id = processId,

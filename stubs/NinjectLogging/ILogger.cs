@@ -11,10 +11,5 @@ namespace Ninject.Extensions.Logging
         void Warn(string message);
 
         void Error(string message);
-
-        /// <summary>
-        /// Formats the message with args; an exception given as the last arg is logged with it.
-        /// </summary>
-        void Error(string format, params object[] args);
     }
 }

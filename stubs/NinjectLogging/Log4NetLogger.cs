@@ -1,7 +1,6 @@
 // Stand-in for Ninject.Extensions.Logging.Log4net's logger (Ninject.Extensions.Logging.Log4net,
 // not served here): forwards to log4net.
 using System;
-using System.Linq;
 using log4net;
 
 namespace Ninject.Extensions.Logging.Log4net.Infrastructure
@@ -33,12 +32,6 @@ namespace Ninject.Extensions.Logging.Log4net.Infrastructure
         public void Error(string message)
         {
             _log.Error(message);
-        }
-
-        public void Error(string format, params object[] args)
-        {
-            var message = args.Length == 0 ? format : string.Format(format, args);
-            _log.Error(message, args.LastOrDefault() as Exception);
         }
     }
 }

@@ -115,15 +115,6 @@ int32_t SetConsoleMode(void *h, int32_t mode) {
     if (i >= 0) console_modes[i] = mode;
     return done(i < 0 ? E_INVALID_HANDLE : 0);
 }
-/* Processes of root are in session 0 (services) unless root is the account running this
- * process; all others are in session 1, the console. */
-int32_t ProcessIdToSessionId(uint32_t pid, uint32_t *session) {
-    char path[32]; struct stat st;
-    snprintf(path, sizeof path, "/proc/%u", pid);
-    if (!session || (pid && stat(path, &st) != 0)) { errno = E_PARAM; return 0; }
-    *session = pid && (st.st_uid != 0 || getuid() == 0) ? 1 : 0;
-    errno = 0; return 1;
-}
 uint32_t WTSGetActiveConsoleSessionId(void) { return 1; }
 void *LocalFree(void *p) { free(p); return NULL; }
 int32_t CloseHandle(void *h) { LOCK; return done(hclose(h, H_TOKEN)); }
