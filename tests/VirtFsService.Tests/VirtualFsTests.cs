@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using callback.CBFSFilter;
 using Ninject;
+using VirtFsService.Extensions;
 using VirtFsService.Model;
 using VirtFsService.Util.Native;
 using VirtFsService.VirtualFs;
@@ -260,6 +261,8 @@ namespace VirtFsService.Tests
             var outside = Process.Start(new ProcessStartInfo("/bin/sleep", "60") { UseShellExecute = false });
             try
             {
+                // Process.Start returns before the child has exec'd its image from the CAP.
+                Assert.True(ApiHost.WaitUntil(() => inCap.GetMainModuleFileName()?.StartsWith(root) == true));
                 _fs.TerminateProcessesForCapPath(root + @"files\appinstall.cap");
                 Assert.True(inCap.WaitForExit(5000));
                 Assert.False(outside.HasExited);
