@@ -51,10 +51,10 @@ namespace VirtFsService.Api
             Logger.Debug($"Adding or updating CAP info for path: {capFile} and allowed session: {allowedSession}.");
             if (CapList.TryGetValue(capFile, out existingInfo))
             {
-                Logger.Debug(
-                    $"Found CAP path: {capFile} under management. Updating to allow session: {allowedSession}. Current allowed sessions: {string.Join(",", existingInfo.AllowedSessions.Select(x => x.ToString()).ToArray())}.");
                 lock (_lockObject)
                 {
+                    Logger.Debug(
+                        $"Found CAP path: {capFile} under management. Updating to allow session: {allowedSession}. Current allowed sessions: {string.Join(",", existingInfo.AllowedSessions.Select(x => x.ToString()).ToArray())}.");
                     if (allowedSession != -1 &&
                         existingInfo.AllowedSessions.Contains(-1))
                     {
@@ -79,6 +79,8 @@ namespace VirtFsService.Api
                 if (!CapList.TryAdd(capFile, newInfo))
                 {
                     Logger.Warn($"Failed to add information for CAP path: {capFile}.");
+                    // Another call added it first: this session is added to that one.
+                    AddOrUpdateCapInfo(capFile, allowedSession, out existingInfo);
                     return;
                 }
 

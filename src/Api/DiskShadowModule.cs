@@ -105,7 +105,7 @@ namespace VirtFsService.Api
                         // This should give us datapoint
                         var end = (long)Math.Floor(Convert.ToInt64(s) / (decimal)blockSize);
                         var match = $"{spec.HashKey}{end}{blockSize}";
-                        return key.Contains(match);
+                        return key == match;
                     });
                 }
 
@@ -115,7 +115,7 @@ namespace VirtFsService.Api
                     uncached.Add(Convert.ToInt64(s));
                 }
 
-                var percentCached = ((decimal)cachedBlockCount / (decimal)blockCount) * 100;
+                var percentCached = blockCount == 0 ? 100 : ((decimal)cachedBlockCount / (decimal)blockCount) * 100;
 
                 Logger.Debug($"{percentCached}% of the path: {localPath} is cached. Cached block count: {cachedBlockCount}");
 
@@ -124,7 +124,7 @@ namespace VirtFsService.Api
                     PercentCached = percentCached,
                     RemotePath = localPath,
                     UncachedOffsets = uncached.ToArray(),
-                    CacheBlockSizeBytes = Settings.Default.DiskShadowBlockSizeBytes
+                    CacheBlockSizeBytes = blockSize
                 };
 
                 var ret = JsonConvert.SerializeObject(cacheInfo);
@@ -134,7 +134,7 @@ namespace VirtFsService.Api
             Delete["/diskshadows"] = x =>
             {
                 var spec = this.Bind<DiskShadowSpec>();
-                Logger.Debug($"DELETE => /api/diskshadows. Spec: {JsonConvert.SerializeObject(spec)}");
+                Logger.Debug($"DELETE => /api/diskshadows. Local path: {spec.LocalPath}.");
 
                 return _diskShadowManager.Delete(spec.LocalPath)
                     ? HttpStatusCode.OK
@@ -144,7 +144,7 @@ namespace VirtFsService.Api
             Delete["/diskshadows/cache"] = x =>
             {
                 var spec = this.Bind<DiskShadowSpec>();
-                Logger.Debug($"DELETE => /api/diskshadows/cache. Spec: {JsonConvert.SerializeObject(spec)}");
+                Logger.Debug($"DELETE => /api/diskshadows/cache. Local path: {spec.LocalPath}.");
 
                 var shadow = _diskShadowManager.GetSpec(spec.LocalPath);
                 if (shadow == null)
@@ -170,7 +170,7 @@ namespace VirtFsService.Api
             Post["/diskshadows"] = x =>
             {
                 var spec = this.Bind<DiskShadowSpec>();
-                Logger.Debug($"POST => /api/diskshadows. Spec: {JsonConvert.SerializeObject(spec)}");
+                Logger.Debug($"POST => /api/diskshadows. Kind: {spec.Kind}. Local path: {spec.LocalPath}. Remote path: {spec.RemotePath}.");
 
                 if (_diskShadowManager.Contains(spec.LocalPath))
                 {

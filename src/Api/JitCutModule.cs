@@ -290,7 +290,7 @@ namespace VirtFsService.Api
 
                                                Logger.Debug($"Shortcut(s) created. Adding JitCut metadata to collection.");
 
-                                               JitCuts.TryAdd(jitCutModel.PackagePath, jitCutModel);
+                                               JitCuts[jitCutModel.PackagePath] = jitCutModel;
 
                                                // AppStream
                                                if (_configManager.CurrentConfig.AppstreamMode)
@@ -337,7 +337,7 @@ namespace VirtFsService.Api
                                                                                      Logger.Debug(
                                                                                          "Issuing refresh call to update user's desktops");
 
-                                                                                     new ManualResetEvent(false).WaitOne(Settings.Default.RefreshWaitIntervalMs);
+                                                                                     Thread.Sleep(Settings.Default.RefreshWaitIntervalMs);
 
                                                                                      RefreshUtil.RefreshHiddenItems(intSessionId);
 
@@ -354,7 +354,7 @@ namespace VirtFsService.Api
                                                            Logger.Debug(
                                                                "Issuing refresh call to update user's desktops");
 
-                                                           new ManualResetEvent(false).WaitOne(Settings.Default.RefreshWaitIntervalMs);
+                                                           Thread.Sleep(Settings.Default.RefreshWaitIntervalMs);
 
                                                            RefreshUtil.RefreshHiddenItems(
                                                                intSessionId);

@@ -46,7 +46,7 @@ namespace VirtFsService.Api
                 Logger.Debug("DELETE: Received redirect info: " + JsonConvert.SerializeObject(redirectModel));
 
                 RedirectInfo removedInfo;
-                var sourceKernelPath = RegistryPath.GetKernelRegPath(redirectModel.Source, "*", "ControlSet001");
+                var sourceKernelPath = RegistryPath.GetKernelRegPath(redirectModel.Source, "*", RegistryPath.GetCurrentControlSetName());
                 redirectInfos.TryRemove(sourceKernelPath, out removedInfo);
                 if (null == removedInfo) {
                     return HttpStatusCode.NotFound;
@@ -81,8 +81,11 @@ namespace VirtFsService.Api
                              $@"Source: {redirectModel.Source}. Target: {redirectModel.Target}. Adding redirect.");
                 var result = NativeRegInterface.AddRedirect(redirectModel.Source, redirectModel.Target);
                 Logger.Debug($"Redirect call result: {result}.");
+                if (result != 0) {
+                    throw new VirtFsException($"Failed to add redirect. Source: {redirectModel.Source}, target: {redirectModel.Target}, result: {result}.");
+                }
 
-                redirectInfos.TryAdd(redirectModel.Source, redirectModel);
+                redirectInfos[redirectModel.Source] = redirectModel;
                 return HttpStatusCode.OK;
             };
         }

@@ -214,7 +214,7 @@ namespace VirtFsService.Api
 
 
                                     Logger.Debug("Returning CAP stream as attachment.");
-                                    response = new StreamResponse(() => _currentCapStream, "application/octet-stream");
+                                    response = new StreamResponse(() => new MemoryStream(_currentCapStream.ToArray()), "application/octet-stream");
 
                                 });
 

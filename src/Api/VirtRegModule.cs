@@ -77,9 +77,13 @@ namespace VirtFsService.Api
                             break; // Either way, we don't need to continue looking. We matched.
                         }
 
-                        // key.Values is iterated without a null check here, while ConstructKeyInfo
-                        // checks it; a key whose Values is JSON null fails the search at this
-                        // point.
+                        // key.Values is checked as ConstructKeyInfo checks it; a key whose Values
+                        // is missing or JSON null is matched on its path alone.
+                        if (key.Values == null)
+                        {
+                            continue;
+                        }
+
                         foreach (var valueName in key.Values)
                         {
                             // Value names are matched as "Path\Name", so a pattern can target a

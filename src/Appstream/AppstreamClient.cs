@@ -294,6 +294,7 @@ namespace VirtFsService.Appstream
                 {
                     // Close the necessary Appstream transports
                     if (transportOpened) this.transport.Close();
+                    EventLogEventSource.LogInstance.RequestStop(2);
                 }
             }
         }

@@ -87,13 +87,15 @@ namespace VirtFsService.Appstream
                         // IconData must be base64 of an image that GDI+ can read. FormatException
                         // or ArgumentException is not caught here, so it propagates and only the
                         // finally block runs.
-                        var bitmap = BytesToIcon(Convert.FromBase64String(app.IconData));
-                        // The icon file is named "<userSid>-<DisplayName>.png" in the save folder.
-                        // For example, SID "S-1-5-21-7" and name "Notepad" give
-                        // c:\appstreams\S-1-5-21-7-Notepad.png. RemoveApps rebuilds this exact
-                        // path to find the file, so the two formats must stay identical. Adding
-                        // the same name again for the same user overwrites the file.
-                        bitmap.Save(Path.Combine(saveDirectory, userSid + "-" + app.DisplayName + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+                        using (var bitmap = BytesToIcon(Convert.FromBase64String(app.IconData)))
+                        {
+                            // The icon file is named "<userSid>-<DisplayName>.png" in the save folder.
+                            // For example, SID "S-1-5-21-7" and name "Notepad" give
+                            // c:\appstreams\S-1-5-21-7-Notepad.png. RemoveApps rebuilds this exact
+                            // path to find the file, so the two formats must stay identical. Adding
+                            // the same name again for the same user overwrites the file.
+                            bitmap.Save(Path.Combine(saveDirectory, userSid + "-" + app.DisplayName + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+                        }
                     }
 
                     DateTime endTime = DateTime.Now;
@@ -241,17 +243,23 @@ namespace VirtFsService.Appstream
                     //Don't rethrow. If the application doesn't exist we don't really want to throw.
                     return false;
                 }
+                finally
+                {
+                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.RequestStop(2);
+                }
             }
         }
 
         /// <summary>
         /// Throws ArgumentException when the bytes are not an image format that GDI+ recognizes.
+        /// The image is copied, so the bitmap returned does not need the stream.
         /// </summary>
         public static Bitmap BytesToIcon(byte[] bytes)
         {
             using (MemoryStream ms = new MemoryStream(bytes))
+            using (Bitmap image = new Bitmap(ms))
             {
-                return new Bitmap(ms);
+                return new Bitmap(image);
             }
         }
     }

@@ -258,7 +258,10 @@ namespace VirtFsService.Tests
             var response = _api.Send(HttpMethod.Get, "api/capfile");
             Assert.Equal("appinstall.cap", response.Content.Headers.ContentDisposition.FileName);
             var exported = Path.Combine(ApiHost.TempDir(), "appinstall.cap");
-            File.WriteAllBytes(exported, response.Content.ReadAsByteArrayAsync().Result);
+            var bytes = response.Content.ReadAsByteArrayAsync().Result;
+            File.WriteAllBytes(exported, bytes);
+            // A second download gives the same CAP.
+            Assert.Equal(bytes, _api.Send(HttpMethod.Get, "api/capfile").Content.ReadAsByteArrayAsync().Result);
             new AdvancedCapReader(exported).GetEntriesByType(out var regs, out var maps, out var services, out var drivers, out var printers);
             Assert.Equal(VirtualFsEntry.GetRedirectPath(redirect, file), maps.Single(m => m.orig_path == file).target_path);
             Assert.Equal("red", regs.Single(r => r.key_name.EndsWith($@"SOFTWARE\Cap{_id}") && r.value_name == "Color").data.StringFromBytes());

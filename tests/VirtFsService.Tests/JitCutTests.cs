@@ -84,6 +84,12 @@ namespace VirtFsService.Tests
             Assert.Equal(binary, lnk.Target);
             Assert.Equal("--index 1 -quiet", lnk.Arguments);
             Assert.Equal(Path.GetDirectoryName(binary), lnk.WorkingDirectory);
+
+            // A second POST for the binary replaces the JitCut, and DELETE takes that one.
+            cut.TargetArgs = "-again";
+            var again = _api.Json<JitCut>(HttpMethod.Post, "api/jitcuts", cut);
+            Assert.Equal("-again", _api.Json<List<JitCut>>(HttpMethod.Get, "api/jitcuts").Single(j => j.PackagePath == binary).TargetArgs);
+            Assert.Equal(again.Id, _api.Json<JitCut>(HttpMethod.Delete, "api/jitcuts", new JitCut { PackagePath = binary }).Id);
         }
 
         [Fact]

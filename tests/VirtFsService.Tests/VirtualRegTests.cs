@@ -48,11 +48,14 @@ namespace VirtFsService.Tests
             var name = Unique();
             _api.Text(HttpMethod.Post, "api/registryredirects", new { Source = $@"HKLM\SOFTWARE\{name}A", Target = $@"HKLM\SOFTWARE\{name}B" });
             _api.Text(HttpMethod.Post, "api/registryredirects", new { Source = $@"HKCU\Software\{name}C", Target = $@"HKCU\Software\{name}D" });
+            // Posted again, the source's target is replaced.
+            _api.Text(HttpMethod.Post, "api/registryredirects", new { Source = $@"HKCU\Software\{name}C", Target = $@"HKCU\Software\{name}F" });
 
             var listed = JArray.Parse(_api.Text(HttpMethod.Get, "api/registryredirects"));
             var sources = listed.Select(r => (string)r["Source"]).ToList();
             Assert.Contains($@"\REGISTRY\MACHINE\SOFTWARE\{name}A", sources);
             Assert.Contains($@"\REGISTRY\USER\*\Software\{name}C", sources);
+            Assert.EndsWith(name + "F", (string)listed.Single(r => ((string)r["Source"]).EndsWith(name + "C"))["Target"]);
             Assert.True(NativeRegInterface.IsStarted());
 
             _api.Text(HttpMethod.Delete, "api/registryredirects", new { Source = $@"HKLM\SOFTWARE\{name}A" });

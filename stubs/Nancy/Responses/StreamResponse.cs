@@ -5,8 +5,8 @@ using System.IO;
 namespace Nancy.Responses
 {
     /// <summary>
-    /// Answers with the contents of a stream. A seekable stream is sent from its start and is
-    /// left open, so the same stream can be sent again by a later request.
+    /// Answers with the contents of a stream from its current position, and disposes the stream
+    /// afterwards, as Nancy does.
     /// </summary>
     public class StreamResponse : Response
     {
@@ -15,14 +15,8 @@ namespace Nancy.Responses
             ContentType = contentType;
             Contents = output =>
             {
-                var stream = source();
-                lock (stream)
+                using (var stream = source())
                 {
-                    if (stream.CanSeek)
-                    {
-                        stream.Position = 0;
-                    }
-
                     stream.CopyTo(output);
                 }
             };
