@@ -57,9 +57,10 @@ namespace VirtFsService {
             string entry;
             do
             {
-                // Only an exact, case-sensitive "exit" or "quit" ends the loop.
+                // Only an exact, case-sensitive "exit" or "quit", or the end of the input, ends
+                // the loop.
                 entry = Console.ReadLine();
-            } while (entry != "exit" && entry != "quit");
+            } while (entry != null && entry != "exit" && entry != "quit");
 
             // Stop returns without waiting; the host thread notices the flag within about a
             // second.
