@@ -51,13 +51,13 @@ namespace VirtFsService {
 		        // Install ourselves and launch the maintenance service
 			    try {
 			        var svcExe = ServiceStub.GetShortName(typeof(VirtFsService).Assembly.Location);
-                    // Looked up in the current directory, which this branch does not change; the
+                    // Looked up in the service EXE's folder, whatever the current directory; the
                     // first match is used.
-                    var msiInstaller = Directory.GetFiles(".", "VirtFsService*.msi").FirstOrDefault();
+                    var msiInstaller = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "VirtFsService*.msi").FirstOrDefault();
 			        if (msiInstaller == null)
 			        {
-			            Logger.Error("Couldn't locate any MSI installers in"
-			                        + Directory.GetCurrentDirectory() + " MSI must reside in " +
+			            Logger.Error("Couldn't locate any MSI installers in "
+			                        + AppDomain.CurrentDomain.BaseDirectory + " MSI must reside in " +
 			                        "the same folder with the service EXE.");
 			            return;
 			        }

@@ -36,8 +36,10 @@ namespace VirtFsService.Tests
             }).ToArray();
         }
 
-        [Fact]
-        public void ConsoleHostServesApiAndStopsOnExit()
+        [Theory]
+        [InlineData("exit")]
+        [InlineData(null)]
+        public void ConsoleHostServesApiAndStopsOnExitOrEndOfInput(string command)
         {
             using (var service = new ServiceProcess("mono", $"\"{ServiceProcess.ExePath}\" /debug"))
             using (var client = ServiceProcess.Client())
@@ -45,7 +47,8 @@ namespace VirtFsService.Tests
                 ApiHost.WaitForApi(client, service.Process);
                 Assert.Equal("[]", client.GetStringAsync("api/activecapfiles").Result);
 
-                service.Process.StandardInput.WriteLine("exit");
+                if (command != null) service.Process.StandardInput.WriteLine(command);
+                else service.Process.StandardInput.Close();
                 Assert.True(service.WaitForExit(), service.Output);
                 Assert.Contains("Log Header", service.Output);
                 Assert.Contains("Stop request received", service.Output);
@@ -89,13 +92,21 @@ namespace VirtFsService.Tests
                 Assert.Contains("Couldn't locate any MSI installers", service.Output);
             }
 
-            File.WriteAllText(Path.Combine(dir, "VirtFsService-1.0.msi"), "package");
-            using (var service = new ServiceProcess("mono", $"\"{ServiceProcess.ExePath}\" /install", dir, msiexecDir))
+            // The package lies beside the EXE; the install runs from another current directory.
+            var package = Path.Combine(Path.GetDirectoryName(ServiceProcess.ExePath), "VirtFsService-1.0.msi");
+            File.WriteAllText(package, "package");
+            try
             {
-                Assert.True(service.WaitForExit(), service.Output);
-                Assert.Contains("MSI receipt: ", service.Output);
-                Assert.Contains("VirtFsService-1.0.msi", service.Output);
-                Assert.Contains("SVCEXE=" + ServiceProcess.ExePath, service.Output);
+                using (var service = new ServiceProcess("mono", $"\"{ServiceProcess.ExePath}\" /install", dir, msiexecDir))
+                {
+                    Assert.True(service.WaitForExit(), service.Output);
+                    Assert.Contains("MSI receipt: Installed package " + package, service.Output);
+                    Assert.Contains("SVCEXE=" + ServiceProcess.ExePath, service.Output);
+                }
+            }
+            finally
+            {
+                File.Delete(package);
             }
         }
     }
