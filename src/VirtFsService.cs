@@ -39,6 +39,11 @@ namespace VirtFsService
         /// </summary>
         private readonly ConcurrentDictionary<int, string> _profileCache = new ConcurrentDictionary<int, string>();
         private readonly ConcurrentDictionary<int, string> _sidCache = new ConcurrentDictionary<int, string>();
+        /// <summary>
+        /// Cancelled at the session's logoff, so bundle launches still waiting for its explorer
+        /// give up instead of launching into a later session that reuses the id.
+        /// </summary>
+        private readonly ConcurrentDictionary<int, CancellationTokenSource> _launchCancels = new ConcurrentDictionary<int, CancellationTokenSource>();
         private readonly ILogger _logger;
         private readonly IVirtualFsManager _fsManager;
         private readonly IBundleManager _bundleManager;
@@ -140,6 +145,11 @@ namespace VirtFsService
                     _fsManager.RemoveAllowedSession(changeDescription.SessionId);
                     _logger.Debug($"Removing session: {changeDescription.SessionId} from registry allowed session list.");
                     _regManager.RemoveAllowedSession(changeDescription.SessionId);
+                    CancellationTokenSource launchCancel;
+                    if (_launchCancels.TryRemove(changeDescription.SessionId, out launchCancel))
+                    {
+                        launchCancel.Cancel();
+                    }
                     
 					_logger.Debug("Updating active CAP list to reflect session logoff");
                     foreach (var capInfo in _capManager.GetAllInfo())
@@ -208,10 +218,11 @@ namespace VirtFsService
         /// <summary>
         /// Deletes the user's existing mounts synchronously, then launches bundles from a
         /// background thread once an explorer process exists in the session. The wait polls once a
-        /// second with no upper bound.
+        /// second until then, or ends without a launch when the session logs off.
         /// </summary>
         private void LaunchUserBundles(string userSid, int sessionId)
         {
+            var logoff = _launchCancels.GetOrAdd(sessionId, id => new CancellationTokenSource()).Token;
             var profileMounts = _bundleManager.GetBundles(userSid);
             foreach (var mountInfo in profileMounts)
             {
@@ -225,7 +236,10 @@ namespace VirtFsService
                 Process[] procs;
                 do
                 {
-                    Thread.Sleep(1000);
+                    if (logoff.WaitHandle.WaitOne(1000))
+                    {
+                        return;
+                    }
                     procs = Process.GetProcessesByName("explorer");
                 } while (!procs.Any(proc => proc.SessionId == sessionId));
 

@@ -143,6 +143,21 @@ namespace VirtFsService.Tests
                 process.Kill();
             }
         }
+
+        [Fact]
+        public void LogoffBeforeExplorerAppearsCancelsTheBundleLaunch()
+        {
+            Deliver(SessionChangeReason.ConsoleConnect, 0);
+            Deliver(SessionChangeReason.SessionLogoff, 0);
+            var explorer = Path.Combine(ApiHost.TempDir(), "explorer");
+            File.Copy("/bin/sleep", explorer);
+            using (var process = Process.Start(explorer, "30"))
+            {
+                Thread.Sleep(3000);
+                process.Kill();
+            }
+            Assert.DoesNotContain("Launching bundle processes for user: S-1-5-18 in user's session: 0.", Logged());
+        }
     }
 
     /// <summary>
