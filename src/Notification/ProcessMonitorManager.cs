@@ -21,6 +21,7 @@ namespace VirtFsService.Notification
         private const string DriverFile = "\\\\.\\ProcObsrv"; // driver name
         private const int MAX_PROC = 260;
         private const int MAX_INFO_LENGTH = 5;
+        private const int ERROR_IO_PENDING = 997;
 
         private const uint FILE_DEVICE_UNKNOWN = 0x00000022;
         private const uint IOCTL_UNKNOWN_BASE = 0x00000022;
@@ -510,12 +511,17 @@ namespace VirtFsService.Notification
             try
             {
                 _logManager.Debug("ProcessMonitorManager.Listen CreateEvent stopMonitoringEvent");
-                // A leftover stop event from an earlier run is closed first, so its handle is not
-                // lost when the field is replaced.
+                // Leftover stop and activity events from an earlier run are closed first, so their
+                // handles are not lost when the fields are replaced.
                 if (_stopMonitoringEvent != IntPtr.Zero)
                 {
                     CloseHandle(_stopMonitoringEvent);
                     _stopMonitoringEvent = IntPtr.Zero;
+                }
+                if (_activityEvent != IntPtr.Zero)
+                {
+                    CloseHandle(_activityEvent);
+                    _activityEvent = IntPtr.Zero;
                 }
                 _stopMonitoringEvent = CreateEvent(IntPtr.Zero, true, false, null);
                 if (_stopMonitoringEvent == IntPtr.Zero)
@@ -662,6 +668,7 @@ namespace VirtFsService.Notification
             IntPtr pInBuffer = IntPtr.Zero;
             IntPtr pOutBuffer = IntPtr.Zero;
             IntPtr pInOutBuffer = IntPtr.Zero;
+            Overlapped overlapped = null;
             _resetEvent.Increment();
             try
             {
@@ -674,7 +681,7 @@ namespace VirtFsService.Notification
                 // The driver handle is opened with FILE_FLAG_OVERLAPPED, so the request needs an
                 // OVERLAPPED block with its own event. GetOverlappedResult with bWait true then
                 // blocks until the driver completes it.
-                var overlapped = new Overlapped {hEvent = CreateEvent(IntPtr.Zero, true, false, null)};
+                overlapped = new Overlapped {hEvent = CreateEvent(IntPtr.Zero, true, false, null)};
                 if (overlapped.hEvent == IntPtr.Zero)
                 {
                     throw new Exception("Unable to create stop overlapped event. Error: " +
@@ -699,7 +706,7 @@ namespace VirtFsService.Notification
                     Marshal.SizeOf(typeof(ClientInfo)),  
                     ref returned, 
                     pInOutBuffer
-                ))
+                ) && Marshal.GetLastWin32Error() != ERROR_IO_PENDING)
                 {
                     throw new Exception("Failed to submit information request. Error: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
@@ -770,7 +777,6 @@ namespace VirtFsService.Notification
             {
                 _logManager.Debug("ProcessMonitorManager.Listen exception");
                 _logManager.Error("Error listening for process change events.", ex);
-                throw;
             }
             finally
             {
@@ -790,6 +796,10 @@ namespace VirtFsService.Notification
                 if (pInOutBuffer != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(pInOutBuffer);
+                }
+                if (overlapped != null && overlapped.hEvent != IntPtr.Zero)
+                {
+                    CloseHandle(overlapped.hEvent);
                 }
             }
         }
@@ -876,7 +886,7 @@ namespace VirtFsService.Notification
         /// </summary>
         private IntPtr GetDriverHandle()
         {
-            return CreateFile(
+            var handle = CreateFile(
                 DriverFile,
                 FileAccess.GenericRead | FileAccess.GenericWrite,
                 FileShare.Read | FileShare.Write,
@@ -885,19 +895,20 @@ namespace VirtFsService.Notification
                 FileAttributes.Overlapped,
                 IntPtr.Zero
             );
+            // CreateFile fails with INVALID_HANDLE_VALUE (-1), not zero.
+            return handle == new IntPtr(-1) ? IntPtr.Zero : handle;
         }
 
 
         /// <summary>
-        /// Attaches as a debugger, which suspends the target process. It returns true whenever the
-        /// call returns, whatever its bool result is.
+        /// Attaches as a debugger, which suspends the target process. It returns the call's bool
+        /// result, so a failed attach is not later resumed.
         /// </summary>
         public bool PauseProcess(int processId)
         {
             try
             {
-                DebugActiveProcess(processId);
-                return true;
+                return DebugActiveProcess(processId);
             }
             catch
             {
