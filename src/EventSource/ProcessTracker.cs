@@ -15,6 +15,7 @@ namespace VirtFsService.EventSource
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         TraceEventSession _traceSession;
+        bool _disposed;
 
         public class ProcessTrackerEventArgs : EventArgs
         {
@@ -38,12 +39,19 @@ namespace VirtFsService.EventSource
             new Thread(() =>
             {
                 // Disposes any session from an earlier Start before creating a new one; only one
-                // kernel session with this name can exist.
-                _traceSession?.Dispose();
-                // The kernel session name is fixed system-wide, and Create replaces an existing
-                // session of that name; this needs administrator rights.
-                _traceSession = new TraceEventSession(KernelTraceEventParser.KernelSessionName,
-                                           TraceEventSessionOptions.Create);
+                // kernel session with this name can exist. None is created once Dispose has run.
+                lock (this)
+                {
+                    if (_disposed)
+                    {
+                        return;
+                    }
+                    _traceSession?.Dispose();
+                    // The kernel session name is fixed system-wide, and Create replaces an existing
+                    // session of that name; this needs administrator rights.
+                    _traceSession = new TraceEventSession(KernelTraceEventParser.KernelSessionName,
+                                               TraceEventSessionOptions.Create);
+                }
                 _traceSession.EnableKernelProvider(KernelTraceEventParser.Keywords.Process, KernelTraceEventParser.Keywords.None);
                 _traceSession.Source.Kernel.ProcessStart += delegate (Microsoft.Diagnostics.Tracing.Parsers.Kernel.ProcessTraceData data)
                 {
@@ -84,7 +92,11 @@ namespace VirtFsService.EventSource
         /// </summary>
         public void Dispose()
         {
-            _traceSession?.Dispose();
+            lock (this)
+            {
+                _disposed = true;
+                _traceSession?.Dispose();
+            }
         }
     }
 }

@@ -57,6 +57,7 @@ namespace VirtFsService.EventSource
                     Verb = "runAs"
                 });
                 process.WaitForExit();
+                process.Dispose();
 
                 // Short pause between the uninstall and install runs of wevtutil.
                 Thread.Sleep(200);
@@ -66,6 +67,7 @@ namespace VirtFsService.EventSource
                     Verb = "runAs"
                 });
                 process.WaitForExit();
+                process.Dispose();
             }
             Logger.Debug("Done deploying App.");
         }
@@ -95,6 +97,7 @@ namespace VirtFsService.EventSource
                     Verb = "runAs"
                 });
                 process.WaitForExit();
+                process.Dispose();
             }
 
             Logger.Debug($"Removing {destFolder}");
