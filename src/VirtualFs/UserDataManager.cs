@@ -167,9 +167,10 @@ namespace VirtFsService.VirtualFs
                 Logger.Debug("Fixing up path.");
             }
 
-            // The last match of the user name is used, so a name that also appears earlier in the
-            // path does not shift the cut. Index 0 is treated as not found.
-            int index = fileName.ToLower().LastIndexOf(profileInformation.UserName, StringComparison.OrdinalIgnoreCase);
+            // The last match of the user name within the profile path's length is used, so a name
+            // that also appears earlier in the path, or again under the profile, does not shift the
+            // cut. Index 0 is treated as not found.
+            int index = fileName.ToLower().LastIndexOf(profileInformation.UserName, Math.Min(fileName.Length, profileInformation.ProfilePath.Length) - 1, StringComparison.OrdinalIgnoreCase);
             if (index > 0)
             {
                 string tmp2 = fileName.Substring(index);

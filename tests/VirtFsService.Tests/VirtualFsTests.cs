@@ -11,6 +11,7 @@ using Ninject;
 using VirtFsService.Extensions;
 using VirtFsService.Model;
 using VirtFsService.Util.Native;
+using VirtFsService.Util.ProfileList;
 using VirtFsService.VirtualFs;
 using Xunit;
 
@@ -94,6 +95,23 @@ namespace VirtFsService.Tests
             Assert.Null(Reparse(carol.Path + @"\Desktop\a.txt", token));
             Assert.DoesNotContain(Tuple.Create(carol.Path, carol.TargetPath), ReparseList());
             Assert.Contains(Tuple.Create(dave.Path, dave.TargetPath), ReparseList());
+        }
+
+        [Fact]
+        public void UserDataIsRedirectedFromTheProfileFolderEvenWhenTheNameRecursUnderIt()
+        {
+            var token = Session1Token();
+            var user = new ProfileInformation
+            {
+                UserSid = SessionUtil.GetTokenUserSid(new IntPtr(token)), UserName = "erin" + _id,
+                ProfilePath = $@"C:\Users\erin{_id}", RedirectPath = $@"\Volume{{1}}\UserData\erin{_id}\Folders"
+            };
+            var manager = new UserDataManager();
+            var users = (IDictionary<string, ProfileInformation>) typeof(UserDataManager).GetField("_userDictionary", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            users.Add(user.UserSid, user);
+            var args = new CbfilterReparseFileNameEventArgs { FileName = user.ProfilePath + $@"\AppData\Roaming\Microsoft\AppV\erin{_id}\a.dat" };
+            ((Cbfilter) typeof(UserDataManager).GetField("_appvFilter", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).RaiseReparseFileName(args, token);
+            Assert.Equal(user.RedirectPath + $@"\AppData\Roaming\Microsoft\AppV\erin{_id}\a.dat", args.NewFileName);
         }
 
         [Fact]
