@@ -126,7 +126,9 @@ namespace VirtFsService.Crypto
         /// </summary>
         public void SetupSslFromBinaryData(byte[] certBytes, System.Security.SecureString certImportPassword)
         {
-            var newCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes, certImportPassword);
+            // The private key goes to a persisted machine key container, so the bound machine
+            // certificate keeps a usable key.
+            var newCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes, certImportPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
             System.Security.Cryptography.X509Certificates.X509Store certStore = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
             certStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.MaxAllowed);
             certStore.Add(newCertificate);

@@ -40,9 +40,10 @@ namespace VirtFsService.Util.Native
             // properties, and any not set below would carry over into the new link.
             if (File.Exists(lnkFile)) File.Delete(lnkFile);
             
-            // A path with no directory part gives null, which is replaced by an empty string.
+            // A path with no directory part gives an empty string (a root gives null, replaced by
+            // an empty string); then no directory is created.
             string linkPath =  Path.GetDirectoryName(lnkFile)??"";
-            if (!Directory.Exists(linkPath))
+            if (linkPath.Length > 0 && !Directory.Exists(linkPath))
               Directory.CreateDirectory(linkPath);
 
             

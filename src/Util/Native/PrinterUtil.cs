@@ -460,7 +460,7 @@ namespace VirtFsService.Util.Native
             UInt32 cbNeeded = 0;
             UInt32 cReturned = 0;
             // Empty strings are passed for the server and the environment. Success on the sizing
-            // call returns null; a non-buffer error returns an empty list rather than throwing.
+            // call returns null; a non-buffer error is thrown.
             if (EnumPrintProcessors("", "", 1, IntPtr.Zero, 0, ref cbNeeded, ref cReturned))
             {
                 return null;
@@ -480,11 +480,15 @@ namespace VirtFsService.Util.Native
                         _processors.Add(result);
                         printerDetailOffset += structSize;
                     }
-
-                    // The buffer is freed only after every record has been copied out, because the
-                    // strings in each record live inside this buffer.
-                    Marshal.FreeHGlobal(pAddr);
                 }
+
+                // The buffer is freed only after every record has been copied out, because the
+                // strings in each record live inside this buffer.
+                Marshal.FreeHGlobal(pAddr);
+            }
+            else
+            {
+                throw new Win32Exception(lastError);
             }
             return _processors;
         }
@@ -523,6 +527,10 @@ namespace VirtFsService.Util.Native
 
                     return _monitors;
                 }
+
+                int error = Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(buffer);
+                throw new Win32Exception(error);
             }
 
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -561,7 +569,9 @@ namespace VirtFsService.Util.Native
                 return _ports;
             }
 
-            throw new Win32Exception(Marshal.GetLastWin32Error());
+            error = Marshal.GetLastWin32Error();
+            Marshal.FreeHGlobal(buffer);
+            throw new Win32Exception(error);
         }
 
         public static List<DRIVER_INFO_8> GetDrivers(out IntPtr bufferAddress)
@@ -598,7 +608,9 @@ namespace VirtFsService.Util.Native
                 return _printerDrivers;
             }
 
-            throw new Win32Exception(Marshal.GetLastWin32Error());
+            error = Marshal.GetLastWin32Error();
+            Marshal.FreeHGlobal(buffer);
+            throw new Win32Exception(error);
         }
 
         /// <summary>
