@@ -149,8 +149,8 @@ namespace VirtFsService.CapSupport
                         else
                         {
                             // Unknown entry types are skipped by their DataSize, so newer types do
-                            // not break older readers. This is the only branch that uses DataSize.
-                            // The typed readers advance by the fields they parse.
+                            // not break older readers. The typed readers advance by the fields they
+                            // parse (a registry entry of unknown operation by its DataSize).
                             inputStream.Seek((long) nextHeader.DataSize, SeekOrigin.Current);
                         }
 
@@ -170,7 +170,7 @@ namespace VirtFsService.CapSupport
 
             // Sort these items in the list in a way that larger keys (specifically Wow6432Nodes) are processed after smaller keys.
             regEntries.Sort((entry, registryEntry) => entry.key_name_size < registryEntry.key_name_size ? -1 : 
-                entry.key_name_size > registryEntry.key_name_size ? 1 : entry.operation < registryEntry.operation ? -1 : 0);
+                entry.key_name_size > registryEntry.key_name_size ? 1 : entry.operation.CompareTo(registryEntry.operation));
         }
 
         //kitchen sink, processes everything it reads
@@ -272,6 +272,7 @@ namespace VirtFsService.CapSupport
                 catch (Exception e)
                 {
                     Logger.Error($"Error when reading CAP file: {_filePath}. Can not activate CAP. Error: {e}");
+                    throw;
                 }
             }
             
@@ -463,9 +464,9 @@ namespace VirtFsService.CapSupport
                 }
             }
 
-            // When neither root was found, both are empty and equal, so no replacement happens.
-            // Replace with an empty old value would throw.
-            if (_sourceMatch != _targetMatch)
+            // No replacement happens while no stored root was found (a printer entry may have set
+            // _sourceMatch alone). Replace with an empty old value would throw.
+            if (_targetMatch != string.Empty && _sourceMatch != _targetMatch)
             {
                 mapEntry.target_path = mapEntry.target_path.Replace(_targetMatch, _sourceMatch);
             }
@@ -796,11 +797,11 @@ namespace VirtFsService.CapSupport
             var binReader = new BinaryReader(stream, Encoding.Unicode);
             regEntry.operation = binReader.ReadUInt32();
 
-            // An operation above 4 returns a placeholder entry marked "ERROR" with operation 0,
-            // and nothing after the operation field is read. The stream is then left part-way
-            // through this entry, and the next header is read from there.
+            // An operation above 4 returns a placeholder entry marked "ERROR" with operation 0.
+            // The rest of the entry is skipped by its DataSize, so the next header is read after it.
             if (regEntry.operation > 4)
             {
+                stream.Seek((long) header.DataSize - sizeof(uint), SeekOrigin.Current);
                 return new RegistryEntry
                 {
                     data = new byte[0],

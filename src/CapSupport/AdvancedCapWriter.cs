@@ -43,7 +43,7 @@ namespace VirtFsService.CapSupport
             WriteMapEntries(capWriter, mapEntries, allEntryHeaders);
 
             // Sort all registry entries by key name size / operation
-            regEntries.Sort((entry, registryEntry) => {
+            regEntries?.Sort((entry, registryEntry) => {
                 // Shorter key names come first, so a parent key is written before its subkeys;
                 // equal lengths are then ordered by operation.
                 if (entry.key_name_size < registryEntry.key_name_size)
@@ -55,8 +55,11 @@ namespace VirtFsService.CapSupport
                 if (entry.operation < registryEntry.operation)
                     return -1;
 
-                // Equal or greater operation returns 0, so List.Sort (an unstable sort) may leave
-                // such entries in any order.
+                if (entry.operation > registryEntry.operation)
+                    return 1;
+
+                // Equal operations return 0, so List.Sort (an unstable sort) may leave such entries
+                // in any order.
                 return 0;
             });
             
@@ -74,9 +77,9 @@ namespace VirtFsService.CapSupport
             // The directory must follow every entry, because each entry header records its own
             // offset as it is written.
             WriteDirectory(capWriter, allEntryHeaders, out dirOffset);
-            // The count sums every list's Count, so a null list throws here even though each Write
-            // method skips a null list.
-            WriteFooter(capWriter, dirOffset, (ulong)(mapEntries.Count + regEntries.Count + serviceEntries.Count + printerDriverEntries.Count + printerEntries.Count), new CapMetadata());
+            // The count sums every list's Count; a null list counts 0, as each Write method skips it.
+            WriteFooter(capWriter, dirOffset, (ulong)((mapEntries?.Count ?? 0) + (regEntries?.Count ?? 0) + (serviceEntries?.Count ?? 0) +
+                (printerDriverEntries?.Count ?? 0) + (printerEntries?.Count ?? 0)), new CapMetadata());
             capWriter.Flush();
             // Rewinds so the caller can read the stream from the start; the caller owns and must
             // dispose it.

@@ -27,7 +27,7 @@ namespace VirtFsService.CapSupport
                 var fi = new FileInfo(filePath);
                 // optFile is true so the constructor skips the CAP header check. DecompressOpt
                 // must read the OptHeader from position 0 itself.
-                var cs = new CapFileStream(fi.FullName, true, false);
+                using var cs = new CapFileStream(fi.FullName, true, false);
                 // The target is opened with CreateNew, so this throws if a .UNCOMP file is already
                 // there.
                 cs.DecompressOpt(filePath + ".UNCOMP");
@@ -63,8 +63,17 @@ namespace VirtFsService.CapSupport
                 foreach (var fi in capFis)
                 {
                     // This constructor throws CapException on the first file whose magic does not
-                    // match, and none of the files after it are added.
-                    CapFiles.Add(new CapFileStream(fi.FullName));
+                    // match, and none of the files after it are added. The files opened so far are
+                    // closed before the exception is passed on.
+                    try
+                    {
+                        CapFiles.Add(new CapFileStream(fi.FullName));
+                    }
+                    catch
+                    {
+                        CapFiles.ForEach(f => f.Close());
+                        throw;
+                    }
                 }
             }
 
@@ -227,7 +236,7 @@ namespace VirtFsService.CapSupport
 
         /// <summary>
         /// The fixed fields must be read in exactly this order and width: thirteen uint32 values,
-        /// then seven uint64 values. The strings follow in the order the size fields give.
+        /// then eight uint64 values. The strings follow in the order the size fields give.
         /// </summary>
         public CapFileStream.PrinterEntry GetPrinterEntry(CapFileStream capStream, CapFileStream.EntryHeader entry)
         {
@@ -252,6 +261,7 @@ namespace VirtFsService.CapSupport
             printerEntry.start_time = reader.ReadUInt64();
             printerEntry.until_time = reader.ReadUInt64();
             printerEntry.status = reader.ReadUInt64();
+            printerEntry.jobs = reader.ReadUInt64();
             printerEntry.average_ppm = reader.ReadUInt64();
 
             
@@ -389,6 +399,7 @@ namespace VirtFsService.CapSupport
         {
             if (GetHeader().Magic != CapMagic)
             {
+                Close();
                 throw new CapException("Invalid CAP file: " + fileName);
             }
             CapFilePath = fileName;
@@ -409,6 +420,7 @@ namespace VirtFsService.CapSupport
             }
             if (GetHeader().Magic != CapMagic)
             {
+                Close();
                 throw new CapException("Invalid CAP file: " + fileName);
             }
             CapFilePath = fileName;
@@ -444,7 +456,7 @@ namespace VirtFsService.CapSupport
         /// </summary>
         public void DecompressOpt(string targetFile)
         {
-            var fileStream = new FileStream(targetFile, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            using var fileStream = new FileStream(targetFile, FileMode.CreateNew, FileAccess.Write, FileShare.None);
             var optHeader = GetOptHeader();
             var optBlockHeader = GetOptBlockHeader();
             while (optBlockHeader.CompressedSize != 0 && optBlockHeader.UncompressedSize != 0)

@@ -291,9 +291,8 @@ namespace VirtFsService.CapSupport
             Logger.Debug($"Request to start processing CAP file with ID: { metadata?.Id ?? "Not present" }. It has " +
                               $"{(metadata?.DependentCaps?.Count.ToString() ?? "0")} dependent CAP files.");
 
-            // Written with ?. on _metadata but not on DependentCaps. When metadata is present with
-            // a null DependentCaps, this throws.
-            if (_metadata?.DependentCaps.Count > 0)
+            // Metadata may be absent, and present metadata may hold no DependentCaps list.
+            if (_metadata?.DependentCaps?.Count > 0)
             {
                 foreach (var dependentCap in _metadata.DependentCaps)
                 {
@@ -382,10 +381,9 @@ namespace VirtFsService.CapSupport
 
         private void FillSpecialFolders()
         {
-            // On 64-bit, the x86 Program Files and system folders are added as separate keys. The
-            // case-insensitive comparer makes duplicate paths collide, so folders that resolve to
-            // the same path would throw. A folder the platform does not have (an empty path) is
-            // left out.
+            // On 64-bit, the x86 Program Files and system folders are added as separate keys. A
+            // 32-bit process gets the x86 paths for both, so a path is taken once (case-insensitive).
+            // A folder the platform does not have (an empty path) is left out.
             var folders = Environment.Is64BitOperatingSystem
                 ? new[]
                 {
@@ -399,7 +397,7 @@ namespace VirtFsService.CapSupport
                     Environment.SpecialFolder.System
                 };
             _specialFolders = folders.Select(Environment.GetFolderPath).Where(path => path.Length > 0)
-                .ToDictionary(path => path, path => string.Empty, StringComparer.OrdinalIgnoreCase);
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToDictionary(path => path, path => string.Empty, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -511,9 +509,9 @@ namespace VirtFsService.CapSupport
                         var replacementRegEntry = re;
 
                         // A type-1 (string) DisplayName under an Uninstall key gets " (FlexApp)"
-                        // appended. A null value_name would throw here and the entry is skipped.
+                        // appended. A null value_name (the key's default value) is not DisplayName.
                         if (re.data_type == 1 &&
-                            re.value_name.Equals("DisplayName", StringComparison.OrdinalIgnoreCase) &&
+                            string.Equals(re.value_name, "DisplayName", StringComparison.OrdinalIgnoreCase) &&
                             re.key_name.ToLower().Contains("windows\\currentversion\\uninstall"))
                         {
                             var currentValue = re.data.StringFromBytes();

@@ -24,6 +24,8 @@ namespace VirtFsService.Model
         {
             mRefCnt = 1;
             mStream = new MemoryStream();
+            _fileName = fileName;
+            targetStream = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
         }
 
         public long EndOfFile
@@ -79,7 +81,7 @@ namespace VirtFsService.Model
        
 
         /// <summary>
-        /// Closes only the memory stream; the target stream is left open.
+        /// Closes the memory stream and the target stream.
         /// </summary>
         public void Close()
         {
@@ -87,6 +89,8 @@ namespace VirtFsService.Model
             {
                 mStream.Close();
             }
+
+            targetStream?.Close();
         }
 
         public void Write(byte[] WriteBuf, long Position, int BytesToWrite, ref int BytesWritten)

@@ -163,7 +163,7 @@ namespace VirtFsService.VirtualReg
             }
 
             //The last string in the stream won't have a terminating \0, so catch this and handle properly.
-            if (!String.IsNullOrEmpty(currentString.ToString()) && !strings.Contains(currentString.ToString()))
+            if (!String.IsNullOrEmpty(currentString.ToString()))
             {
                 strings.Add(currentString.ToString());
             }

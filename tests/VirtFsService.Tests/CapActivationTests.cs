@@ -317,6 +317,66 @@ namespace VirtFsService.Tests
             new AdvancedCapReader(plain).GetEntriesByType(out var after, out _, out _, out _, out _);
             Assert.Single(after);
         }
+
+        [Fact]
+        public void PostPlaysACapWithoutADependentListAndAnswersACapItCannotRead()
+        {
+            var path = $@"C:\caps\Flat{_id}2024-01-01UTC-6\flat.cap";
+            WriteCap(path, new CapMetadata { DependentCaps = null }, new List<RegistryEntry> { Reg(Op.Create, $@"HKLM\SOFTWARE\Flat{_id}") });
+            _api.Text(HttpMethod.Post, "api/capfiles", new CapDescriptor { Paths = { path } });
+            Assert.Equal("Activated", Assert.Single(Active(path)).State);
+            Assert.Contains($@"\REGISTRY\MACHINE\SOFTWARE\Flat{_id}", _api.Json<List<string>>(HttpMethod.Get, "api/regkeys"));
+
+            // Cut short inside its first entry's target path.
+            var cut = $@"C:\caps\Cut{_id}2024-01-01UTC-6\cut.cap";
+            WriteCap(cut, new CapMetadata(), new List<RegistryEntry>(), new List<MapEntry> { Map(@"C:\Program Files\Cut\cut.exe") });
+            File.WriteAllBytes(Local(cut), File.ReadAllBytes(Local(cut)).Take(60).ToArray());
+            Assert.Equal(HttpStatusCode.InternalServerError, _api.Send(HttpMethod.Post, "api/capfiles", new CapDescriptor { Paths = { cut } }).StatusCode);
+        }
+
+        /// <summary>
+        /// The first entry of a CAP holding these entries, the stream placed after its entry header.
+        /// </summary>
+        private static Stream FirstEntry(List<MapEntry> maps, List<PrinterDriverEntry> drivers, List<RegistryEntry> regs = null)
+        {
+            var stream = new AdvancedCapWriter().CreateFromEntries(regs ?? new List<RegistryEntry>(), maps, new List<ServiceEntry>(), new List<PrinterEntry>(), drivers);
+            stream.Position = Marshal.SizeOf(typeof(CapFileStream.CapHeader)) + Marshal.SizeOf(typeof(CapFileStream.EntryHeader));
+            return stream;
+        }
+
+        [Fact]
+        public void EntriesAreWrittenInOrderAndReadInAnyOrderAndLayout()
+        {
+            // Entries of equal key size are written by operation.
+            var regs = new List<RegistryEntry> { Reg(Op.DeleteKey, @"HKLM\A"), Reg(Op.Create, @"HKLM\B") };
+            FirstEntry(new List<MapEntry>(), new List<PrinterDriverEntry>(), regs).Dispose();
+            Assert.Equal(new[] { (uint)Op.Create, (uint)Op.DeleteKey }, regs.Select(r => r.operation));
+
+            // A driver entry before a map entry whose target holds no package root.
+            var reader = new AdvancedCapReader(AppRoot + "app.cap");
+            reader.GetPrinterDriverEntry(FirstEntry(new List<MapEntry>(), new List<PrinterDriverEntry> { Sized(new PrinterDriverEntry { name = "Drv" }) }), default);
+            var map = Sized(new MapEntry { orig_path = @"C:\Data\a.txt", target_path = @"D:\Data\a.txt" });
+            Assert.Equal(map.target_path, reader.GetMapEntry(FirstEntry(new List<MapEntry> { map }, new List<PrinterDriverEntry>()), default).target_path);
+
+            // The folder reader takes a printer's jobs field.
+            var path = Local($@"C:\caps\Old{_id}2024-01-01UTC-8\old.cap");
+            WriteCap(path, new CapMetadata(), new List<RegistryEntry>(), printers: new List<PrinterEntry> { Printer() });
+            var printer = new CapFileReader(path).GetEntries(path).Select(e => e.Tag).OfType<CapFileStream.PrinterEntry>().Single();
+            Assert.Equal("Prn" + _id, printer.printer_name);
+        }
+
+        [Fact]
+        public void VirtualFileWritesAndReadsItsFile()
+        {
+            var file = new VirtualFile(Path.Combine(ApiHost.TempDir(), "virtual.bin"));
+            int written = 0, read = 0;
+            var buffer = new byte[5];
+            file.Write(Encoding.ASCII.GetBytes("hello"), 2, 5, ref written);
+            file.Read(buffer, 2, 5, ref read);
+            file.Close();
+            Assert.Equal(new[] { 5, 5 }, new[] { written, read });
+            Assert.Equal("hello", Encoding.ASCII.GetString(buffer));
+        }
     }
 
     /// <summary>

@@ -8,7 +8,9 @@ using Newtonsoft.Json.Linq;
 using Ninject;
 using VirtFsService.CapSupport;
 using VirtFsService.Model;
+using VirtFsService.Tasks;
 using VirtFsService.Util.Native;
+using VirtFsService.VirtualFs;
 using VirtFsService.VirtualReg;
 using Xunit;
 using Op = VirtFsService.CapSupport.CapFileStream.RegOperationKind;
@@ -40,6 +42,17 @@ namespace VirtFsService.Tests
         {
             _reg.AddRegEntry(@"C:\caps\app.cap", entry, capIndex, out var command, session);
             return command;
+        }
+
+        [Fact]
+        public void CapProcessorWritesAKeysDefaultStringValue()
+        {
+            var name = Unique();
+            var processor = new CapProcessor(_reg, _api.Kernel.Get<IVirtualFsManager>(), _api.Kernel.Get<IScheduledTaskManager>());
+            processor.StartProcessing($@"C:\caps\{name}2024-01-01UTC-1\a.cap", null);
+            processor.ProcessRegistry(Entry(Op.SetValue, $@"HKLM\SOFTWARE\{name}", null, "x"));
+            processor.CompleteProcessing();
+            Assert.Contains($@"\REGISTRY\MACHINE\SOFTWARE\{name}", _api.Json<List<string>>(HttpMethod.Get, "api/regkeys"));
         }
 
         [Fact]
