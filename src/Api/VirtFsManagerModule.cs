@@ -496,7 +496,7 @@ namespace VirtFsService.Api
                 }
 
                 Logger.Debug($"Got request to update metadata for CAP file: {updateModel.CapFilePath}. " +
-                             $"Replacement metadata ID: {updateModel.Metadata.Id}. Dependent CAPS: {updateModel.Metadata.DependentCaps.Count}");
+                             $"Replacement metadata ID: {updateModel.Metadata.Id}. Dependent CAPS: {updateModel.Metadata.DependentCaps?.Count}");
 
                 var writer = new AdvancedCapWriter();
                 writer.UpdateCapMetadata(updateModel.CapFilePath, updateModel.Metadata);

@@ -322,7 +322,8 @@ namespace VirtFsService.Tests
         public void PostPlaysACapWithoutADependentListAndAnswersACapItCannotRead()
         {
             var path = $@"C:\caps\Flat{_id}2024-01-01UTC-6\flat.cap";
-            WriteCap(path, new CapMetadata { DependentCaps = null }, new List<RegistryEntry> { Reg(Op.Create, $@"HKLM\SOFTWARE\Flat{_id}") });
+            WriteCap(path, new CapMetadata(), new List<RegistryEntry> { Reg(Op.Create, $@"HKLM\SOFTWARE\Flat{_id}") });
+            _api.Text(HttpMethod.Put, "api/capmetadata", new CapMetadataUpdateModel { CapFilePath = path, Metadata = new CapMetadata { DependentCaps = null } });
             _api.Text(HttpMethod.Post, "api/capfiles", new CapDescriptor { Paths = { path } });
             Assert.Equal("Activated", Assert.Single(Active(path)).State);
             Assert.Contains($@"\REGISTRY\MACHINE\SOFTWARE\Flat{_id}", _api.Json<List<string>>(HttpMethod.Get, "api/regkeys"));
