@@ -49,15 +49,18 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         public async Task<ShadowIoResults> ReadAsync(long position, int bytesToRead)
         {
-            // All reads share one stream, so a seek and the read after it from two concurrent
-            // calls can interleave.
+            // All reads share one stream, so a seek and the read after it are taken under its lock,
+            // and concurrent calls do not interleave.
             return await Task.Run(() => ShadowBlockFetcher.ReadRemoteBlock(_fileCacheManager, (rangeStart, rangeEnd) =>
             {
-                _remoteStream.Seek(rangeStart, SeekOrigin.Begin);
                 var buffer = new byte[Settings.Default.DiskShadowBlockSizeBytes];
-                // The return count of Read is ignored; bytes past the end of the file stay zero in
-                // the returned block.
-                _remoteStream.Read(buffer, 0, buffer.Length);
+                lock (_remoteStream)
+                {
+                    _remoteStream.Seek(rangeStart, SeekOrigin.Begin);
+                    // The return count of Read is ignored; bytes past the end of the file stay zero
+                    // in the returned block.
+                    _remoteStream.Read(buffer, 0, buffer.Length);
+                }
                 return buffer;
             }, HashKey, RemoteSize, position, bytesToRead));
         }
