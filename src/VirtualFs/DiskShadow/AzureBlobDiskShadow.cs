@@ -37,9 +37,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
             _fileCacheManager = cacheManager;
 
             // Cache keys for this blob all start with this hash, which ClearCache relies on to
-            // find them; the hash covers only the path, so the same path in two containers shares
-            // keys.
-            HashKey = DiskShadowHelper.CalculateHash(RemotePath);
+            // find them; the hash covers container and path, so the same path in two containers
+            // gets separate keys.
+            HashKey = DiskShadowHelper.CalculateHash($"{ContainerName}{RemotePath}");
 
             // Runs a network call or a cache read during construction, so a missing blob or bad
             // credential makes the constructor throw.

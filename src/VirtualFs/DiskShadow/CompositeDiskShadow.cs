@@ -15,7 +15,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
     /// Combines two or more same-size backings; reads go to the fastest one that has not failed and
     /// move down the list on error.
     /// </summary>
-    public class CompositeDiskShadow : IDiskShadow
+    public class CompositeDiskShadow : IDiskShadow, IDisposable
     {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         public List<IDiskShadow> Backings { get; set; } = new List<IDiskShadow>();
@@ -41,7 +41,10 @@ namespace VirtFsService.VirtualFs.DiskShadow
             foreach (var remote in Backings)
             {
                 if (remote.RemoteSize != RemoteSize)
+                {
+                    Dispose();
                     throw new VirtFsException($"File sizes for all remote disks must match exactly. [{remote.Kind}][{remote.RemotePath}] size: {remote.RemoteSize} is different.");
+                }
             }
 
             // Ordering runs in the constructor, so building a composite reads one block from every
@@ -63,6 +66,14 @@ namespace VirtFsService.VirtualFs.DiskShadow
         public void ClearCache()
         {
             throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Disposes the backings that hold resources, such as a CIFS backing's open stream.
+        /// </summary>
+        public void Dispose()
+        {
+            Backings.ForEach(b => (b as IDisposable)?.Dispose());
         }
 
         /// <summary>
@@ -97,7 +108,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         /// <summary>
         /// Times one block read at offset 0 per backing and rebuilds Backings fastest first; a
-        /// backing that throws here is dropped from the list entirely.
+        /// backing that throws here is disposed and dropped from the list entirely.
         /// </summary>
         public void UpdateOrder()
         {
@@ -121,6 +132,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                         Logger.Error("Exception caught while testing " +
                                      $"read speed for backing: [{item.Kind}] [{item.RemotePath}]. Error: {e}. " +
                                      "This backing will not be included in composite disk shadow.");
+                        (item as IDisposable)?.Dispose();
                         continue;
                     }
                     
@@ -148,15 +160,15 @@ namespace VirtFsService.VirtualFs.DiskShadow
             }
         }
 
+        /// <summary>
+        /// Writes every backing that has not failed a read, so none goes stale. A failed write
+        /// fails the call and does not mark the backing failed, so reads still use it.
+        /// </summary>
         public async Task<ShadowIoResults> WriteAsync(byte[] writeBuffer, long position, int bytesToWrite)
         {
-            ShadowIoResults result;
-            while (true)
+            ShadowIoResults result = null;
+            foreach (var readSelector in Backings.Where(b => !_failedIoShadows.ContainsKey(b)))
             {
-                var readSelector = GetShadow();
-                if (readSelector == null)
-                    throw new VirtFsException("Could not find any available disk shadow which could handle I/O " +
-                                              "operation. Unable to proceed.");
                 try
                 {
                     result =  await readSelector.WriteAsync(writeBuffer, position, bytesToWrite);
@@ -164,14 +176,14 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 catch (Exception e)
                 {
                     Logger.Error($"Failed to write to backing: [{readSelector.Kind}] [{readSelector.RemotePath}]. " +
-                                 $"Failing over to other backing if present. Error: {e}");
-                    
-                    _failedIoShadows.TryAdd(readSelector, readSelector);
-                    continue;
+                                 $"Error: {e}");
+                    throw;
                 }
-                break;
             }
 
+            if (result == null)
+                throw new VirtFsException("Could not find any available disk shadow which could handle I/O " +
+                                          "operation. Unable to proceed.");
             return result;
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Amazon.Runtime;
 using VirtFsService.Api;
+using VirtFsService.ErrorHandling;
 
 namespace VirtFsService.VirtualFs.DiskShadow
 {
@@ -26,7 +27,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                         // Composite specs recurse, so each backing is built, and its size fetched,
                         // before the composite checks sizes and times them.
                         var shadow = CreateDiskShadow(cacheManager, backingSpec);
-                        backingList.Add(shadow);
+                        backingList.Add(shadow ?? throw new VirtFsException($"Unknown disk shadow kind: {backingSpec.Kind}."));
                     }
                     return new CompositeDiskShadow(spec.LocalPath, backingList);
                 case "azureblob":

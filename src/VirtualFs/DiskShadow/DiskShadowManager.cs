@@ -28,8 +28,8 @@ namespace VirtFsService.VirtualFs.DiskShadow
         private readonly Cbfilter _filter = new Cbfilter();
 
         /// <summary>
-        /// A named mutex is shared across processes, so only one holder at a time gets past the
-        /// constructor's wait.
+        /// A named mutex is shared across processes, so only one constructor at a time starts the
+        /// filter; it is released once the filter has started.
         /// </summary>
         private readonly Mutex _installMutex = new Mutex(false, "BrisatecDriverInstall");
 
@@ -47,6 +47,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
             _filter.OnAfterEnumerateDirectory += EnumerateDirectoryCallback;
             _filter.ProcessCachedIORequests = true;
             _filter.StartFilter(5000);
+            _installMutex.ReleaseMutex();
         }
 
         public bool Add(IDiskShadow shadow)
@@ -147,6 +148,12 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 Delete(item.LocalPath);
                 Logger.Debug("Shadow deleted.");
             }
+
+            _filter.StopFilter();
+            _filter.OnBeforeReadFile -= ReadFileCallback;
+            _filter.OnBeforeWriteFile -= WriteFileCallback;
+            _filter.OnAfterGetFileSizes -= GetFileSizesCallback;
+            _filter.OnAfterEnumerateDirectory -= EnumerateDirectoryCallback;
         }
 
         public List<IDiskShadow> List()
@@ -219,9 +226,16 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 return;
             }
 
-            // The filter thread blocks until the shadow has produced the data.
+            // The filter thread blocks until the shadow has produced the data. A fault stays on the
+            // task for the check below.
             var ioJob = shadow.ReadAsync(position, bytesToRead);
-            ioJob.Wait();
+            try
+            {
+                ioJob.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
 
             if (ioJob.Exception != null)
             {

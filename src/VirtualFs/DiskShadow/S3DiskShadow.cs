@@ -62,8 +62,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
             _fileCacheManager = cacheManager;
 
-            // The hash covers only the key, so the same key in two buckets shares cache entries.
-            _hashKey = DiskShadowHelper.CalculateHash(_key);
+            // The hash covers bucket and key, so the same key in two buckets gets separate cache
+            // entries.
+            _hashKey = DiskShadowHelper.CalculateHash($"{BucketName}{_key}");
 
             RemoteSize = GetLength();
         }
@@ -126,6 +127,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     PartSize = bytesInChunk,
                     BucketName = BucketName,
                     Key = _key,
+                    UploadId = initResponse.UploadId,
                     PartNumber = 1,
                     InputStream = new MemoryStream(writeBuffer),
                     FilePosition = position,
@@ -134,7 +136,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
                 var response = _client.UploadPart(request);
 
-                // The complete request is only built here; it is never sent to S3.
+                // Completing the upload with its one part writes the data to the object.
                 var completeRequest = new CompleteMultipartUploadRequest()
                 {
                     BucketName = BucketName,
@@ -147,8 +149,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
                         }
                     }
                 };
+                _client.CompleteMultipartUpload(completeRequest);
 
-                // Returns an empty result with no counts set.
+                retVal.WriteCount = bytesToWrite;
                 return retVal;
             });
         }

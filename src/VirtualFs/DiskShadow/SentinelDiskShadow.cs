@@ -59,6 +59,10 @@ namespace VirtFsService.VirtualFs.DiskShadow
             Id = this.NewId();
 
             RunSentinel();
+            if (SentinelProcess == null)
+            {
+                throw new VirtFsException("Unable to spawn I/O sentinel process.");
+            }
         }
 
         public string BucketName { get; }
@@ -230,11 +234,12 @@ namespace VirtFsService.VirtualFs.DiskShadow
         {
             if (!_disposedValue)
             {
+                _disposedValue = true;
                 if (disposing)
                 {
                     // Sends quit and releases the Process handle without waiting for the helper to
-                    // exit. Setting _disposedValue below keeps the Exited handler from respawning
-                    // afterwards.
+                    // exit. Setting _disposedValue above keeps the Exited handler from reading the
+                    // process or respawning it afterwards.
                     Logger.Debug("Sending 'quit' message to sentinel process.");
                     if (SentinelProcess != null)
                     {
@@ -242,8 +247,6 @@ namespace VirtFsService.VirtualFs.DiskShadow
                         SentinelProcess.Dispose();
                     }
                 }
-
-                _disposedValue = true;
             }
         }
 
@@ -268,8 +271,8 @@ namespace VirtFsService.VirtualFs.DiskShadow
             }
             catch (Exception ex)
             {
-                // A failed start is only logged. SentinelProcess stays null and later
-                // transmissions return without sending.
+                // A failed start is only logged. SentinelProcess stays null, the constructor throws
+                // and later transmissions after a respawn return without sending.
                 Logger.Error($"Failed to execute sentinel process. Error: {ex}");
                 return;
             }
@@ -285,6 +288,11 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 SentinelProcess.EnableRaisingEvents = true;
                 SentinelProcess.Exited += (sender, args) =>
                 {
+                    if (_disposedValue)
+                    {
+                        return;
+                    }
+
                     if (SentinelProcess.ExitCode != 0)
                     {
                         Logger.Error($"Sentinel process: {SentinelProcess.Id} has exited with an error. " +

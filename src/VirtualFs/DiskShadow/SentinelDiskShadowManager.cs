@@ -13,8 +13,8 @@ namespace VirtFsService.VirtualFs.DiskShadow
 {
     /// <summary>
     /// Spreads disk specs over helper processes, up to Settings.Default.DisksPerSentinel per
-    /// helper. The dictionary holds one entry per helper, keyed by the LocalPath of the spec it was
-    /// created for, so lookups by path search every helper's specs instead.
+    /// helper. The dictionary holds one entry per helper, keyed by its Id, so lookups by path search
+    /// every helper's specs instead.
     /// </summary>
     public class SentinelDiskShadowManager : IDiskShadowManager, IDisposable
     {
@@ -71,7 +71,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 Logger.Debug("Couldn't find a sentinel for: " + spec.LocalPath + " with enough free slots. Running new sentinel.");
                 // The constructor starts the helper and registers this first spec with it.
                 var sentinel = new SentinelDiskShadow(spec);
-                _diskShadows.TryAdd(sentinel.LocalPath, sentinel);
+                _diskShadows.TryAdd(sentinel.Id, sentinel);
             }
             finally
             {
@@ -80,19 +80,28 @@ namespace VirtFsService.VirtualFs.DiskShadow
         }
 
         /// <summary>
-        /// The dictionary key only names a helper's first disk, so every spec list is searched.
+        /// The dictionary key names no disk, so every spec list is searched, under the read lock
+        /// since adds and deletes change the lists under the write lock.
         /// </summary>
         public bool Contains(string localPath)
         {
-            foreach (var shadow in _diskShadows.Values.ToList())
+            _sentinelLock.EnterReadLock();
+            try
             {
-                foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
+                foreach (var shadow in _diskShadows.Values.ToList())
                 {
-                    if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
+                    foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
                     {
-                        return true;
+                        if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return true;
+                        }
                     }
                 }
+            }
+            finally
+            {
+                _sentinelLock.ExitReadLock();
             }
 
             return false;
@@ -100,15 +109,23 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         public IDiskShadow Get(string localPath)
         {
-            foreach (var shadow in _diskShadows.Values.ToList())
+            _sentinelLock.EnterReadLock();
+            try
             {
-                foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
+                foreach (var shadow in _diskShadows.Values.ToList())
                 {
-                    if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
+                    foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
                     {
-                        return shadow;
+                        if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return shadow;
+                        }
                     }
                 }
+            }
+            finally
+            {
+                _sentinelLock.ExitReadLock();
             }
 
             return null;
@@ -116,15 +133,23 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         public DiskShadowSpec GetSpec(string localPath)
         {
-            foreach (var shadow in _diskShadows.Values.ToList())
+            _sentinelLock.EnterReadLock();
+            try
             {
-                foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
+                foreach (var shadow in _diskShadows.Values.ToList())
                 {
-                    if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
+                    foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
                     {
-                        return associatedSpec;
+                        if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return associatedSpec;
+                        }
                     }
                 }
+            }
+            finally
+            {
+                _sentinelLock.ExitReadLock();
             }
 
             return null;
@@ -179,9 +204,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     // We remove it such that if the overall service is programmatically
                     // issued a stop, the service won't re-spawn the sentinel.
                     Logger.Debug("Shadow disposed. Removing from list.");
-                    // LocalPath is fixed at construction, so it still matches the dictionary key
-                    // even after that disk's spec is gone.
-                    var removeResult = _diskShadows.TryRemove(shadow.LocalPath, out var _);
+                    // The Id is the dictionary key, and stays unique when a helper that still serves
+                    // other disks keeps the LocalPath of its first one.
+                    var removeResult = _diskShadows.TryRemove(shadow.Id, out var _);
                     Logger.Debug($"Removal from shadow list result: {removeResult}.");
                 }
 

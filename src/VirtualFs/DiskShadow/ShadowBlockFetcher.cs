@@ -73,10 +73,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     // trying to maintain a cache of the individual size which is typically 1 MB
                     // by default. This allows for quicker lookups when the underlying app reads in small
                     // chunks. i.e. 4k
-                    else if (cacheManager.Cache.Contains(cacheKey))
+                    else if ((blockData = cacheManager.Cache.GetCacheItem(cacheKey)?.Value as byte[]) != null)
                     {
                         Logger.Debug($"Returning {Settings.Default.DiskShadowBlockSizeBytes} bytes from cache.");
-                        blockData = cacheManager.Cache.GetCacheItem(cacheKey)?.Value as byte[];
                         _lastBlockCache[keyHash] = new BlockBufferItem() { BlockKey = cacheKey, Data = blockData };
 
                     }
