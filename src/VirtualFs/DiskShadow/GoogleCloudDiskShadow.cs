@@ -22,7 +22,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         public string HashKey => _hashKey;
         public string Id { get; }
-        public DiskShadowKinds Kind => DiskShadowKinds.S3;
+        public DiskShadowKinds Kind => DiskShadowKinds.GoogleCloud;
         public long LastModifiedTicks { get; }
         public string LocalPath => _localPath;
         public string RemotePath => _key;
