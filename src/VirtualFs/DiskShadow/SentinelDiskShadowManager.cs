@@ -79,36 +79,29 @@ namespace VirtFsService.VirtualFs.DiskShadow
             }
         }
 
-        /// <summary>
-        /// The dictionary key names no disk, so every spec list is searched, under the read lock
-        /// since adds and deletes change the lists under the write lock.
-        /// </summary>
         public bool Contains(string localPath)
         {
-            _sentinelLock.EnterReadLock();
-            try
-            {
-                foreach (var shadow in _diskShadows.Values.ToList())
-                {
-                    foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
-                    {
-                        if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
-                        {
-                            return true;
-                        }
-                    }
-                }
-            }
-            finally
-            {
-                _sentinelLock.ExitReadLock();
-            }
-
-            return false;
+            return Find(localPath, out _) != null;
         }
 
         public IDiskShadow Get(string localPath)
         {
+            return Find(localPath, out _);
+        }
+
+        public DiskShadowSpec GetSpec(string localPath)
+        {
+            Find(localPath, out var spec);
+            return spec;
+        }
+
+        /// <summary>
+        /// The dictionary key names no disk, so every spec list is searched, under the read lock
+        /// since adds and deletes change the lists under the write lock. Gives the helper serving
+        /// the path and its spec, or null for both.
+        /// </summary>
+        private IDiskShadow Find(string localPath, out DiskShadowSpec spec)
+        {
             _sentinelLock.EnterReadLock();
             try
             {
@@ -118,6 +111,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     {
                         if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
                         {
+                            spec = associatedSpec;
                             return shadow;
                         }
                     }
@@ -128,30 +122,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 _sentinelLock.ExitReadLock();
             }
 
-            return null;
-        }
-
-        public DiskShadowSpec GetSpec(string localPath)
-        {
-            _sentinelLock.EnterReadLock();
-            try
-            {
-                foreach (var shadow in _diskShadows.Values.ToList())
-                {
-                    foreach (var associatedSpec in shadow.AssociatedShadowSpecs)
-                    {
-                        if (associatedSpec.LocalPath.Equals(localPath, StringComparison.OrdinalIgnoreCase))
-                        {
-                            return associatedSpec;
-                        }
-                    }
-                }
-            }
-            finally
-            {
-                _sentinelLock.ExitReadLock();
-            }
-
+            spec = null;
             return null;
         }
 
