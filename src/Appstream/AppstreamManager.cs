@@ -91,7 +91,7 @@ namespace VirtFsService.Appstream
                     // Asks for a 48 by 48 icon; the width and height are packed into one number by
                     // FromLoHi.
                     BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.Shell32.IconUnion iconSize = BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.Shell32.FromLoHi(48, 48);
-                    tLinkIcon = BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.ExtractSizeIcon(icoFilepath, lnkObj.IconIndex, (int) iconSize.Number);
+                    tLinkIcon = BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.ExtractSizeIcon(icoFilepath, lnkObj.IconIndex, iconSize.Number);
                     Logger.Debug($"Icon data gotten. Size: {tLinkIcon?.Length} bytes.");
                 }
                 catch (NullReferenceException e)
@@ -129,8 +129,7 @@ namespace VirtFsService.Appstream
 
             Logger.Debug($"Determining if there are any active sessions on the system because Appstream does not support machine-level assignments.");
             List<SessionUtil.SessionInfo> sessionList = SessionUtil.ListSessions();
-            // A state value of 0 is treated as an active session.
-            sessionList.RemoveAll(s => (uint)s.State != 0); // only active sessions
+            sessionList.RemoveAll(s => s.State != WTSConnectState.WTSActive); // only active sessions
             // Session 0 is excluded, along with ids above 6553.
             sessionList.RemoveAll(s => s.SessionId == 0 || s.SessionId > 6553); // trim system sessions
             string outputJson = JsonConvert.SerializeObject(sessionList);
