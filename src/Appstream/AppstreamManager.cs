@@ -43,20 +43,20 @@ namespace VirtFsService.Appstream
 
             //Generate app list based on applicable executable types
             List<Application> appList = new List<Application>();
-            foreach (Tuple<string, int> tLinkPath in filteredLnkList)
+            foreach (Tuple<string, int> lnkEntry in filteredLnkList)
             {
-                if (!System.IO.File.Exists(tLinkPath.Item1.Replace('\\', System.IO.Path.DirectorySeparatorChar)))
+                if (!System.IO.File.Exists(lnkEntry.Item1.Replace('\\', System.IO.Path.DirectorySeparatorChar)))
                 {
-                    Logger.Debug($"The path: {tLinkPath.Item1} does not appear to exist, skipping.");
+                    Logger.Debug($"The path: {lnkEntry.Item1} does not appear to exist, skipping.");
                     continue;
                 }
-                Logger.Debug($"Getting LNK information for path: {tLinkPath}");
-                var lnkObj = LnkFile.GetLnkData(tLinkPath.Item1);
+                Logger.Debug($"Getting LNK information for path: {lnkEntry}");
+                var lnkObj = LnkFile.GetLnkData(lnkEntry.Item1);
                 Logger.Debug($"LNK information gotten. Target: {lnkObj.Target}");
                 
                 if (string.IsNullOrEmpty(lnkObj.Target))
                 {
-                    Logger.Debug($"Failed to get target of LNK file path: {tLinkPath}. Skipping Appstream client operation for it.");
+                    Logger.Debug($"Failed to get target of LNK file path: {lnkEntry}. Skipping Appstream client operation for it.");
                     continue;
                 }
                 // First determine if it is an app filetype we should add to Appstream.
@@ -79,10 +79,10 @@ namespace VirtFsService.Appstream
                 }
 
                 // Try to get icon data
-                byte[] tLinkIcon = null;
+                byte[] lnkIcon = null;
                 try
                 {
-                    Logger.Debug($"Getting ICON data for path: {tLinkPath}. Icon location: {lnkObj.IconLocation}. Icon index: {lnkObj.IconIndex}");
+                    Logger.Debug($"Getting ICON data for path: {lnkEntry}. Icon location: {lnkObj.IconLocation}. Icon index: {lnkObj.IconIndex}");
                     // Without an explicit icon location the icon is taken from the target itself,
                     // using the shortcut's icon index.
                     string icoFilepath = string.IsNullOrEmpty(lnkObj.IconLocation) ?
@@ -91,12 +91,12 @@ namespace VirtFsService.Appstream
                     // Asks for a 48 by 48 icon; the width and height are packed into one number by
                     // FromLoHi.
                     BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.Shell32.IconUnion iconSize = BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.Shell32.FromLoHi(48, 48);
-                    tLinkIcon = BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.ExtractSizeIcon(icoFilepath, lnkObj.IconIndex, iconSize.Number);
-                    Logger.Debug($"Icon data gotten. Size: {tLinkIcon?.Length} bytes.");
+                    lnkIcon = BrisaTec.FlexApp.PackageEditor.Framework.IconExtractor.ExtractSizeIcon(icoFilepath, lnkObj.IconIndex, iconSize.Number);
+                    Logger.Debug($"Icon data gotten. Size: {lnkIcon?.Length} bytes.");
                 }
                 catch (NullReferenceException e)
                 {
-                    Logger.Error($"Failed to get icon data for LNK: {tLinkPath}. Error: {e}.");
+                    Logger.Error($"Failed to get icon data for LNK: {lnkEntry}. Error: {e}.");
                 }
                 catch (Exception e)
                 {
@@ -104,14 +104,14 @@ namespace VirtFsService.Appstream
                 }
 
                 // We want to use a default LW icon when no icon data is available for a file.
-                if (tLinkIcon == null || tLinkIcon.Length == 0)
+                if (lnkIcon == null || lnkIcon.Length == 0)
                 {
-                    Logger.Debug($"No icon data gotten for path: {tLinkPath}. Defaulting to LW Icon.");
-                    tLinkIcon = Convert.FromBase64String(lwDefaultIcon);
+                    Logger.Debug($"No icon data gotten for path: {lnkEntry}. Defaulting to LW Icon.");
+                    lnkIcon = Convert.FromBase64String(lwDefaultIcon);
                 }
 
-                string iconDataBase64 = Convert.ToBase64String(tLinkIcon);
-                var displayName = Path.GetFileNameWithoutExtension(tLinkPath.Item1);
+                string iconDataBase64 = Convert.ToBase64String(lnkIcon);
+                var displayName = Path.GetFileNameWithoutExtension(lnkEntry.Item1);
                 // Each call creates a new GUID, so the same shortcut gets a different id every
                 // time it is processed.
                 Application flexApp = new Application(Guid.NewGuid().ToString(), displayName, lnkObj.Target,
