@@ -34,7 +34,7 @@ namespace VirtFsService.Appstream
             {
                 Logger.Info("Adding application with launch path: " + launchPath + " using Appstream interface.");
                 // Local time. Only the difference between the two readings is logged.
-                DateTime utcNow = DateTime.Now;
+                DateTime startTime = DateTime.Now;
                 bool transportIsOpen = false;
                 try
                 {
@@ -44,7 +44,7 @@ namespace VirtFsService.Appstream
                     Logger.Info("Submitting Appstream add application request.");
                     DateTime endTime = DateTime.Now;
 
-                    Logger.Info("Add application request completed for application: " + displayName + ". " + string.Format("Elapsed milliseconds: {0}", (endTime - utcNow).TotalMilliseconds));
+                    Logger.Info("Add application request completed for application: " + displayName + ". " + string.Format("Elapsed milliseconds: {0}", (endTime - startTime).TotalMilliseconds));
                 }
                 catch (AppStreamClientException e)
                 {
@@ -162,7 +162,7 @@ namespace VirtFsService.Appstream
                 bool transportIsOpen = false;
                 try
                 {
-                    DateTime utcNow = DateTime.Now;
+                    DateTime startTime = DateTime.Now;
                     transport.Open();
                     // This is set only after Open succeeds, so the finally block never closes a
                     // transport that failed to open.
@@ -170,9 +170,9 @@ namespace VirtFsService.Appstream
                     RemoveApplicationsRequest request = new RemoveApplicationsRequest(userSid, new List<string> { appId });
                     client.RemoveApplications(request);
 
-                    DateTime utcNow2 = DateTime.Now;
+                    DateTime endTime = DateTime.Now;
 
-                    Logger.Info("Add application request completed for user: " + userSid + ". App Id: " + appId + string.Format("Elapsed milliseconds: {0}", (utcNow2 - utcNow).TotalMilliseconds));
+                    Logger.Info("Add application request completed for user: " + userSid + ". App Id: " + appId + string.Format("Elapsed milliseconds: {0}", (endTime - startTime).TotalMilliseconds));
                 }
                 catch (AppStreamClientException e)
                 {
