@@ -64,7 +64,7 @@ namespace VirtFsService.Appstream
         {
             lock (_lockObject)
             {
-                global::VirtFsService.EventSource.EventLogEventSource.LogInstance.RequestStart(1, "AddApplications");
+                EventLogEventSource.LogInstance.RequestStart(1, "AddApplications");
                 Logger.Info(string.Format("Adding {0} applications using Appstream interface for user: {1}. Applist:", appList.Count, userSid));
                 foreach (Application application in appList)
                 {
@@ -103,8 +103,8 @@ namespace VirtFsService.Appstream
                     double latency = (endTime - startTime).TotalMilliseconds;
 
                     Logger.Info("Add application request completed for multiple applications. First app: " + appList.FirstOrDefault()?.DisplayName + ". " + string.Format("Elapsed milliseconds: {0}", (endTime - startTime).TotalMilliseconds));
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Log(string.Format("[Log] [{0}] [{1}]", "AddApplications_Success", string.Format("Added {0} applications to Appstream.", appList.Count)));
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Metric(string.Format("[Metric] [{0}] [{1}]", "AddApplications_Latency", latency));
+                    EventLogEventSource.LogInstance.Log(string.Format("[Log] [{0}] [{1}]", "AddApplications_Success", string.Format("Added {0} applications to Appstream.", appList.Count)));
+                    EventLogEventSource.LogInstance.Metric(string.Format("[Metric] [{0}] [{1}]", "AddApplications_Latency", latency));
 
                     // Entries are recorded only after every icon has been saved. A throw part-way
                     // through leaves the earlier icon files on disk but adds nothing to the set.
@@ -118,7 +118,7 @@ namespace VirtFsService.Appstream
                 catch (AppStreamClientException e)
                 {
                     Logger.Error(string.Format("Client exception in add application request (multi). Error: {0}", e));
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "AddApplications_Failure", string.Format("Error adding applications to Appstream: {0}", e)));
+                    EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "AddApplications_Failure", string.Format("Error adding applications to Appstream: {0}", e)));
 
                     return false;
                 }
@@ -126,7 +126,7 @@ namespace VirtFsService.Appstream
                 {
                     Logger.Error(string.Format("Server exception in add application request (multi). Error: {0}", e));
                     
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "AddApplications_Failure", string.Format("Error adding applications to Appstream: {0} code: {1}. Exception stack: {2}", e.ErrorMessage, e.ErrorCode, e)));
+                    EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "AddApplications_Failure", string.Format("Error adding applications to Appstream: {0} code: {1}. Exception stack: {2}", e.ErrorMessage, e.ErrorCode, e)));
                     // Server errors are rethrown after logging, while client errors return false.
                     throw;
                 }
@@ -139,7 +139,7 @@ namespace VirtFsService.Appstream
 
                     // Pairs with RequestStart(1) above and runs on success, on a caught error and
                     // on a rethrow.
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.RequestStop(1);
+                    EventLogEventSource.LogInstance.RequestStop(1);
                 }
             }
         }
@@ -200,7 +200,7 @@ namespace VirtFsService.Appstream
                     Logger.Info("  - " + application.DisplayName);
                 }
 
-                global::VirtFsService.EventSource.EventLogEventSource.LogInstance.RequestStart(2, "RemoveApplications");
+                EventLogEventSource.LogInstance.RequestStart(2, "RemoveApplications");
                 try
                 {
                     Logger.Info("Opening Appstream transport connection");
@@ -224,8 +224,8 @@ namespace VirtFsService.Appstream
                     double latency = (DateTime.Now - startTime).TotalMilliseconds;
 
                     Logger.Info("Remove application request completed for multiple applications. First app: " + appList.FirstOrDefault()?.DisplayName + ". " + string.Format("Elapsed milliseconds: {0}", (DateTime.Now - startTime).TotalMilliseconds));
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Log(string.Format("[Log] [{0}] [{1}]", "RemoveApplications_Success", string.Format("Added {0} applications to Appstream.", appList.Count)));
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Metric(string.Format("[Metric] [{0}] [{1}]", "RemoveApplications_Latency", latency));
+                    EventLogEventSource.LogInstance.Log(string.Format("[Log] [{0}] [{1}]", "RemoveApplications_Success", string.Format("Added {0} applications to Appstream.", appList.Count)));
+                    EventLogEventSource.LogInstance.Metric(string.Format("[Metric] [{0}] [{1}]", "RemoveApplications_Latency", latency));
                     foreach (Application removed in appList)
                     {
                         // Matching ignores case on both the SID and the display name, so one entry
@@ -239,13 +239,13 @@ namespace VirtFsService.Appstream
                 catch (AppStreamClientException e)
                 {
                     Logger.Error(string.Format("Error in remove application request (multi). Error: {0}", e));
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "RemoveApplications_Failure", string.Format("Error removing applications from Appstream: {0}", e)));
+                    EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "RemoveApplications_Failure", string.Format("Error removing applications from Appstream: {0}", e)));
                     //Don't rethrow. If the application doesn't exist we don't really want to throw.
                     return false;
                 }
                 finally
                 {
-                    global::VirtFsService.EventSource.EventLogEventSource.LogInstance.RequestStop(2);
+                    EventLogEventSource.LogInstance.RequestStop(2);
                 }
             }
         }
