@@ -103,8 +103,8 @@ namespace VirtFsService.Appstream
                     double latency = (endTime - startTime).TotalMilliseconds;
 
                     Logger.Info("Add application request completed for multiple applications. First app: " + appList.FirstOrDefault()?.DisplayName + ". " + string.Format("Elapsed milliseconds: {0}", (endTime - startTime).TotalMilliseconds));
-                    EventLogEventSource.LogInstance.Log(string.Format("[Log] [{0}] [{1}]", "AddApplications_Success", string.Format("Added {0} applications to Appstream.", appList.Count)));
-                    EventLogEventSource.LogInstance.Metric(string.Format("[Metric] [{0}] [{1}]", "AddApplications_Latency", latency));
+                    EventLogEventSource.LogInstance.Log(string.Format(AppstreamConstants.LogEntryFormat, AppstreamConstants.LogTypes.AddAppSuccess, string.Format("Added {0} applications to Appstream.", appList.Count)));
+                    EventLogEventSource.LogInstance.Metric(string.Format(AppstreamConstants.MetricEntryFormat, AppstreamConstants.LogTypes.AddAppLatency, latency));
 
                     // Entries are recorded only after every icon has been saved. A throw part-way
                     // through leaves the earlier icon files on disk but adds nothing to the set.
@@ -118,7 +118,7 @@ namespace VirtFsService.Appstream
                 catch (AppStreamClientException e)
                 {
                     Logger.Error(string.Format("Client exception in add application request (multi). Error: {0}", e));
-                    EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "AddApplications_Failure", string.Format("Error adding applications to Appstream: {0}", e)));
+                    EventLogEventSource.LogInstance.Error(string.Format(AppstreamConstants.LogEntryFormat, AppstreamConstants.LogTypes.AddAppFailure, string.Format("Error adding applications to Appstream: {0}", e)));
 
                     return false;
                 }
@@ -126,7 +126,7 @@ namespace VirtFsService.Appstream
                 {
                     Logger.Error(string.Format("Server exception in add application request (multi). Error: {0}", e));
                     
-                    EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "AddApplications_Failure", string.Format("Error adding applications to Appstream: {0} code: {1}. Exception stack: {2}", e.ErrorMessage, e.ErrorCode, e)));
+                    EventLogEventSource.LogInstance.Error(string.Format(AppstreamConstants.LogEntryFormat, AppstreamConstants.LogTypes.AddAppFailure, string.Format("Error adding applications to Appstream: {0} code: {1}. Exception stack: {2}", e.ErrorMessage, e.ErrorCode, e)));
                     // Server errors are rethrown after logging, while client errors return false.
                     throw;
                 }
@@ -224,8 +224,8 @@ namespace VirtFsService.Appstream
                     double latency = (DateTime.Now - startTime).TotalMilliseconds;
 
                     Logger.Info("Remove application request completed for multiple applications. First app: " + appList.FirstOrDefault()?.DisplayName + ". " + string.Format("Elapsed milliseconds: {0}", (DateTime.Now - startTime).TotalMilliseconds));
-                    EventLogEventSource.LogInstance.Log(string.Format("[Log] [{0}] [{1}]", "RemoveApplications_Success", string.Format("Added {0} applications to Appstream.", appList.Count)));
-                    EventLogEventSource.LogInstance.Metric(string.Format("[Metric] [{0}] [{1}]", "RemoveApplications_Latency", latency));
+                    EventLogEventSource.LogInstance.Log(string.Format(AppstreamConstants.LogEntryFormat, AppstreamConstants.LogTypes.RemoveAppSuccess, string.Format("Added {0} applications to Appstream.", appList.Count)));
+                    EventLogEventSource.LogInstance.Metric(string.Format(AppstreamConstants.MetricEntryFormat, AppstreamConstants.LogTypes.RemoveAppLatency, latency));
                     foreach (Application removed in appList)
                     {
                         // Matching ignores case on both the SID and the display name, so one entry
@@ -239,7 +239,7 @@ namespace VirtFsService.Appstream
                 catch (AppStreamClientException e)
                 {
                     Logger.Error(string.Format("Error in remove application request (multi). Error: {0}", e));
-                    EventLogEventSource.LogInstance.Error(string.Format("[Log] [{0}] [{1}]", "RemoveApplications_Failure", string.Format("Error removing applications from Appstream: {0}", e)));
+                    EventLogEventSource.LogInstance.Error(string.Format(AppstreamConstants.LogEntryFormat, AppstreamConstants.LogTypes.RemoveAppFailure, string.Format("Error removing applications from Appstream: {0}", e)));
                     //Don't rethrow. If the application doesn't exist we don't really want to throw.
                     return false;
                 }
