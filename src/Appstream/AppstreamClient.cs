@@ -16,7 +16,7 @@ namespace VirtFsService.Appstream
     /// </summary>
     public class AppstreamClient : IAppstreamClient
     {
-        private AppStream.ApplicationCatalogService.Model.ApplicationCatalogService.Client client;
+        private ApplicationCatalogService.Client client;
         private static readonly ILog Logger = LogManager.GetLogger("AppstreamLogger");
         private TTransport transport;
         /// <summary>
@@ -39,7 +39,7 @@ namespace VirtFsService.Appstream
             transport = new TNamedPipeClientTransport(@"D56C0258-2173-48D5-B0E6-1EC85AC67893");
             TBinaryProtocol protocol = new TBinaryProtocol(transport);
 
-            client = new AppStream.ApplicationCatalogService.Model.ApplicationCatalogService.Client(protocol);
+            client = new ApplicationCatalogService.Client(protocol);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace VirtFsService.Appstream
                 try
                 {
                     Logger.Info("Opening Appstream transport connection");
-                    DateTime start = System.DateTime.Now;
+                    DateTime start = DateTime.Now;
                     // If Open throws, transportOpened stays false and the finally block skips
                     // Close.
                     this.transport.Open();
@@ -125,7 +125,7 @@ namespace VirtFsService.Appstream
                 try
                 {
                     Logger.Info("Opening Appstream transport connection");
-                    DateTime start = System.DateTime.Now;
+                    DateTime start = DateTime.Now;
                     this.transport.Open();
                     transportOpened = true;
                     Logger.Info("Appstream transport opened.");
@@ -137,7 +137,7 @@ namespace VirtFsService.Appstream
 
                     Logger.Info($"Submitting Appstream add application request.");
                     this.client.AddApplications(request);
-                    double elapsed = (System.DateTime.Now - start).TotalMilliseconds;
+                    double elapsed = (DateTime.Now - start).TotalMilliseconds;
                     Logger.Info($"Add application request completed for multiple applications. First app: {appList.First()?.DisplayName}. " +
                                         $"Elapsed milliseconds: {elapsed}");
                     EventLogEventSource.LogInstance.Log(String.Format(AppstreamConstants.LogEntryFormat,
@@ -203,7 +203,7 @@ namespace VirtFsService.Appstream
                 bool transportOpened = false;
                 try
                 {
-                    DateTime start = System.DateTime.Now;
+                    DateTime start = DateTime.Now;
                     this.transport.Open();
 
                     transportOpened = true;
@@ -242,7 +242,7 @@ namespace VirtFsService.Appstream
                 try
                 {
                     Logger.Info("Opening Appstream transport connection");
-                    DateTime start = System.DateTime.Now;
+                    DateTime start = DateTime.Now;
                     this.transport.Open();
                     transportOpened = true;
                     Logger.Info("Appstream transport opened.");
@@ -255,7 +255,7 @@ namespace VirtFsService.Appstream
 
                     Logger.Info($"Submitting Appstream remove application request.");
                     this.client.RemoveApplications(request);
-                    double elapsed = (System.DateTime.Now - start).TotalMilliseconds;
+                    double elapsed = (DateTime.Now - start).TotalMilliseconds;
                     Logger.Info($"Remove application request completed for multiple applications. First app: {appList.First()?.DisplayName}. " +
                                         $"Elapsed milliseconds: {(DateTime.Now - start).TotalMilliseconds}");
                     EventLogEventSource.LogInstance.Log(String.Format(AppstreamConstants.LogEntryFormat,

@@ -45,7 +45,7 @@ namespace VirtFsService.Appstream
             List<Application> appList = new List<Application>();
             foreach (Tuple<string, int> lnkEntry in filteredLnkList)
             {
-                if (!System.IO.File.Exists(lnkEntry.Item1.Replace('\\', System.IO.Path.DirectorySeparatorChar)))
+                if (!File.Exists(lnkEntry.Item1.Replace('\\', Path.DirectorySeparatorChar)))
                 {
                     Logger.Debug($"The path: {lnkEntry.Item1} does not appear to exist, skipping.");
                     continue;
@@ -165,7 +165,7 @@ namespace VirtFsService.Appstream
                     Logger.Info("Appstream operations concluded successfully.");
                 }
             }
-            catch (AppStream.ApplicationCatalogService.Model.AppStreamServerException sse)
+            catch (AppStreamServerException sse)
             {
                 Logger.Error($"Appstream operations failed. Error message: {sse.ErrorMessage}. " +
                              $"Code: {sse.ErrorCode}. Exception: {sse}");
@@ -195,7 +195,7 @@ namespace VirtFsService.Appstream
                     Logger.Info("Appstream operations concluded successfully.");
                 }
             }
-            catch (AppStream.ApplicationCatalogService.Model.AppStreamServerException sse)
+            catch (AppStreamServerException sse)
             {
                 Logger.Error($"Appstream operations failed. Error message: {sse.ErrorMessage}. " +
                              $"Code: {sse.ErrorCode}. Exception: {sse}");
@@ -209,7 +209,7 @@ namespace VirtFsService.Appstream
         /// exceptions go straight to the caller.
         /// </summary>
         public static readonly Polly.Retry.RetryPolicy AppstreamPolicy =
-            Policy.Handle<AppStream.ApplicationCatalogService.Model.AppStreamServerException>()
+            Policy.Handle<AppStreamServerException>()
             .WaitAndRetryForever(
                 retryAttempt => 
                     // slow our role in attempt to resolve transient error
