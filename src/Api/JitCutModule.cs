@@ -296,7 +296,7 @@ namespace VirtFsService.Api
                                                if (_configManager.CurrentConfig.AppstreamMode)
                                                {
                                                    var ms = (DateTime.Now - handleAppstreamTime).TotalMilliseconds;
-                                                   EventLogEventSource.LogInstance.RequestStart(5, "AppVirtualization_Time");
+                                                   EventLogEventSource.LogInstance.RequestStart(5, AppstreamConstants.LogTypes.AppVirtTime);
                                                    EventLogEventSource.LogInstance.Log($@"[Log] [AppVirtualization_Success] [Processed JITCut w/ {jitCutModel.Shortcuts.Count} shortcuts. First one: {jitCutModel.Shortcuts?.FirstOrDefault()?.Target}.]");
                                                    EventLogEventSource.LogInstance.Metric($@"[Metric] [AppVirtualization_Time] [{ms}]");
                                                    EventLogEventSource.LogInstance.RequestStop(5);

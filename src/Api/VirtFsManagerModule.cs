@@ -410,7 +410,7 @@ namespace VirtFsService.Api
 
                                         var lnkFilesWithSessions = lnkFiles.Select(l => new Tuple<string, int>(l, -1)).ToList();
                                     double msElapsed = (DateTime.Now - start).TotalMilliseconds;
-                                    EventLogEventSource.LogInstance.RequestStart(3, "AppVirtualization_Time");
+                                    EventLogEventSource.LogInstance.RequestStart(3, AppstreamConstants.LogTypes.AppVirtTime);
                                     EventLogEventSource.LogInstance.Log($"[Log] [AppVirtualization_Success] [Processed {cd.Paths.Count} CAP files. First one: {cd.Paths?.First()}]");
                                     EventLogEventSource.LogInstance.Metric($"[Metric] [AppVirtualization_Time] [{msElapsed}]");
                                     EventLogEventSource.LogInstance.RequestStop(3);
