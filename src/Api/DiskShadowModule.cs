@@ -81,7 +81,7 @@ namespace VirtFsService.Api
                 var fileSize = spec.RemoteSize;
                 var blockSize = spec.BlockSizeBytes;
 
-                var blockCount = (long)Math.Ceiling((decimal)fileSize / (decimal)blockSize);
+                var blockCount = (long)Math.Ceiling((decimal)fileSize / blockSize);
                 Logger.Debug($"There are a total of: {blockCount} blocks at size: {blockSize} bytes block size.");
 
                 var baseOffsets = new List<string>();
@@ -115,7 +115,7 @@ namespace VirtFsService.Api
                     uncached.Add(Convert.ToInt64(s));
                 }
 
-                var percentCached = blockCount == 0 ? 100 : ((decimal)cachedBlockCount / (decimal)blockCount) * 100;
+                var percentCached = blockCount == 0 ? 100 : ((decimal)cachedBlockCount / blockCount) * 100;
 
                 Logger.Debug($"{percentCached}% of the path: {localPath} is cached. Cached block count: {cachedBlockCount}");
 
