@@ -103,8 +103,8 @@ namespace VirtFsService.Api
                     baseOffsets.RemoveAll(s =>
                     {
                         // This should give us datapoint
-                        var end = (long)Math.Floor(Convert.ToInt64(s) / (decimal)blockSize);
-                        var match = $"{spec.HashKey}{end}{blockSize}";
+                        var blockIndex = (long)Math.Floor(Convert.ToInt64(s) / (decimal)blockSize);
+                        var match = $"{spec.HashKey}{blockIndex}{blockSize}";
                         return key == match;
                     });
                 }
