@@ -379,7 +379,7 @@ namespace VirtFsService.Api
                             }
                             #endregion
 
-                            var callback = new CapProcessor(_regManager, _fsManager, _taskManager, cd.Session, cd.SkipLinks);
+                            var processor = new CapProcessor(_regManager, _fsManager, _taskManager, cd.Session, cd.SkipLinks);
 
                             #region Normal CAP parsing
 
@@ -387,25 +387,25 @@ namespace VirtFsService.Api
                             // come later in the list: each CAP plays on a thread of its own.
                             activations.Add(Task.Run(() =>
                             {
-                                reader.Process(callback, cd.IgnoreDependencies);
+                                reader.Process(processor, cd.IgnoreDependencies);
 
-                                lock (resultList) resultList.AddRange(callback.StartupCommands);
+                                lock (resultList) resultList.AddRange(processor.StartupCommands);
 
-                                _capManager.AddStartupCommands(capPath, callback.StartupCommands);
+                                _capManager.AddStartupCommands(capPath, processor.StartupCommands);
 
-                                _capManager.AddLnkFiles(capPath, callback.LnkEntries.Select((entry, i) => entry.orig_path).ToList());
+                                _capManager.AddLnkFiles(capPath, processor.LnkEntries.Select((entry, i) => entry.orig_path).ToList());
 
                                 _capManager.SetState(capPath, "Activated");
 
                                 if (_configurationManager.CurrentConfig.AppstreamMode)
                                 {
-                                    if (!callback.LnkEntries.Any())
+                                    if (!processor.LnkEntries.Any())
                                     {
                                         Logger.Debug($"There were no LNK files found in CAP: {capPath}. Skipping Appstream processing.");
                                     }
                                     else
                                     {
-                                        var lnkFiles = callback.LnkEntries.Select(x => x.orig_path).ToList();
+                                        var lnkFiles = processor.LnkEntries.Select(x => x.orig_path).ToList();
 
 
                                         var lnkFilesWithSessions = lnkFiles.Select(l => new Tuple<string, int>(l, -1)).ToList();
