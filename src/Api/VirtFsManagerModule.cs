@@ -393,7 +393,7 @@ namespace VirtFsService.Api
 
                                 _capManager.AddStartupCommands(capPath, processor.StartupCommands);
 
-                                _capManager.AddLnkFiles(capPath, processor.LnkEntries.Select((entry, i) => entry.orig_path).ToList());
+                                _capManager.AddLnkFiles(capPath, processor.LnkEntries.Select(entry => entry.orig_path).ToList());
 
                                 _capManager.SetState(capPath, "Activated");
 
