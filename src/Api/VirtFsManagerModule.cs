@@ -775,18 +775,15 @@ namespace VirtFsService.Api
             List<RegistryEntry> capReg;
             List<MapEntry> capMaps;
             var capServices = _regManager.GetServiceEntries();
-            List<PrinterEntry> capPrintersList;
             List<PrinterDriverEntry> capPrinterDrivers;
-            _regManager.GetPrinterEntries(out capPrintersList, out capPrinterDrivers);
+            _regManager.GetPrinterEntries(out capPrinters, out capPrinterDrivers);
 
-            capPrinters = capPrintersList;
-
-            Logger.Debug($"Got {capPrintersList.Count} printer entries and {capPrinterDrivers.Count} printer driver entries.");
+            Logger.Debug($"Got {capPrinters.Count} printer entries and {capPrinterDrivers.Count} printer driver entries.");
 
             container.ExportCapEntries(out capReg, out capMaps);
 
             var writer = new AdvancedCapWriter();
-            _currentCapStream = writer.CreateFromEntries(capReg, capMaps, capServices, capPrintersList, capPrinterDrivers);
+            _currentCapStream = writer.CreateFromEntries(capReg, capMaps, capServices, capPrinters, capPrinterDrivers);
         }
     }
 }
