@@ -191,15 +191,15 @@ namespace VirtFsService.Api
                     // that exact name fills the alternate list.
                     if (value.AlernateValues != null)
                     {
-                        foreach (var alternateValues in value.AlernateValues)
+                        foreach (var alternateValue in value.AlernateValues)
                         {
-                            Logger.Info($"Filling in key: {key.Path} alternate value: {alternateValues.Name} information.");
+                            Logger.Info($"Filling in key: {key.Path} alternate value: {alternateValue.Name} information.");
                             newValue = new ValueInfo();
-                            newValue.CapIndex = alternateValues.CapIndex;
-                            newValue.DataSize = alternateValues.DataSize;
-                            newValue.Kind = alternateValues.Kind;
-                            newValue.Data = alternateValues.Data;
-                            newValue.Name = alternateValues.Name;
+                            newValue.CapIndex = alternateValue.CapIndex;
+                            newValue.DataSize = alternateValue.DataSize;
+                            newValue.Kind = alternateValue.Kind;
+                            newValue.Data = alternateValue.Data;
+                            newValue.Name = alternateValue.Name;
                             // Don't need to check this one, we can't have more than 2 levels. 
                             newValue.AlternateValues = new List<ValueInfo>();
                             toFill.AlternateValues.Add(newValue);
