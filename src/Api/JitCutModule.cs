@@ -220,8 +220,7 @@ namespace VirtFsService.Api
                                            }
                                            else
                                            {
-                                               var jitCutGuid = Guid.NewGuid().ToString();
-                                               jitCutModel.Id = jitCutGuid;
+                                               jitCutModel.Id = Guid.NewGuid().ToString();
                                                jitCutModel.UserSid = sid;
 
                                                var shortcutInfoList = new List<Tuple<string, int>>();
