@@ -322,23 +322,23 @@ namespace VirtFsService.CapSupport
                 capFooter = new CapFooter
                 {
                     MetadataMagic = footerBinReader.ReadUInt64(),
-                    Metadatasize = footerBinReader.ReadInt32(),
+                    MetadataSize = footerBinReader.ReadInt32(),
                     DirectoryOffset = footerBinReader.ReadUInt64(),
                     OperationCount = footerBinReader.ReadUInt64(),
                 };
 
                 Logger.DebugFormat("Footer information: Magic: {0}. MetaSize: {1}. DirOffset: {2}. OpCount: {3}",
-                    capFooter.MetadataMagic.ToString("X"), capFooter.Metadatasize, capFooter.DirectoryOffset, capFooter.OperationCount);
+                    capFooter.MetadataMagic.ToString("X"), capFooter.MetadataSize, capFooter.DirectoryOffset, capFooter.OperationCount);
 
                 // The metadata magic equals the package magic. The size check keeps the seek below
                 // at or after the file start. For example, with a 1,000-byte file and a 200-byte
                 // size, the metadata is read from offset 772 to 971.
-                if (capFooter.MetadataMagic == CapFileStream.CapMagic && capFooter.Metadatasize > 0 &&
-                    capFooter.Metadatasize <= capFileSize - footerSizeBytes.Length)
+                if (capFooter.MetadataMagic == CapFileStream.CapMagic && capFooter.MetadataSize > 0 &&
+                    capFooter.MetadataSize <= capFileSize - footerSizeBytes.Length)
                 {
-                    sourceStream.Seek(capFileSize - (footerSizeBytes.Length + capFooter.Metadatasize), SeekOrigin.Begin);
+                    sourceStream.Seek(capFileSize - (footerSizeBytes.Length + capFooter.MetadataSize), SeekOrigin.Begin);
 
-                    var metadataBytes = new byte[capFooter.Metadatasize];
+                    var metadataBytes = new byte[capFooter.MetadataSize];
                     sourceStream.Read(metadataBytes, 0, metadataBytes.Length);
                     metadata = JsonConvert.DeserializeObject<CapMetadata>(Encoding.Unicode.GetString(metadataBytes));
                 }

@@ -108,11 +108,11 @@ namespace VirtFsService.CapSupport
                 Logger.Debug("Got existing metadata from file (if present): " + (existingMetadata?.Id ?? "No metadata present."));
                 
                 // If metadata magic matches, then there is already metadata in this cap.
-                if (footer.MetadataMagic == CapMagic && footer.Metadatasize > 0)
+                if (footer.MetadataMagic == CapMagic && footer.MetadataSize > 0)
                 {
-                    Logger.Debug($"Replacing existing metadata with new metadata. Existing metadata size: {footer.Metadatasize} bytes.");
+                    Logger.Debug($"Replacing existing metadata with new metadata. Existing metadata size: {footer.MetadataSize} bytes.");
                     // Seek to the beginning of the JSON string.
-                    capFileStream.Seek(-28 - footer.Metadatasize, SeekOrigin.End); // JSON + Footer
+                    capFileStream.Seek(-28 - footer.MetadataSize, SeekOrigin.End); // JSON + Footer
                 }
                 else
                 {
@@ -177,7 +177,7 @@ namespace VirtFsService.CapSupport
         }
 
         /// <summary>
-        /// Metadata is stored as UTF-16 JSON just before the footer; Metadatasize counts bytes, not
+        /// Metadata is stored as UTF-16 JSON just before the footer; MetadataSize counts bytes, not
         /// characters.
         /// </summary>
         protected void WriteFooter(BinaryWriter writer, ulong dirOffset, ulong opCount, CapMetadata metadata)
@@ -188,7 +188,7 @@ namespace VirtFsService.CapSupport
             CapFooter capFooter = new CapFooter()
             {
                 MetadataMagic = CapMagic,
-                Metadatasize = metaBytes.Length,
+                MetadataSize = metaBytes.Length,
                 DirectoryOffset = dirOffset,
                 OperationCount = opCount
             };
@@ -198,9 +198,9 @@ namespace VirtFsService.CapSupport
 
             // Now write the footer.
             writer.Write(capFooter.MetadataMagic);
-            // Metadatasize is written as a 4-byte int, which is why the footer totals 28 bytes and
+            // MetadataSize is written as a 4-byte int, which is why the footer totals 28 bytes and
             // not 32.
-            writer.Write(capFooter.Metadatasize);
+            writer.Write(capFooter.MetadataSize);
             writer.Write(capFooter.DirectoryOffset);
             writer.Write(capFooter.OperationCount);
         }

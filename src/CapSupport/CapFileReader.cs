@@ -607,7 +607,7 @@ namespace VirtFsService.CapSupport
         public struct CapFooter
         {
             public ulong MetadataMagic;
-            public int Metadatasize; // unused
+            public int MetadataSize; // unused
             public ulong DirectoryOffset;
             public ulong OperationCount; // unused
         }

@@ -56,7 +56,7 @@ namespace VirtFsService.CapSupport
     public struct CapFooter
     {
         public ulong MetadataMagic;
-        public int Metadatasize;
+        public int MetadataSize;
         public ulong DirectoryOffset;
         public ulong OperationCount;
     }
