@@ -169,8 +169,8 @@ namespace VirtFsService.CapSupport
             printerEntries = printerEntryList;
 
             // Sort these items in the list in a way that larger keys (specifically Wow6432Nodes) are processed after smaller keys.
-            regEntries.Sort((entry, registryEntry) => entry.key_name_size < registryEntry.key_name_size ? -1 : 
-                entry.key_name_size > registryEntry.key_name_size ? 1 : entry.operation.CompareTo(registryEntry.operation));
+            regEntries.Sort((first, second) => first.key_name_size < second.key_name_size ? -1 : 
+                first.key_name_size > second.key_name_size ? 1 : first.operation.CompareTo(second.operation));
         }
 
         //kitchen sink, processes everything it reads
@@ -434,17 +434,17 @@ namespace VirtFsService.CapSupport
             mapEntry.target_size = binReader.ReadUInt32();
 
             EnsureAvailable(stream, mapEntry.target_size);
-            var mapProcessBytes = new byte[mapEntry.target_size];
-            stream.Read(mapProcessBytes, 0, mapProcessBytes.Length);
-            mapEntry.target_path = mapProcessBytes.StringFromBytes();
+            var pathBytes = new byte[mapEntry.target_size];
+            stream.Read(pathBytes, 0, pathBytes.Length);
+            mapEntry.target_path = pathBytes.StringFromBytes();
             // The size is read through binReader after a raw stream.Read. This relies on
             // BinaryReader reading straight from the stream position for fixed-size numbers.
             mapEntry.orig_path_size = binReader.ReadUInt32();
 
             EnsureAvailable(stream, mapEntry.orig_path_size);
-            mapProcessBytes = new byte[mapEntry.orig_path_size];
-            stream.Read(mapProcessBytes, 0, mapProcessBytes.Length);
-            mapEntry.orig_path = mapProcessBytes.StringFromBytes();
+            pathBytes = new byte[mapEntry.orig_path_size];
+            stream.Read(pathBytes, 0, pathBytes.Length);
+            mapEntry.orig_path = pathBytes.StringFromBytes();
 
             // Roots are taken from the first map entry whose target matches. Later entries reuse
             // them even if their stored root differs.
@@ -566,7 +566,7 @@ namespace VirtFsService.CapSupport
 
             // _sourceMatch may already have been set by a map entry. In that case this does
             // nothing.
-            GetCurrentFileRedirPath();
+            SetSourceMatchFromFilePath();
 
             if (String.IsNullOrEmpty(_sourceMatch))
             {
@@ -667,38 +667,38 @@ namespace VirtFsService.CapSupport
             byteBuffer = binReader.ReadBytes(256);
             printerEntry.port.monitor_name = Encoding.Unicode.GetString(byteBuffer);
 
-            var nullBuffer = printerEntry.port.monitor_name.IndexOf('\0');
+            var nulIndex = printerEntry.port.monitor_name.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.monitor_name = printerEntry.port.monitor_name.Substring(0, nullBuffer);
+                printerEntry.port.monitor_name = printerEntry.port.monitor_name.Substring(0, nulIndex);
             }
 
             byteBuffer = binReader.ReadBytes(256);
             printerEntry.port.monitor_environemnt = Encoding.Unicode.GetString(byteBuffer);
-            nullBuffer = printerEntry.port.monitor_environemnt.IndexOf('\0');
+            nulIndex = printerEntry.port.monitor_environemnt.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.monitor_environemnt = printerEntry.port.monitor_environemnt.Substring(0, nullBuffer);
+                printerEntry.port.monitor_environemnt = printerEntry.port.monitor_environemnt.Substring(0, nulIndex);
             }
 
             byteBuffer = binReader.ReadBytes(256);
             printerEntry.port.monitor_dll = Encoding.Unicode.GetString(byteBuffer);
-            nullBuffer = printerEntry.port.monitor_dll.IndexOf('\0');
+            nulIndex = printerEntry.port.monitor_dll.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.monitor_dll = printerEntry.port.monitor_dll.Substring(0, nullBuffer);
+                printerEntry.port.monitor_dll = printerEntry.port.monitor_dll.Substring(0, nulIndex);
             }
 
             byteBuffer = binReader.ReadBytes(256);
             printerEntry.port.description = Encoding.Unicode.GetString(byteBuffer);
-            nullBuffer = printerEntry.port.description.IndexOf('\0');
+            nulIndex = printerEntry.port.description.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.description = printerEntry.port.description.Substring(0, nullBuffer);
+                printerEntry.port.description = printerEntry.port.description.Substring(0, nulIndex);
             }
 
             printerEntry.port.port_type = binReader.ReadUInt32();
@@ -756,7 +756,7 @@ namespace VirtFsService.CapSupport
                 printerEntry.dev_mode.dmDisplayFrequency = binReader.ReadInt32();
             }
 
-            GetCurrentFileRedirPath();
+            SetSourceMatchFromFilePath();
 
             if (String.IsNullOrEmpty(_sourceMatch))
             {
@@ -922,7 +922,7 @@ namespace VirtFsService.CapSupport
         /// Sets _sourceMatch from the package's own path only when no root is known yet. It never
         /// sets _targetMatch.
         /// </summary>
-        private void GetCurrentFileRedirPath()
+        private void SetSourceMatchFromFilePath()
         {
             if (String.IsNullOrEmpty(_sourceMatch))
             {
