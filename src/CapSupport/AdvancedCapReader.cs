@@ -657,14 +657,14 @@ namespace VirtFsService.CapSupport
 
             Logger.Debug("(PrinterEntry) Reading printer port information.");
 
-            var byteBuffer = binReader.ReadBytes(256);
+            var byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
 
             printerEntry.port.port_name = Encoding.Unicode.GetString(byteBuffer);
             // port_name drops only trailing NULs. The other port fields below are cut at the first
             // NUL, so any text after an inner NUL is dropped.
             printerEntry.port.port_name = printerEntry.port.port_name.TrimEnd(new[] { '\0' });
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.monitor_name = Encoding.Unicode.GetString(byteBuffer);
 
             var nulIndex = printerEntry.port.monitor_name.IndexOf('\0');
@@ -674,7 +674,7 @@ namespace VirtFsService.CapSupport
                 printerEntry.port.monitor_name = printerEntry.port.monitor_name.Substring(0, nulIndex);
             }
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.monitor_environemnt = Encoding.Unicode.GetString(byteBuffer);
             nulIndex = printerEntry.port.monitor_environemnt.IndexOf('\0');
 
@@ -683,7 +683,7 @@ namespace VirtFsService.CapSupport
                 printerEntry.port.monitor_environemnt = printerEntry.port.monitor_environemnt.Substring(0, nulIndex);
             }
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.monitor_dll = Encoding.Unicode.GetString(byteBuffer);
             nulIndex = printerEntry.port.monitor_dll.IndexOf('\0');
 
@@ -692,7 +692,7 @@ namespace VirtFsService.CapSupport
                 printerEntry.port.monitor_dll = printerEntry.port.monitor_dll.Substring(0, nulIndex);
             }
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.description = Encoding.Unicode.GetString(byteBuffer);
             nulIndex = printerEntry.port.description.IndexOf('\0');
 
@@ -797,9 +797,10 @@ namespace VirtFsService.CapSupport
             var binReader = new BinaryReader(stream, Encoding.Unicode);
             regEntry.operation = binReader.ReadUInt32();
 
-            // An operation above 4 returns a placeholder entry marked "ERROR" with operation 0.
-            // The rest of the entry is skipped by its DataSize, so the next header is read after it.
-            if (regEntry.operation > 4)
+            // An operation above SetKeySecurity (4) returns a placeholder entry marked "ERROR" with
+            // operation 0. The rest of the entry is skipped by its DataSize, so the next header is
+            // read after it.
+            if (regEntry.operation > (uint) CapFileStream.RegOperationKind.SetKeySecurity)
             {
                 stream.Seek((long) header.DataSize - sizeof(uint), SeekOrigin.Current);
                 return new RegistryEntry

@@ -394,11 +394,11 @@ namespace VirtFsService.CapSupport
 
                 // Each port string is padded to a fixed 256 bytes, so the port block has a
                 // constant size.
-                writer.Write(printerEntry.port.port_name.GetBytesFixed(256));
-                writer.Write(printerEntry.port.monitor_name.GetBytesFixed(256));
-                writer.Write(printerEntry.port.monitor_environemnt.GetBytesFixed(256));
-                writer.Write(printerEntry.port.monitor_dll.GetBytesFixed(256));
-                writer.Write(printerEntry.port.description.GetBytesFixed(256));
+                writer.Write(printerEntry.port.port_name.GetBytesFixed(PrinterBufferSize));
+                writer.Write(printerEntry.port.monitor_name.GetBytesFixed(PrinterBufferSize));
+                writer.Write(printerEntry.port.monitor_environemnt.GetBytesFixed(PrinterBufferSize));
+                writer.Write(printerEntry.port.monitor_dll.GetBytesFixed(PrinterBufferSize));
+                writer.Write(printerEntry.port.description.GetBytesFixed(PrinterBufferSize));
                 writer.Write(printerEntry.port.port_type);
 
                 // The ACL and DEVMODE blocks are present only when their flag is exactly 1, so the
