@@ -382,9 +382,9 @@ namespace VirtFsService.CapSupport
             {
                 // Rejects a block that claims more bytes than remain, before allocating its
                 // buffer.
-                EnsureAvailable(inputStream, (ulong) blockHead.CompressedSize);
+                EnsureAvailable(inputStream, blockHead.CompressedSize);
 
-                var compressedBuffer = new byte[(int) blockHead.CompressedSize];
+                var compressedBuffer = new byte[blockHead.CompressedSize];
                 
                 inputStream.Read(compressedBuffer, 0, compressedBuffer.Length);
 
@@ -587,13 +587,10 @@ namespace VirtFsService.CapSupport
 
             foreach (var dependent in dependentFiles)
             {
-                var fixedDependent = VirtualFsEntry.GetRedirectPath(_sourceMatch, dependent);
-                fixedDependents.Add(fixedDependent);
+                fixedDependents.Add(VirtualFsEntry.GetRedirectPath(_sourceMatch, dependent));
             }
 
-            var depStr = VirtualRegManager.StringArrayToMultiString(fixedDependents);
-
-            printerDriverEntry.dependent_files = depStr;
+            printerDriverEntry.dependent_files = VirtualRegManager.StringArrayToMultiString(fixedDependents);
 
             // The sizes follow the rewritten strings: AdvancedCapWriter writes an entry by them (a
             // capture exports the printer drivers it installed).
@@ -904,7 +901,7 @@ namespace VirtFsService.CapSupport
         protected string GetString(Stream stream, uint stringSize)
         {
             EnsureAvailable(stream, stringSize);
-            var buffer = new byte[(int)stringSize];
+            var buffer = new byte[stringSize];
             stream.Read(buffer, 0, buffer.Length);
             return buffer.StringFromBytes();
         }
