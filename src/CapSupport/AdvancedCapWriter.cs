@@ -262,9 +262,8 @@ namespace VirtFsService.CapSupport
             if (printerDriverEntries == null)
                 return;
 
-            foreach (var entry in printerDriverEntries)
+            foreach (var printerDriverEntry in printerDriverEntries)
             {
-                var printerDriverEntry = entry;
                 Logger.Debug("Writing entry for printer driver: " + printerDriverEntry.name);
 
                 var driverEntryHeader = new EntryHeader
@@ -328,9 +327,8 @@ namespace VirtFsService.CapSupport
             if (printerEntries == null)
                 return;
 
-            foreach (var entry in printerEntries)
+            foreach (var printerEntry in printerEntries)
             {
-                var printerEntry = entry;
                 Logger.Debug("Writing entry for printer: " + printerEntry.printer_name + ".");
 
                 var printerEntryHeader = new EntryHeader
