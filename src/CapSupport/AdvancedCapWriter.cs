@@ -43,19 +43,19 @@ namespace VirtFsService.CapSupport
             WriteMapEntries(capWriter, mapEntries, allEntryHeaders);
 
             // Sort all registry entries by key name size / operation
-            regEntries?.Sort((entry, registryEntry) => {
+            regEntries?.Sort((first, second) => {
                 // Shorter key names come first, so a parent key is written before its subkeys;
                 // equal lengths are then ordered by operation.
-                if (entry.key_name_size < registryEntry.key_name_size)
+                if (first.key_name_size < second.key_name_size)
                     return -1;
 
-                if (entry.key_name_size > registryEntry.key_name_size)
+                if (first.key_name_size > second.key_name_size)
                     return 1;
 
-                if (entry.operation < registryEntry.operation)
+                if (first.operation < second.operation)
                     return -1;
 
-                if (entry.operation > registryEntry.operation)
+                if (first.operation > second.operation)
                     return 1;
 
                 // Equal operations return 0, so List.Sort (an unstable sort) may leave such entries
@@ -417,13 +417,13 @@ namespace VirtFsService.CapSupport
 
                     // The device name is written as a fixed 64-byte buffer; a longer encoded name
                     // makes Array.Copy throw.
-                    var dll_buffer = new byte[64];
+                    var deviceNameBuffer = new byte[64];
                     var deviceName = printerEntry.dev_mode.dmDeviceName.GetBytes();
 
-                    Array.Copy(deviceName, dll_buffer, deviceName.Length);
+                    Array.Copy(deviceName, deviceNameBuffer, deviceName.Length);
                     Logger.Debug("(Printer) Wrote name portion of dev mode name information for printer: " + printerEntry.printer_name + ".");
 
-                    writer.Write(dll_buffer);
+                    writer.Write(deviceNameBuffer);
                     writer.Write(printerEntry.dev_mode.dmSpecVersion);
                     writer.Write(printerEntry.dev_mode.dmDriverVersion);
                     writer.Write(printerEntry.dev_mode.dmSize);
@@ -473,10 +473,10 @@ namespace VirtFsService.CapSupport
             if (regs == null)
                 return;
 
-            foreach (var x in regs)
+            foreach (var regEntry in regs)
             {
                 Logger.Debug(
-                    $"Registry entry: {x.key_name}. Data size: {x.data_size}. Data kind: {x.data_type}. Data: {x.data?.Length}. Value name: {x.value_name}");
+                    $"Registry entry: {regEntry.key_name}. Data size: {regEntry.data_size}. Data kind: {regEntry.data_type}. Data: {regEntry.data?.Length}. Value name: {regEntry.value_name}");
 
                 // DataSize is four uints, the two name sizes, the data size, and one ulong for the
                 // data-size field itself.
@@ -484,7 +484,7 @@ namespace VirtFsService.CapSupport
                 {
                     EntryType = (uint) CapFileStream.EntryKind.Registry,
                     DataSize =
-                        (ulong) (4*Marshal.SizeOf(typeof (uint))) + x.key_name_size + x.value_name_size + x.data_size +
+                        (ulong) (4*Marshal.SizeOf(typeof (uint))) + regEntry.key_name_size + regEntry.value_name_size + regEntry.data_size +
                         (ulong)Marshal.SizeOf(typeof(ulong)),
                     Offset = (ulong) writer.BaseStream.Position
                 };
@@ -495,25 +495,25 @@ namespace VirtFsService.CapSupport
                 writer.Write(regHeader.Offset);
 
                 headers.Add(regHeader);
-                writer.Write(x.operation);
-                writer.Write(x.data_type);
-                writer.Write(x.key_name_size);
-                writer.Write(x.value_name_size);
+                writer.Write(regEntry.operation);
+                writer.Write(regEntry.data_type);
+                writer.Write(regEntry.key_name_size);
+                writer.Write(regEntry.value_name_size);
 
                 // The value name is written only when its size is non-zero, but the key name is
                 // always written.
-                if (x.value_name_size > 0)
-                    writer.Write(Encoding.Unicode.GetBytes(x.value_name));
+                if (regEntry.value_name_size > 0)
+                    writer.Write(Encoding.Unicode.GetBytes(regEntry.value_name));
 
-                writer.Write(Encoding.Unicode.GetBytes(x.key_name));
-                writer.Write(x.data_size);
+                writer.Write(Encoding.Unicode.GetBytes(regEntry.key_name));
+                writer.Write(regEntry.data_size);
 
                 // The data bytes are written only when data is non-null and data_size is greater
                 // than 0, so a null payload writes the size but no bytes.
-                if (x.data != null)
+                if (regEntry.data != null)
                 {
-                    if (x.data_size > 0)
-                        writer.Write(x.data);
+                    if (regEntry.data_size > 0)
+                        writer.Write(regEntry.data);
                 }
             }
         }
