@@ -188,7 +188,7 @@ namespace VirtFsService.CapSupport
                     {
                         Path = me.orig_path,
                         TargetPath = me.target_path,
-                        Directory = me.kind == 1
+                        Directory = me.kind == (uint)CapFileStream.MapKind.Directory
                     };
 
                     _fsManager.AddEntry(entry);
@@ -435,7 +435,8 @@ namespace VirtFsService.CapSupport
                         AddLnkEntry(me);
                         skipAdd = true;
                     }
-                    else if (me.kind == 1 && me.orig_path.StartsWith(_fsManager.StartMenuDir, StringComparison.OrdinalIgnoreCase))
+                    else if (me.kind == (uint)CapFileStream.MapKind.Directory &&
+                             me.orig_path.StartsWith(_fsManager.StartMenuDir, StringComparison.OrdinalIgnoreCase))
                     {
                         Logger.Debug("Located directory entry in start menu: " + me.orig_path);
                         AddLnkEntry(me);
@@ -466,7 +467,7 @@ namespace VirtFsService.CapSupport
                     {
                         Path = me.orig_path,
                         TargetPath = me.target_path,
-                        Directory = me.kind == 1,
+                        Directory = me.kind == (uint)CapFileStream.MapKind.Directory,
                         AltRedirectMode = _altFileHandling
                     };
 
@@ -510,7 +511,7 @@ namespace VirtFsService.CapSupport
 
                         // A type-1 (string) DisplayName under an Uninstall key gets " (FlexApp)"
                         // appended. A null value_name (the key's default value) is not DisplayName.
-                        if (re.data_type == 1 &&
+                        if (re.data_type == (uint)CapFileStream.RegKind.String &&
                             string.Equals(re.value_name, "DisplayName", StringComparison.OrdinalIgnoreCase) &&
                             re.key_name.ToLower().Contains("windows\\currentversion\\uninstall"))
                         {
@@ -530,7 +531,7 @@ namespace VirtFsService.CapSupport
 
                         // Fix up user profile paths dynamically
                         if(re.data != null && re.data.Length > 0 &&
-                            re.data_type == 1 && re.key_name.StartsWith("hkcu",StringComparison.OrdinalIgnoreCase))
+                            re.data_type == (uint)CapFileStream.RegKind.String && re.key_name.StartsWith("hkcu",StringComparison.OrdinalIgnoreCase))
                         {
                             var currentData = re.data.StringFromBytes();
 
