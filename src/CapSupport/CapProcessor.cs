@@ -505,8 +505,8 @@ namespace VirtFsService.CapSupport
                     // CapProcessor, not just within this one.
                     lock (_regLock)
                     {
-                        // This is the same object as re, not a copy. The rewrites below change the
-                        // queued entry itself.
+                        // A copy of re (RegistryEntry is a struct, and the foreach variable cannot be
+                        // assigned). The rewrites below change this copy, which is what gets added.
                         var replacementRegEntry = re;
 
                         // A type-1 (string) DisplayName under an Uninstall key gets " (FlexApp)"
