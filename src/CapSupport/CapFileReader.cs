@@ -115,8 +115,8 @@ namespace VirtFsService.CapSupport
         public void GetEntriesByType(out List<CapFileStream.RegistryEntry> regEntries,
             out List<CapFileStream.MapEntry> mapEntries)
         {
-            var mapEntriesBackup = new List<CapFileStream.MapEntry>();
-            var regEntriesBackup = new List<CapFileStream.RegistryEntry>();
+            var mapEntryList = new List<CapFileStream.MapEntry>();
+            var regEntryList = new List<CapFileStream.RegistryEntry>();
             foreach (var stream in CapFiles)
             {
                 // GetDirectory moves the stream position, so the per-entry Seek below is required
@@ -133,21 +133,21 @@ namespace VirtFsService.CapSupport
                         case (uint)CapFileStream.EntryKind.Registry:
                             {
                                 var regEntry = GetRegistryEntry(stream, entryHeader);
-                                regEntriesBackup.Add(regEntry);
+                                regEntryList.Add(regEntry);
                                 break;
                             }
                         case (uint)CapFileStream.EntryKind.Map:
                             {
                                 var mapEntry = GetMapEntry(stream, entryHeader);
-                                mapEntriesBackup.Add(mapEntry);
+                                mapEntryList.Add(mapEntry);
                                 break;
                             }
                     }
                 }
                 
             }
-            mapEntries = mapEntriesBackup;
-            regEntries = regEntriesBackup;
+            mapEntries = mapEntryList;
+            regEntries = regEntryList;
         }
 
         /// <summary>
