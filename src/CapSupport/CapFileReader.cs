@@ -161,10 +161,8 @@ namespace VirtFsService.CapSupport
             foreach (var stream in CapFiles)
             {
                 var directory = stream.GetDirectory();
-                int count = 0;
                 foreach (var entryHeader in directory)
                 {
-                    count++;
                     var capEntry = new CapEntry();
                     // A value outside EntryKind prints as its number, for example "9".
                     capEntry.EntryType = ((CapFileStream.EntryKind)entryHeader.EntryType).ToString();
