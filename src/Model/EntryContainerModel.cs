@@ -47,7 +47,7 @@ namespace VirtFsService.Model
         {
             foreach (var f in FsEntries)
             {
-                var capEntry = new MapEntry
+                var mapEntry = new MapEntry
                 {
                     orig_path = f.Path,
 
@@ -58,9 +58,9 @@ namespace VirtFsService.Model
                 };
                 // Computed after the initializer so it measures the orig_path value that was
                 // actually assigned.
-                capEntry.orig_path_size = (uint)Encoding.Unicode.GetByteCount(capEntry.orig_path);
+                mapEntry.orig_path_size = (uint)Encoding.Unicode.GetByteCount(mapEntry.orig_path);
 
-                mapEntries.Add(capEntry);
+                mapEntries.Add(mapEntry);
             }
 
         }
