@@ -53,7 +53,7 @@ namespace VirtFsService.Model
 
                     target_path = f.TargetPath,
                     target_size = (uint)Encoding.Unicode.GetByteCount(f.TargetPath),
-                    link_kind = (int)CapFileStream.LinkKind.FileLog,
+                    link_kind = (uint)CapFileStream.LinkKind.FileLog,
                     kind = (uint)(f.Directory ? CapFileStream.MapKind.Directory : CapFileStream.MapKind.File)
                 };
                 // Computed after the initializer so it measures the orig_path value that was
@@ -206,9 +206,7 @@ namespace VirtFsService.Model
             {
                 // Dispatches by reflection on the exact runtime type, so it only works for types
                 // that have a BitConverter.GetBytes overload.
-                var bytes = typeof(BitConverter).GetMethod("GetBytes", new[] { obj.GetType() }).Invoke(null, new[] { obj }) as byte[];
-
-                return bytes;
+                return typeof(BitConverter).GetMethod("GetBytes", new[] { obj.GetType() }).Invoke(null, new[] { obj }) as byte[];
             }
 
             return Encoding.Unicode.GetBytes(obj.ToString());
