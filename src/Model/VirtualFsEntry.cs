@@ -139,13 +139,13 @@ namespace VirtFsService.Model
             {
                 var masks = new List<string>();
 
-                var normalPath = RuleSourceMask;
-                var shortPath = RuleSourceMaskShort;
+                var normalMask = RuleSourceMask;
+                var shortMask = RuleSourceMaskShort;
 
-                masks.Add(normalPath);
-                if (!string.IsNullOrEmpty(ShortPath) && !shortPath.Equals(RuleSourceMask, StringComparison.OrdinalIgnoreCase))
+                masks.Add(normalMask);
+                if (!string.IsNullOrEmpty(ShortPath) && !shortMask.Equals(RuleSourceMask, StringComparison.OrdinalIgnoreCase))
                 {
-                    masks.Add(shortPath);
+                    masks.Add(shortMask);
                 }
 
                 return masks;
