@@ -71,7 +71,7 @@ namespace VirtFsService.VirtualReg {
         public static extern void GetUserSidForSession(Int32 sessionId,
             [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, uint bufferLengthChars);
         [DllImport("VirtRegModule.dll", CharSet = CharSet.Unicode)]
-        public static extern UInt64 InstallPrinterDriver([In] String infPath, [In] String driverName, [In] String environMent);
+        public static extern UInt64 InstallPrinterDriver([In] String infPath, [In] String driverName, [In] String environment);
         [DllImport("VirtRegModule.dll", CharSet = CharSet.Unicode)]
         public static extern uint InstallSxsManifest([In][MarshalAs(UnmanagedType.LPWStr)]string manifestPath);
 
