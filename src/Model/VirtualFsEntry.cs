@@ -293,8 +293,7 @@ namespace VirtFsService.Model
             CreationTime = System.DateTime.Now;
             LastAccessTime = System.DateTime.Now;
             ModifiedTime = System.DateTime.Now;
-            // 128 is the FILE_ATTRIBUTE_NORMAL value.
-            FileAttributes = 128; // default normal
+            FileAttributes = (uint)System.IO.FileAttributes.Normal;
             AlternateViews = new ConcurrentBag<VirtualFsEntry>();
         }
 
@@ -303,7 +302,7 @@ namespace VirtFsService.Model
             CreationTime = System.DateTime.Now;
             LastAccessTime = System.DateTime.Now;
             ModifiedTime = System.DateTime.Now;
-            FileAttributes = 128; // default normal
+            FileAttributes = (uint)System.IO.FileAttributes.Normal;
             AlternateViews = new ConcurrentBag<VirtualFsEntry>();
             AddAllowedSession(allowedSession);
         }
