@@ -310,9 +310,9 @@ namespace VirtFsService.CapSupport
             {
                 // 28 bytes = UInt64 magic (8) + Int32 metadata size (4) + UInt64 directory offset
                 // (8) + UInt64 operation count (8). The fields are read in that order.
-                var footerSizeBytes = new byte[28];
+                const int footerSize = 28;
 
-                sourceStream.Seek(capFileSize - footerSizeBytes.Length, SeekOrigin.Begin);
+                sourceStream.Seek(capFileSize - footerSize, SeekOrigin.Begin);
 
                 var footerBinReader = new BinaryReader(sourceStream, Encoding.Unicode);
 
@@ -334,9 +334,9 @@ namespace VirtFsService.CapSupport
                 // at or after the file start. For example, with a 1,000-byte file and a 200-byte
                 // size, the metadata is read from offset 772 to 971.
                 if (capFooter.MetadataMagic == CapFileStream.CapMagic && capFooter.MetadataSize > 0 &&
-                    capFooter.MetadataSize <= capFileSize - footerSizeBytes.Length)
+                    capFooter.MetadataSize <= capFileSize - footerSize)
                 {
-                    sourceStream.Seek(capFileSize - (footerSizeBytes.Length + capFooter.MetadataSize), SeekOrigin.Begin);
+                    sourceStream.Seek(capFileSize - (footerSize + capFooter.MetadataSize), SeekOrigin.Begin);
 
                     var metadataBytes = new byte[capFooter.MetadataSize];
                     sourceStream.Read(metadataBytes, 0, metadataBytes.Length);
