@@ -169,8 +169,8 @@ namespace VirtFsService.CapSupport
             printerEntries = printerEntryList;
 
             // Sort these items in the list in a way that larger keys (specifically Wow6432Nodes) are processed after smaller keys.
-            regEntries.Sort((entry, registryEntry) => entry.key_name_size < registryEntry.key_name_size ? -1 : 
-                entry.key_name_size > registryEntry.key_name_size ? 1 : entry.operation.CompareTo(registryEntry.operation));
+            regEntries.Sort((first, second) => first.key_name_size < second.key_name_size ? -1 : 
+                first.key_name_size > second.key_name_size ? 1 : first.operation.CompareTo(second.operation));
         }
 
         //kitchen sink, processes everything it reads
@@ -310,9 +310,9 @@ namespace VirtFsService.CapSupport
             {
                 // 28 bytes = UInt64 magic (8) + Int32 metadata size (4) + UInt64 directory offset
                 // (8) + UInt64 operation count (8). The fields are read in that order.
-                var footerSizeBytes = new byte[28];
+                const int footerSize = 28;
 
-                sourceStream.Seek(capFileSize - footerSizeBytes.Length, SeekOrigin.Begin);
+                sourceStream.Seek(capFileSize - footerSize, SeekOrigin.Begin);
 
                 var footerBinReader = new BinaryReader(sourceStream, Encoding.Unicode);
 
@@ -322,23 +322,23 @@ namespace VirtFsService.CapSupport
                 capFooter = new CapFooter
                 {
                     MetadataMagic = footerBinReader.ReadUInt64(),
-                    Metadatasize = footerBinReader.ReadInt32(),
+                    MetadataSize = footerBinReader.ReadInt32(),
                     DirectoryOffset = footerBinReader.ReadUInt64(),
                     OperationCount = footerBinReader.ReadUInt64(),
                 };
 
                 Logger.DebugFormat("Footer information: Magic: {0}. MetaSize: {1}. DirOffset: {2}. OpCount: {3}",
-                    capFooter.MetadataMagic.ToString("X"), capFooter.Metadatasize, capFooter.DirectoryOffset, capFooter.OperationCount);
+                    capFooter.MetadataMagic.ToString("X"), capFooter.MetadataSize, capFooter.DirectoryOffset, capFooter.OperationCount);
 
                 // The metadata magic equals the package magic. The size check keeps the seek below
                 // at or after the file start. For example, with a 1,000-byte file and a 200-byte
                 // size, the metadata is read from offset 772 to 971.
-                if (capFooter.MetadataMagic == CapFileStream.CapMagic && capFooter.Metadatasize > 0 &&
-                    capFooter.Metadatasize <= capFileSize - footerSizeBytes.Length)
+                if (capFooter.MetadataMagic == CapFileStream.CapMagic && capFooter.MetadataSize > 0 &&
+                    capFooter.MetadataSize <= capFileSize - footerSize)
                 {
-                    sourceStream.Seek(capFileSize - (footerSizeBytes.Length + capFooter.Metadatasize), SeekOrigin.Begin);
+                    sourceStream.Seek(capFileSize - (footerSize + capFooter.MetadataSize), SeekOrigin.Begin);
 
-                    var metadataBytes = new byte[capFooter.Metadatasize];
+                    var metadataBytes = new byte[capFooter.MetadataSize];
                     sourceStream.Read(metadataBytes, 0, metadataBytes.Length);
                     metadata = JsonConvert.DeserializeObject<CapMetadata>(Encoding.Unicode.GetString(metadataBytes));
                 }
@@ -382,9 +382,9 @@ namespace VirtFsService.CapSupport
             {
                 // Rejects a block that claims more bytes than remain, before allocating its
                 // buffer.
-                EnsureAvailable(inputStream, (ulong) blockHead.CompressedSize);
+                EnsureAvailable(inputStream, blockHead.CompressedSize);
 
-                var compressedBuffer = new byte[(int) blockHead.CompressedSize];
+                var compressedBuffer = new byte[blockHead.CompressedSize];
                 
                 inputStream.Read(compressedBuffer, 0, compressedBuffer.Length);
 
@@ -434,17 +434,17 @@ namespace VirtFsService.CapSupport
             mapEntry.target_size = binReader.ReadUInt32();
 
             EnsureAvailable(stream, mapEntry.target_size);
-            var mapProcessBytes = new byte[mapEntry.target_size];
-            stream.Read(mapProcessBytes, 0, mapProcessBytes.Length);
-            mapEntry.target_path = mapProcessBytes.StringFromBytes();
+            var pathBytes = new byte[mapEntry.target_size];
+            stream.Read(pathBytes, 0, pathBytes.Length);
+            mapEntry.target_path = pathBytes.StringFromBytes();
             // The size is read through binReader after a raw stream.Read. This relies on
             // BinaryReader reading straight from the stream position for fixed-size numbers.
             mapEntry.orig_path_size = binReader.ReadUInt32();
 
             EnsureAvailable(stream, mapEntry.orig_path_size);
-            mapProcessBytes = new byte[mapEntry.orig_path_size];
-            stream.Read(mapProcessBytes, 0, mapProcessBytes.Length);
-            mapEntry.orig_path = mapProcessBytes.StringFromBytes();
+            pathBytes = new byte[mapEntry.orig_path_size];
+            stream.Read(pathBytes, 0, pathBytes.Length);
+            mapEntry.orig_path = pathBytes.StringFromBytes();
 
             // Roots are taken from the first map entry whose target matches. Later entries reuse
             // them even if their stored root differs.
@@ -566,7 +566,7 @@ namespace VirtFsService.CapSupport
 
             // _sourceMatch may already have been set by a map entry. In that case this does
             // nothing.
-            GetCurrentFileRedirPath();
+            SetSourceMatchFromFilePath();
 
             if (String.IsNullOrEmpty(_sourceMatch))
             {
@@ -587,13 +587,10 @@ namespace VirtFsService.CapSupport
 
             foreach (var dependent in dependentFiles)
             {
-                var fixedDependent = VirtualFsEntry.GetRedirectPath(_sourceMatch, dependent);
-                fixedDependents.Add(fixedDependent);
+                fixedDependents.Add(VirtualFsEntry.GetRedirectPath(_sourceMatch, dependent));
             }
 
-            var depStr = VirtualRegManager.StringArrayToMultiString(fixedDependents);
-
-            printerDriverEntry.dependent_files = depStr;
+            printerDriverEntry.dependent_files = VirtualRegManager.StringArrayToMultiString(fixedDependents);
 
             // The sizes follow the rewritten strings: AdvancedCapWriter writes an entry by them (a
             // capture exports the printer drivers it installed).
@@ -657,48 +654,48 @@ namespace VirtFsService.CapSupport
 
             Logger.Debug("(PrinterEntry) Reading printer port information.");
 
-            var byteBuffer = binReader.ReadBytes(256);
+            var byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
 
             printerEntry.port.port_name = Encoding.Unicode.GetString(byteBuffer);
             // port_name drops only trailing NULs. The other port fields below are cut at the first
             // NUL, so any text after an inner NUL is dropped.
             printerEntry.port.port_name = printerEntry.port.port_name.TrimEnd(new[] { '\0' });
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.monitor_name = Encoding.Unicode.GetString(byteBuffer);
 
-            var nullBuffer = printerEntry.port.monitor_name.IndexOf('\0');
+            var nulIndex = printerEntry.port.monitor_name.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.monitor_name = printerEntry.port.monitor_name.Substring(0, nullBuffer);
+                printerEntry.port.monitor_name = printerEntry.port.monitor_name.Substring(0, nulIndex);
             }
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.monitor_environemnt = Encoding.Unicode.GetString(byteBuffer);
-            nullBuffer = printerEntry.port.monitor_environemnt.IndexOf('\0');
+            nulIndex = printerEntry.port.monitor_environemnt.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.monitor_environemnt = printerEntry.port.monitor_environemnt.Substring(0, nullBuffer);
+                printerEntry.port.monitor_environemnt = printerEntry.port.monitor_environemnt.Substring(0, nulIndex);
             }
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.monitor_dll = Encoding.Unicode.GetString(byteBuffer);
-            nullBuffer = printerEntry.port.monitor_dll.IndexOf('\0');
+            nulIndex = printerEntry.port.monitor_dll.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.monitor_dll = printerEntry.port.monitor_dll.Substring(0, nullBuffer);
+                printerEntry.port.monitor_dll = printerEntry.port.monitor_dll.Substring(0, nulIndex);
             }
 
-            byteBuffer = binReader.ReadBytes(256);
+            byteBuffer = binReader.ReadBytes(AdvancedCapWriter.PrinterBufferSize);
             printerEntry.port.description = Encoding.Unicode.GetString(byteBuffer);
-            nullBuffer = printerEntry.port.description.IndexOf('\0');
+            nulIndex = printerEntry.port.description.IndexOf('\0');
 
-            if (nullBuffer != -1)
+            if (nulIndex != -1)
             {
-                printerEntry.port.description = printerEntry.port.description.Substring(0, nullBuffer);
+                printerEntry.port.description = printerEntry.port.description.Substring(0, nulIndex);
             }
 
             printerEntry.port.port_type = binReader.ReadUInt32();
@@ -756,7 +753,7 @@ namespace VirtFsService.CapSupport
                 printerEntry.dev_mode.dmDisplayFrequency = binReader.ReadInt32();
             }
 
-            GetCurrentFileRedirPath();
+            SetSourceMatchFromFilePath();
 
             if (String.IsNullOrEmpty(_sourceMatch))
             {
@@ -797,9 +794,10 @@ namespace VirtFsService.CapSupport
             var binReader = new BinaryReader(stream, Encoding.Unicode);
             regEntry.operation = binReader.ReadUInt32();
 
-            // An operation above 4 returns a placeholder entry marked "ERROR" with operation 0.
-            // The rest of the entry is skipped by its DataSize, so the next header is read after it.
-            if (regEntry.operation > 4)
+            // An operation above SetKeySecurity (4) returns a placeholder entry marked "ERROR" with
+            // operation 0. The rest of the entry is skipped by its DataSize, so the next header is
+            // read after it.
+            if (regEntry.operation > (uint) CapFileStream.RegOperationKind.SetKeySecurity)
             {
                 stream.Seek((long) header.DataSize - sizeof(uint), SeekOrigin.Current);
                 return new RegistryEntry
@@ -903,7 +901,7 @@ namespace VirtFsService.CapSupport
         protected string GetString(Stream stream, uint stringSize)
         {
             EnsureAvailable(stream, stringSize);
-            var buffer = new byte[(int)stringSize];
+            var buffer = new byte[stringSize];
             stream.Read(buffer, 0, buffer.Length);
             return buffer.StringFromBytes();
         }
@@ -922,7 +920,7 @@ namespace VirtFsService.CapSupport
         /// Sets _sourceMatch from the package's own path only when no root is known yet. It never
         /// sets _targetMatch.
         /// </summary>
-        private void GetCurrentFileRedirPath()
+        private void SetSourceMatchFromFilePath()
         {
             if (String.IsNullOrEmpty(_sourceMatch))
             {

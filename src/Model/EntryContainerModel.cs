@@ -47,20 +47,20 @@ namespace VirtFsService.Model
         {
             foreach (var f in FsEntries)
             {
-                var capEntry = new MapEntry
+                var mapEntry = new MapEntry
                 {
                     orig_path = f.Path,
 
                     target_path = f.TargetPath,
                     target_size = (uint)Encoding.Unicode.GetByteCount(f.TargetPath),
-                    link_kind = (int)CapFileStream.LinkKind.FileLog,
+                    link_kind = (uint)CapFileStream.LinkKind.FileLog,
                     kind = (uint)(f.Directory ? CapFileStream.MapKind.Directory : CapFileStream.MapKind.File)
                 };
                 // Computed after the initializer so it measures the orig_path value that was
                 // actually assigned.
-                capEntry.orig_path_size = (uint)Encoding.Unicode.GetByteCount(capEntry.orig_path);
+                mapEntry.orig_path_size = (uint)Encoding.Unicode.GetByteCount(mapEntry.orig_path);
 
-                mapEntries.Add(capEntry);
+                mapEntries.Add(mapEntry);
             }
 
         }
@@ -206,9 +206,7 @@ namespace VirtFsService.Model
             {
                 // Dispatches by reflection on the exact runtime type, so it only works for types
                 // that have a BitConverter.GetBytes overload.
-                var bytes = typeof(BitConverter).GetMethod("GetBytes", new[] { obj.GetType() }).Invoke(null, new[] { obj }) as byte[];
-
-                return bytes;
+                return typeof(BitConverter).GetMethod("GetBytes", new[] { obj.GetType() }).Invoke(null, new[] { obj }) as byte[];
             }
 
             return Encoding.Unicode.GetBytes(obj.ToString());

@@ -139,13 +139,13 @@ namespace VirtFsService.Model
             {
                 var masks = new List<string>();
 
-                var normalPath = RuleSourceMask;
-                var shortPath = RuleSourceMaskShort;
+                var normalMask = RuleSourceMask;
+                var shortMask = RuleSourceMaskShort;
 
-                masks.Add(normalPath);
-                if (!string.IsNullOrEmpty(ShortPath) && !shortPath.Equals(RuleSourceMask, StringComparison.OrdinalIgnoreCase))
+                masks.Add(normalMask);
+                if (!string.IsNullOrEmpty(ShortPath) && !shortMask.Equals(RuleSourceMask, StringComparison.OrdinalIgnoreCase))
                 {
-                    masks.Add(shortPath);
+                    masks.Add(shortMask);
                 }
 
                 return masks;
@@ -293,8 +293,7 @@ namespace VirtFsService.Model
             CreationTime = System.DateTime.Now;
             LastAccessTime = System.DateTime.Now;
             ModifiedTime = System.DateTime.Now;
-            // 128 is the FILE_ATTRIBUTE_NORMAL value.
-            FileAttributes = 128; // default normal
+            FileAttributes = (uint)System.IO.FileAttributes.Normal;
             AlternateViews = new ConcurrentBag<VirtualFsEntry>();
         }
 
@@ -303,7 +302,7 @@ namespace VirtFsService.Model
             CreationTime = System.DateTime.Now;
             LastAccessTime = System.DateTime.Now;
             ModifiedTime = System.DateTime.Now;
-            FileAttributes = 128; // default normal
+            FileAttributes = (uint)System.IO.FileAttributes.Normal;
             AlternateViews = new ConcurrentBag<VirtualFsEntry>();
             AddAllowedSession(allowedSession);
         }
