@@ -1,5 +1,5 @@
 // Stand-in for the CERTENROLLLib COM types (Windows certificate enrollment) that src/Crypto/
-// CertMgr.cs names to make a self-signed server certificate. No job of the service reaches them
+// CertMgr.cs names to make a self-signed server certificate. Nothing in the service reaches them
 // (nothing calls the certificate setup, and the API is served over http), so these are only the
 // types and members CertMgr.cs names, in the plainest form that compiles: no key or certificate
 // is made, and the two calls that would hand one back throw.

@@ -1,4 +1,4 @@
-/* Stand-in for the Windows API functions the service calls on its job paths: kernel32 (console
+/* Stand-in for the Windows API functions the service calls: kernel32 (console
  * mode, sessions, LocalFree, CloseHandle), winspool.drv (printers, drivers, ports, monitors, print
  * processors), wtsapi32 (sessions, user token), advapi32 (service control manager, token SID),
  * kernel32 version, path, volume and process image names, gdi32 AddFontResource and shell32
