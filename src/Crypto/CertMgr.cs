@@ -160,7 +160,7 @@ namespace VirtFsService.Crypto
             int port = Convert.ToInt32(matches[0].Groups[1].Value);
 
             returnCode = HttpInitialize(version, HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
-            if (returnCode == (uint)0)
+            if (returnCode == NOERROR)
             {
                 HTTP_SERVICE_CONFIG_SSL_QUERY inputConfigInfoQuery = new HTTP_SERVICE_CONFIG_SSL_QUERY();
                 inputConfigInfoQuery.QueryDesc = HTTP_SERVICE_CONFIG_QUERY_TYPE.HttpServiceConfigQueryExact;
@@ -173,7 +173,7 @@ namespace VirtFsService.Crypto
                 // A zero-length first query only asks for the required size;
                 // ERROR_INSUFFICIENT_BUFFER then carries that size in pOutputLen for the second
                 // call.
-                IntPtr pOutput = Marshal.AllocCoTaskMem((Int32)0);
+                IntPtr pOutput = Marshal.AllocCoTaskMem(0);
                 Int32 pOutputLen = 0;
                 returnCode = HttpQueryServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo,
                                                                                             inputConfigInfoPtr, Marshal.SizeOf(inputConfigInfoQuery),
@@ -207,7 +207,7 @@ namespace VirtFsService.Crypto
         protected void AssignCertificateForUse(byte[] hash)
         {
             var returnCode = HttpInitialize(new HTTPAPI_VERSION(1, 0), HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
-            if (NOERROR == (int)returnCode)
+            if (NOERROR == returnCode)
             {
                 HTTP_SERVICE_CONFIG_SSL_SET inputConfigInfo = new HTTP_SERVICE_CONFIG_SSL_SET();
                 HTTP_SERVICE_CONFIG_SSL_KEY inputConfigInfoKey = new HTTP_SERVICE_CONFIG_SSL_KEY();
@@ -237,7 +237,7 @@ namespace VirtFsService.Crypto
                 // A fresh AppId on each call; the API needs a non-empty AppId but this code does
                 // not reuse one.
                 inputConfigInfoParam.AppId = Guid.NewGuid();
-                inputConfigInfoParam.DefaultCertCheckMode = (uint)0;
+                inputConfigInfoParam.DefaultCertCheckMode = 0;
                 inputConfigInfoParam.DefaultFlags = HTTP_SERVICE_CONFIG_SSL_FLAG_NEGOTIATE_CLIENT_CERT;
                 inputConfigInfoParam.DefaultRevocationFreshnessTime = 0;
                 inputConfigInfoParam.DefaultRevocationUrlRetrievalTimeout = 0;
@@ -254,11 +254,11 @@ namespace VirtFsService.Crypto
                                                                                             Marshal.SizeOf(inputConfigInfo), IntPtr.Zero);
                 // An existing binding on the same address and port cannot be overwritten, so it is
                 // deleted and the set call is repeated once.
-                if (ERROR_ALREADY_EXISTS == (int)returnCode)
+                if (ERROR_ALREADY_EXISTS == returnCode)
                 {
 
                     returnCode = HttpDeleteServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, inputConfigInfoPtr, Marshal.SizeOf(inputConfigInfo), IntPtr.Zero);
-                    if (NOERROR == (int)returnCode)
+                    if (NOERROR == returnCode)
                     {
                         returnCode = HttpSetServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, inputConfigInfoPtr, Marshal.SizeOf(inputConfigInfo), IntPtr.Zero);
                     }
@@ -269,7 +269,7 @@ namespace VirtFsService.Crypto
             }
 
             // Also reached when HttpInitialize failed, so its error code is raised as well.
-            if (NOERROR != (int)returnCode)
+            if (NOERROR != returnCode)
             {
                 throw new Win32Exception(Convert.ToInt32(returnCode));
             }
