@@ -128,9 +128,9 @@ namespace VirtFsService.Crypto
         {
             // The private key goes to a persisted machine key container, so the bound machine
             // certificate keeps a usable key.
-            var newCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes, certImportPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
-            System.Security.Cryptography.X509Certificates.X509Store certStore = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
-            certStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.MaxAllowed);
+            var newCertificate = new X509Certificate2(certBytes, certImportPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            certStore.Open(OpenFlags.MaxAllowed);
             certStore.Add(newCertificate);
             byte[] certificateHash = newCertificate.GetCertHash();
             AssignCertificateForUse(certificateHash);
@@ -138,7 +138,7 @@ namespace VirtFsService.Crypto
 
         protected void InstallLocalCertificate(string outDir, string certFile)
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate2 x509cert = new System.Security.Cryptography.X509Certificates.X509Certificate2();
+            X509Certificate2 x509cert = new X509Certificate2();
             x509cert.Import(certFile);
             byte[] certificateHash = x509cert.GetCertHash();
             AssignCertificateForUse(certificateHash);
@@ -288,8 +288,8 @@ namespace VirtFsService.Crypto
             var assignedCertInfo = GetCertificateAssigned(out currentCertificateAssignmentInfoPtr);
             string strDNSName = Util.MachineResolver.GetHostFqdn();
             var fullyQualifiedName = "CN=" + strDNSName;
-            System.Security.Cryptography.X509Certificates.X509Store certStore = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
-            certStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.MaxAllowed);
+            X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            certStore.Open(OpenFlags.MaxAllowed);
             // A non-zero pointer means a binding exists; its hash is read before the buffer is
             // freed, since pSslHash points into that buffer.
             if (currentCertificateAssignmentInfoPtr != IntPtr.Zero)
