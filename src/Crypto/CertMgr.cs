@@ -233,7 +233,7 @@ namespace VirtFsService.Crypto
                 }
                 inputConfigInfoKey.pIpPort = pinnedSocketBytes.AddrOfPinnedObject();
 
-                GCHandle pinnedArray = GCHandle.Alloc(hash, GCHandleType.Pinned);
+                GCHandle pinnedHash = GCHandle.Alloc(hash, GCHandleType.Pinned);
                 // A fresh AppId on each call; the API needs a non-empty AppId but this code does
                 // not reuse one.
                 inputConfigInfoParam.AppId = Guid.NewGuid();
@@ -242,7 +242,7 @@ namespace VirtFsService.Crypto
                 inputConfigInfoParam.DefaultRevocationFreshnessTime = 0;
                 inputConfigInfoParam.DefaultRevocationUrlRetrievalTimeout = 0;
                 inputConfigInfoParam.pSslCertStoreName = StoreName.My.ToString();
-                inputConfigInfoParam.pSslHash = pinnedArray.AddrOfPinnedObject();
+                inputConfigInfoParam.pSslHash = pinnedHash.AddrOfPinnedObject();
                 inputConfigInfoParam.SslHashLength = hash.Length;
                 inputConfigInfo.ParamDesc = inputConfigInfoParam;
                 inputConfigInfo.KeyDesc = inputConfigInfoKey;
@@ -393,14 +393,14 @@ namespace VirtFsService.Crypto
         private GCHandle CreateSockaddrStructure(IPEndPoint ipEndPoint)
         {
             SocketAddress socketAddress = ipEndPoint.Serialize();
-            byte[] myBytes = new byte[socketAddress.Size];
-            GCHandle pinnedArray = GCHandle.Alloc(myBytes, GCHandleType.Pinned);
+            byte[] socketBytes = new byte[socketAddress.Size];
+            GCHandle pinnedSocketBytes = GCHandle.Alloc(socketBytes, GCHandleType.Pinned);
             for (int i = 0; i < socketAddress.Size; i++)
             {
-                myBytes[i] = socketAddress[i];
+                socketBytes[i] = socketAddress[i];
             }
 
-            return pinnedArray;
+            return pinnedSocketBytes;
         }
 
         /// <summary>
@@ -427,15 +427,15 @@ namespace VirtFsService.Crypto
                     throw new ArgumentOutOfRangeException("pSockaddrStructure", "Unknown address family");
             }
 
-            byte[] socketAddress = new byte[addressLength];
-            Marshal.Copy(pSockaddrStructure, socketAddress, 0, addressLength);
-            SocketAddress sockaddress = new SocketAddress(AddressFamily.Unknown, addressLength);
+            byte[] socketBytes = new byte[addressLength];
+            Marshal.Copy(pSockaddrStructure, socketBytes, 0, addressLength);
+            SocketAddress socketAddress = new SocketAddress(AddressFamily.Unknown, addressLength);
             for (int i = 0; i < addressLength; i++)
             {
-                sockaddress[i] = socketAddress[i];
+                socketAddress[i] = socketBytes[i];
             }
 
-            return (IPEndPoint)endpoint.Create(sockaddress);
+            return (IPEndPoint)endpoint.Create(socketAddress);
         }
 
         /// <summary>
