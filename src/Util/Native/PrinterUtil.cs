@@ -735,8 +735,7 @@ namespace VirtFsService.Util.Native
                 // info as a raw pointer.
                 driverInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf(driverInfo));
                 Marshal.StructureToPtr(driverInfo, driverInfoPointer, false);
-                // 0x18 is APD_COPY_NEW_FILES (0x08) combined with APD_COPY_FROM_DIRECTORY (0x10).
-                if (!AddPrinterDriverEx(IntPtr.Zero, 6, driverInfoPointer, 0x00000018))
+                if (!AddPrinterDriverEx(IntPtr.Zero, 6, driverInfoPointer, APD_COPY_NEW_FILES | APD_COPY_FROM_DIRECTORY))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
