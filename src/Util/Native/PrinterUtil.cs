@@ -780,7 +780,7 @@ namespace VirtFsService.Util.Native
         /// <param name="portName"></param>
         public static int AddLocalPort(string portName, string monitorName)
         {
-            PRINTER_DEFAULTS pd = new PRINTER_DEFAULTS
+            PRINTER_DEFAULTS printerDefaults = new PRINTER_DEFAULTS
             {
                 pDatatype = IntPtr.Zero,
                 pDevMode = IntPtr.Zero,
@@ -803,9 +803,9 @@ namespace VirtFsService.Util.Native
 
             // Opening ",XcvMonitor <name>" gives a handle on the port monitor itself rather than
             // on a printer, and XcvData needs that kind of handle.
-            string monitorXport = ",XcvMonitor " + monitorName;
-            Logger.Debug("Getting monitor handle for: " + monitorXport);
-            if (!OpenPrinter(monitorXport, out IntPtr handle, ref pd))
+            string xcvMonitorName = ",XcvMonitor " + monitorName;
+            Logger.Debug("Getting monitor handle for: " + xcvMonitorName);
+            if (!OpenPrinter(xcvMonitorName, out IntPtr handle, ref printerDefaults))
             {
                 return Marshal.GetLastWin32Error();
             }
@@ -814,7 +814,7 @@ namespace VirtFsService.Util.Native
             // The status starts at 13 so that, if XcvData never writes it, the caller gets a
             // non-zero result rather than a false success; zero is only returned when the monitor
             // reports it.
-            uint xx, returnVal = 13;
+            uint outputNeeded, returnVal = 13;
             if (!netPort)
             {
                 // The local monitor's AddPort takes the port name as a null-terminated UTF-16
@@ -829,7 +829,7 @@ namespace VirtFsService.Util.Native
                 // filled to bufLen with nothing left over.
                 Marshal.Copy(portName.ToCharArray(), 0, buf, portName.Length);
                 Logger.Debug("Issuing add port call.");
-                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out xx, out returnVal);
+                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out outputNeeded, out returnVal);
                 Logger.Debug("Port addition call result: " + returnVal + ".");
                 // The Xcv handle is closed only after XcvData has returned, because the call runs
                 // through that handle.
@@ -864,7 +864,7 @@ namespace VirtFsService.Util.Native
                 // fDeleteOld is true, so StructureToPtr first frees whatever the marshaler thinks
                 // sits in the fresh AllocHGlobal block before writing the new data.
                 Marshal.StructureToPtr(portData, buf, true);
-                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out xx, out returnVal);
+                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out outputNeeded, out returnVal);
                 Logger.Debug("Network port add result: " + returnVal + ".");
                 ClosePrinter(handle);
                 Marshal.FreeHGlobal(buf);
