@@ -857,9 +857,8 @@ namespace VirtFsService.Util.Native
                 // The monitor reads cbSize from inside the structure, so it must hold the
                 // marshaled size; it is set after the struct is built because SizeOf needs the
                 // finished layout.
-                uint fSize = (uint)Marshal.SizeOf(portData);
-                portData.cbSize = fSize;
-                uint bufLen = fSize;
+                uint bufLen = (uint)Marshal.SizeOf(portData);
+                portData.cbSize = bufLen;
                 IntPtr buf = Marshal.AllocHGlobal((int)bufLen);
                 // fDeleteOld is true, so StructureToPtr first frees whatever the marshaler thinks
                 // sits in the fresh AllocHGlobal block before writing the new data.
