@@ -402,7 +402,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<PRINTER_INFO_2> EnumPrinters(PrinterEnumFlags Flags, out IntPtr bufferAddress)
         {
-            List<PRINTER_INFO_2> _printers = new List<PRINTER_INFO_2>();
+            List<PRINTER_INFO_2> printers = new List<PRINTER_INFO_2>();
             bufferAddress = IntPtr.Zero;
             UInt32 cbNeeded = 0;
             UInt32 cReturned = 0;
@@ -435,11 +435,11 @@ namespace VirtFsService.Util.Native
                     for (int i = 0; i < cReturned; i++)
                     {
                         PRINTER_INFO_2 result = (PRINTER_INFO_2)Marshal.PtrToStructure(new System.IntPtr(printerDetailOffset), typePRINTER_INFO_2);
-                        _printers.Add(result);
+                        printers.Add(result);
                         printerDetailOffset += structSize;
                     }
 
-                    return _printers;
+                    return printers;
                 }
 
                 lastError = Marshal.GetLastWin32Error();
@@ -456,7 +456,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<PRINTPROCESSOR_INFO_1> EnumPrintProcessors()
         {
-            List<PRINTPROCESSOR_INFO_1> _processors = new List<PRINTPROCESSOR_INFO_1>();
+            List<PRINTPROCESSOR_INFO_1> processors = new List<PRINTPROCESSOR_INFO_1>();
             UInt32 cbNeeded = 0;
             UInt32 cReturned = 0;
             // Empty strings are passed for the server and the environment. Success on the sizing
@@ -477,7 +477,7 @@ namespace VirtFsService.Util.Native
                     for (int i = 0; i < cReturned; i++)
                     {
                         PRINTPROCESSOR_INFO_1 result = (PRINTPROCESSOR_INFO_1)Marshal.PtrToStructure(new System.IntPtr(printerDetailOffset), typePRINTPROCESSOR_INFO_1);
-                        _processors.Add(result);
+                        processors.Add(result);
                         printerDetailOffset += structSize;
                     }
                 }
@@ -490,7 +490,7 @@ namespace VirtFsService.Util.Native
             {
                 throw new Win32Exception(lastError);
             }
-            return _processors;
+            return processors;
         }
 
         /// <summary>
@@ -499,7 +499,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<MONITOR_INFO_2> GetMonitors()
         {
-            List<MONITOR_INFO_2> _monitors = new List<MONITOR_INFO_2>();
+            List<MONITOR_INFO_2> monitors = new List<MONITOR_INFO_2>();
             uint needed = 0, returned = 0;
 
             // A sizing call that succeeds with no buffer is treated as unexpected and raises an
@@ -517,7 +517,7 @@ namespace VirtFsService.Util.Native
                     IntPtr offset = buffer;
                     for (int i = 0; i < (int)returned; i++)
                     {
-                        _monitors.Add((MONITOR_INFO_2)Marshal.PtrToStructure(offset, typeof(MONITOR_INFO_2)));
+                        monitors.Add((MONITOR_INFO_2)Marshal.PtrToStructure(offset, typeof(MONITOR_INFO_2)));
                         offset = (IntPtr)((Int64)offset + Marshal.SizeOf(typeof(MONITOR_INFO_2)));
                     }
 
@@ -525,7 +525,7 @@ namespace VirtFsService.Util.Native
                     // point, so the returned list does not depend on the freed buffer.
                     Marshal.FreeHGlobal(buffer);
 
-                    return _monitors;
+                    return monitors;
                 }
 
                 int error = Marshal.GetLastWin32Error();
@@ -542,7 +542,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<PORT_INFO_2> GetPorts()
         {
-            List<PORT_INFO_2> _ports = new List<PORT_INFO_2>();
+            List<PORT_INFO_2> ports = new List<PORT_INFO_2>();
             uint needed = 0, returned = 0;
             if (EnumPorts(null, 2, IntPtr.Zero, 0, ref needed, ref returned))
             {
@@ -560,13 +560,13 @@ namespace VirtFsService.Util.Native
                 for (int i = 0; i < (int)returned; i++)
                 {
                     PORT_INFO_2 portInfo = (PORT_INFO_2)Marshal.PtrToStructure(offset, typeof(PORT_INFO_2));
-                    _ports.Add(portInfo);
+                    ports.Add(portInfo);
                     offset = (IntPtr)((Int64)offset + Marshal.SizeOf(typeof(PORT_INFO_2)));
                 }
 
                 Marshal.FreeHGlobal(buffer);
 
-                return _ports;
+                return ports;
             }
 
             error = Marshal.GetLastWin32Error();
@@ -577,7 +577,7 @@ namespace VirtFsService.Util.Native
         public static List<DRIVER_INFO_8> GetDrivers(out IntPtr bufferAddress)
         {
             bufferAddress = IntPtr.Zero;
-            List<DRIVER_INFO_8> _printerDrivers = new List<DRIVER_INFO_8>();
+            List<DRIVER_INFO_8> printerDrivers = new List<DRIVER_INFO_8>();
             uint needed = 0, returned = 0;
             if (EnumPrinterDrivers(null, null, 8, IntPtr.Zero, 0, ref needed, ref returned))
             {
@@ -597,7 +597,7 @@ namespace VirtFsService.Util.Native
                 for (int i = 0; i < returned; i++)
                 {
                     DRIVER_INFO_8 printerDriverInfo = (DRIVER_INFO_8)Marshal.PtrToStructure(new System.IntPtr(printerDriverOffset), typePRINTER_DRIVER_INFO_8);
-                    _printerDrivers.Add(printerDriverInfo);
+                    printerDrivers.Add(printerDriverInfo);
                     printerDriverOffset += structSize;
                 }
 
@@ -605,7 +605,7 @@ namespace VirtFsService.Util.Native
                 // after reading the drivers, because the list holds data that pointed into it.
                 bufferAddress = buffer;
 
-                return _printerDrivers;
+                return printerDrivers;
             }
 
             error = Marshal.GetLastWin32Error();
