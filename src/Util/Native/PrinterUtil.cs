@@ -86,8 +86,8 @@ namespace VirtFsService.Util.Native
 
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool EnumPrinterDrivers(string pName, string pEnvironment, UInt32 level,
-                                                   IntPtr pDriverInfo, UInt32 cdBuf,
-                                                   ref UInt32 pcbNeeded, ref UInt32 pcRetruned);
+                                                   IntPtr pDriverInfo, UInt32 cbBuf,
+                                                   ref UInt32 pcbNeeded, ref UInt32 pcReturned);
 
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool AddMonitor(IntPtr pName, UInt32 Level, ref MONITOR_INFO_2 pMonitors);
@@ -590,13 +590,13 @@ namespace VirtFsService.Util.Native
             if (EnumPrinterDrivers(null, null, 8, buffer, needed, ref needed, ref returned))
             {
                 Int64 printerDriverOffset = buffer.ToInt64();
-                Type typePRINTER_DRIVER_INFO_8 = typeof(DRIVER_INFO_8);
-                long structSize = Marshal.SizeOf(typePRINTER_DRIVER_INFO_8);
+                Type typeDRIVER_INFO_8 = typeof(DRIVER_INFO_8);
+                long structSize = Marshal.SizeOf(typeDRIVER_INFO_8);
                 // Level 8 is requested for both calls, so the record stride has to be the
                 // DRIVER_INFO_8 size.
                 for (int i = 0; i < returned; i++)
                 {
-                    DRIVER_INFO_8 printerDriverInfo = (DRIVER_INFO_8)Marshal.PtrToStructure(new System.IntPtr(printerDriverOffset), typePRINTER_DRIVER_INFO_8);
+                    DRIVER_INFO_8 printerDriverInfo = (DRIVER_INFO_8)Marshal.PtrToStructure(new System.IntPtr(printerDriverOffset), typeDRIVER_INFO_8);
                     printerDrivers.Add(printerDriverInfo);
                     printerDriverOffset += structSize;
                 }
