@@ -171,19 +171,19 @@ namespace VirtFsService.Util.Native
         public LSAPolicy( LSA_AccessPolicy access )
         {
             string system = null;
-            var names = new LSAPolicy.LSA_OBJECT_ATTRIBUTES();
+            var objectAttributes = new LSAPolicy.LSA_OBJECT_ATTRIBUTES();
 
             // All attribute fields stay zero, as LsaOpenPolicy expects.
-            names.Length = 0;
-            names.RootDirectory = IntPtr.Zero;
-            names.Attributes = 0;
-            names.SecurityDescriptor = IntPtr.Zero;
-            names.SecurityQualityOfService = IntPtr.Zero;
+            objectAttributes.Length = 0;
+            objectAttributes.RootDirectory = IntPtr.Zero;
+            objectAttributes.Attributes = 0;
+            objectAttributes.SecurityDescriptor = IntPtr.Zero;
+            objectAttributes.SecurityQualityOfService = IntPtr.Zero;
 
 
             // The NTSTATUS result is converted to a Win32 code so Win32Exception can give a
             // readable message. 0 means success.
-            var res = LsaNtStatusToWinError( LsaOpenPolicy( ref system, ref names, ( int ) access, out policy ) );
+            var res = LsaNtStatusToWinError( LsaOpenPolicy( ref system, ref objectAttributes, ( int ) access, out policy ) );
             if ( res != 0 )
                 throw new Win32Exception( ( int ) res, "OpenPolicy failed: " );
         }
