@@ -262,7 +262,7 @@ namespace VirtFsService.Util.Native
 
                 // The raw result is an NTSTATUS. It is converted before being wrapped.
                 if ( result != 0 )
-                    throw new Win32Exception( (int) LsaNtStatusToWinError( (uint) result ) );
+                    throw new Win32Exception( (int) LsaNtStatusToWinError( result ) );
             }
             finally
             {
