@@ -67,9 +67,9 @@ namespace VirtFsService.Util.Native
             if (executable.Contains(" ")) executable = "\"" + executable + "\"";
             for (int i = 1; i < split.Length; i++)
             {
-                string temp = split[i];
-                if (temp.Contains(" ")) temp = "\"" + temp + "\"";
-                arguments += temp + " ";
+                string part = split[i];
+                if (part.Contains(" ")) part = "\"" + part + "\"";
+                arguments += part + " ";
             }
             // Drops the separator after the last part, so [a.exe, -x, my file] gives the arguments
             // -x "my file".
