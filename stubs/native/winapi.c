@@ -24,7 +24,7 @@
 
 typedef uint16_t wch;
 enum {
-    E_INVALID_HANDLE = 6, E_PARAM = 87, E_MORE = 122, E_LEVEL = 124, E_EXISTS = 183,
+    E_INVALID_HANDLE = 6, E_PARAM = 87, E_INSUFFICIENT_BUFFER = 122, E_LEVEL = 124, E_EXISTS = 183,
     E_NO_TOKEN = 1008, E_BAD_CONTROL = 1052, E_SVC_RUNNING = 1056, E_SVC_DISABLED = 1058,
     E_NO_SVC = 1060, E_SVC_NOT_ACTIVE = 1062, E_SVC_DELETED = 1072, E_SVC_EXISTS = 1073,
     E_UNKNOWN_PORT = 1796, E_UNKNOWN_DRIVER = 1797, E_UNKNOWN_PROCESSOR = 1798,
@@ -183,7 +183,7 @@ static int tenum(tbl *t, size_t stride, const char *env, uint8_t *buf, uint32_t 
             if (t->offs[k] < stride && STR(t->v[i], t->offs[k])) need += strlen(STR(t->v[i], t->offs[k])) + 1;
     }
     *needed = (uint32_t)need; *ret = 0;
-    if (need > cb || (need && !buf)) return E_MORE;
+    if (need > cb || (need && !buf)) return E_INSUFFICIENT_BUFFER;
     pos = n * stride; n = 0;
     for (int i = 0; i < t->n; i++) {
         if (!tmatch(t, i, env)) continue;
@@ -403,7 +403,7 @@ int32_t GetPrintProcessorDirectory(void *server, const char *env, int32_t level,
     if (!spool_dir("prtprocs", env, dir, sizeof dir)) return done(E_BAD_ENV);
     int32_t n = (int32_t)strlen(dir) + 1;
     if (needed) *needed = n;
-    if (!out || cb < n) return done(E_MORE);
+    if (!out || cb < n) return done(E_INSUFFICIENT_BUFFER);
     memcpy(out, dir, n);
     return done(0);
 }
@@ -416,7 +416,7 @@ int32_t GetPrinterDriverDirectory(void *server, const wch *env16, int32_t level,
     if (!ok) return done(E_BAD_ENV);
     int32_t n = (int32_t)(to16(dir, NULL) + 1) * 2;
     if (needed) *needed = n;
-    if (!out || cb < n) return done(E_MORE);
+    if (!out || cb < n) return done(E_INSUFFICIENT_BUFFER);
     to16(dir, out);
     return done(0);
 }
@@ -534,7 +534,7 @@ int32_t QueryFullProcessImageName(void *h, uint32_t flags, char *out, uint32_t *
     size_t c = getcwd(cwd, sizeof cwd) ? strlen(cwd) : 0;
     if (c > 1 && !strncmp(exe, cwd, c) && exe[c] == '/') p += c + 1;
     for (char *q = p; *q; q++) if (*q == '/') *q = '\\';
-    if (strlen(p) + 1 > *size) { errno = E_MORE; return 0; }
+    if (strlen(p) + 1 > *size) { errno = E_INSUFFICIENT_BUFFER; return 0; }
     strcpy(out, p); *size = (uint32_t)strlen(p);
     errno = 0; return 1;
 }
@@ -547,7 +547,7 @@ int32_t GetVolumeNameForVolumeMountPointW(const wch *mount, wch *out, uint32_t c
     free(p);
     if (!ok) { errno = 2; return 0; }
     snprintf(name, sizeof name, "\\\\?\\Volume{%08lx-0000-0000-0000-000000000000}\\", (unsigned long)st.st_dev);
-    if (to16(name, NULL) + 1 > cch) { errno = E_MORE; return 0; }
+    if (to16(name, NULL) + 1 > cch) { errno = E_INSUFFICIENT_BUFFER; return 0; }
     to16(name, out);
     return 1;
 }
@@ -561,7 +561,7 @@ int32_t GetTokenInformation(void *h, int32_t cls, void *buf, uint32_t len, uint3
     uint32_t need = cls == 1 ? 16 + 28 : cls == 12 ? 4 : 0;
     if (!need) return done(E_PARAM);
     if (ret) *ret = need;
-    if (!buf || len < need) return done(E_MORE);
+    if (!buf || len < need) return done(E_INSUFFICIENT_BUFFER);
     if (cls == 12) { *(uint32_t *)buf = 1; return done(0); }
     uint8_t *sid = (uint8_t *)buf + 16;
     uint32_t sub[5] = { 21, 1000, 1000, 1000, (uint32_t)getuid() };
