@@ -1,8 +1,3 @@
-using System.Security.Principal;
-using VirtFsService.Configuration;
-using VirtFsService.Util.Native;
-using static VirtFsService.Util.Native.NativeMethods;
-
 namespace VirtFsService.Util.Native
 {
     /// <summary>
