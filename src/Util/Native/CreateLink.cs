@@ -42,9 +42,9 @@ namespace VirtFsService.Util.Native
             
             // A path with no directory part gives an empty string (a root gives null, replaced by
             // an empty string); then no directory is created.
-            string linkPath =  Path.GetDirectoryName(lnkFile)??"";
-            if (linkPath.Length > 0 && !Directory.Exists(linkPath))
-              Directory.CreateDirectory(linkPath);
+            string linkDirectory =  Path.GetDirectoryName(lnkFile)??"";
+            if (linkDirectory.Length > 0 && !Directory.Exists(linkDirectory))
+              Directory.CreateDirectory(linkDirectory);
 
             
             // The shell's COM object; the same class as the one registered under its class id.
