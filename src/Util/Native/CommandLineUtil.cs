@@ -18,7 +18,7 @@ namespace VirtFsService.Util.Native
         private static extern IntPtr CommandLineToArgvW(
             [MarshalAs(UnmanagedType.LPWStr)] string lpCmdLine, out int pNumArgs);
         /// <summary>
-        /// Transform combined comand line into array
+        /// Transform combined command line into array
         /// </summary>
         private static string[] SplitArgs(string unsplitArgumentLine)
         {
@@ -48,12 +48,12 @@ namespace VirtFsService.Util.Native
             }
             finally
             {
-                // Free memory obtained by CommandLineToArgW.
+                // Free memory obtained by CommandLineToArgvW.
                 _ = LocalFree(ptrToSplitArgs);
             }
         }
         /// <summary>
-        /// Converts combined comand line into executable and arguments
+        /// Converts combined command line into executable and arguments
         /// </summary>
         public static void GetCommandParts(string commandLine, out string executable, out string arguments)
         {
