@@ -128,9 +128,9 @@ namespace VirtFsService.Crypto
         {
             // The private key goes to a persisted machine key container, so the bound machine
             // certificate keeps a usable key.
-            var newCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(certBytes, certImportPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
-            System.Security.Cryptography.X509Certificates.X509Store certStore = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
-            certStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.MaxAllowed);
+            var newCertificate = new X509Certificate2(certBytes, certImportPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            certStore.Open(OpenFlags.MaxAllowed);
             certStore.Add(newCertificate);
             byte[] certificateHash = newCertificate.GetCertHash();
             AssignCertificateForUse(certificateHash);
@@ -138,7 +138,7 @@ namespace VirtFsService.Crypto
 
         protected void InstallLocalCertificate(string outDir, string certFile)
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate2 x509cert = new System.Security.Cryptography.X509Certificates.X509Certificate2();
+            X509Certificate2 x509cert = new X509Certificate2();
             x509cert.Import(certFile);
             byte[] certificateHash = x509cert.GetCertHash();
             AssignCertificateForUse(certificateHash);
@@ -160,7 +160,7 @@ namespace VirtFsService.Crypto
             int port = Convert.ToInt32(matches[0].Groups[1].Value);
 
             returnCode = HttpInitialize(version, HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
-            if (returnCode == (uint)0)
+            if (returnCode == NOERROR)
             {
                 HTTP_SERVICE_CONFIG_SSL_QUERY inputConfigInfoQuery = new HTTP_SERVICE_CONFIG_SSL_QUERY();
                 inputConfigInfoQuery.QueryDesc = HTTP_SERVICE_CONFIG_QUERY_TYPE.HttpServiceConfigQueryExact;
@@ -173,7 +173,7 @@ namespace VirtFsService.Crypto
                 // A zero-length first query only asks for the required size;
                 // ERROR_INSUFFICIENT_BUFFER then carries that size in pOutputLen for the second
                 // call.
-                IntPtr pOutput = Marshal.AllocCoTaskMem((Int32)0);
+                IntPtr pOutput = Marshal.AllocCoTaskMem(0);
                 Int32 pOutputLen = 0;
                 returnCode = HttpQueryServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo,
                                                                                             inputConfigInfoPtr, Marshal.SizeOf(inputConfigInfoQuery),
@@ -207,7 +207,7 @@ namespace VirtFsService.Crypto
         protected void AssignCertificateForUse(byte[] hash)
         {
             var returnCode = HttpInitialize(new HTTPAPI_VERSION(1, 0), HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
-            if (NOERROR == (int)returnCode)
+            if (NOERROR == returnCode)
             {
                 HTTP_SERVICE_CONFIG_SSL_SET inputConfigInfo = new HTTP_SERVICE_CONFIG_SSL_SET();
                 HTTP_SERVICE_CONFIG_SSL_KEY inputConfigInfoKey = new HTTP_SERVICE_CONFIG_SSL_KEY();
@@ -233,16 +233,16 @@ namespace VirtFsService.Crypto
                 }
                 inputConfigInfoKey.pIpPort = pinnedSocketBytes.AddrOfPinnedObject();
 
-                GCHandle pinnedArray = GCHandle.Alloc(hash, GCHandleType.Pinned);
+                GCHandle pinnedHash = GCHandle.Alloc(hash, GCHandleType.Pinned);
                 // A fresh AppId on each call; the API needs a non-empty AppId but this code does
                 // not reuse one.
                 inputConfigInfoParam.AppId = Guid.NewGuid();
-                inputConfigInfoParam.DefaultCertCheckMode = (uint)0;
+                inputConfigInfoParam.DefaultCertCheckMode = 0;
                 inputConfigInfoParam.DefaultFlags = HTTP_SERVICE_CONFIG_SSL_FLAG_NEGOTIATE_CLIENT_CERT;
                 inputConfigInfoParam.DefaultRevocationFreshnessTime = 0;
                 inputConfigInfoParam.DefaultRevocationUrlRetrievalTimeout = 0;
                 inputConfigInfoParam.pSslCertStoreName = StoreName.My.ToString();
-                inputConfigInfoParam.pSslHash = pinnedArray.AddrOfPinnedObject();
+                inputConfigInfoParam.pSslHash = pinnedHash.AddrOfPinnedObject();
                 inputConfigInfoParam.SslHashLength = hash.Length;
                 inputConfigInfo.ParamDesc = inputConfigInfoParam;
                 inputConfigInfo.KeyDesc = inputConfigInfoKey;
@@ -254,11 +254,11 @@ namespace VirtFsService.Crypto
                                                                                             Marshal.SizeOf(inputConfigInfo), IntPtr.Zero);
                 // An existing binding on the same address and port cannot be overwritten, so it is
                 // deleted and the set call is repeated once.
-                if (ERROR_ALREADY_EXISTS == (int)returnCode)
+                if (ERROR_ALREADY_EXISTS == returnCode)
                 {
 
                     returnCode = HttpDeleteServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, inputConfigInfoPtr, Marshal.SizeOf(inputConfigInfo), IntPtr.Zero);
-                    if (NOERROR == (int)returnCode)
+                    if (NOERROR == returnCode)
                     {
                         returnCode = HttpSetServiceConfiguration(IntPtr.Zero, HTTP_SERVICE_CONFIG_ID.HttpServiceConfigSSLCertInfo, inputConfigInfoPtr, Marshal.SizeOf(inputConfigInfo), IntPtr.Zero);
                     }
@@ -269,7 +269,7 @@ namespace VirtFsService.Crypto
             }
 
             // Also reached when HttpInitialize failed, so its error code is raised as well.
-            if (NOERROR != (int)returnCode)
+            if (NOERROR != returnCode)
             {
                 throw new Win32Exception(Convert.ToInt32(returnCode));
             }
@@ -288,8 +288,8 @@ namespace VirtFsService.Crypto
             var assignedCertInfo = GetCertificateAssigned(out currentCertificateAssignmentInfoPtr);
             string strDNSName = Util.MachineResolver.GetHostFqdn();
             var fullyQualifiedName = "CN=" + strDNSName;
-            System.Security.Cryptography.X509Certificates.X509Store certStore = new System.Security.Cryptography.X509Certificates.X509Store(StoreName.My, StoreLocation.LocalMachine);
-            certStore.Open(System.Security.Cryptography.X509Certificates.OpenFlags.MaxAllowed);
+            X509Store certStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            certStore.Open(OpenFlags.MaxAllowed);
             // A non-zero pointer means a binding exists; its hash is read before the buffer is
             // freed, since pSslHash points into that buffer.
             if (currentCertificateAssignmentInfoPtr != IntPtr.Zero)
@@ -393,14 +393,14 @@ namespace VirtFsService.Crypto
         private GCHandle CreateSockaddrStructure(IPEndPoint ipEndPoint)
         {
             SocketAddress socketAddress = ipEndPoint.Serialize();
-            byte[] myBytes = new byte[socketAddress.Size];
-            GCHandle pinnedArray = GCHandle.Alloc(myBytes, GCHandleType.Pinned);
+            byte[] socketBytes = new byte[socketAddress.Size];
+            GCHandle pinnedSocketBytes = GCHandle.Alloc(socketBytes, GCHandleType.Pinned);
             for (int i = 0; i < socketAddress.Size; i++)
             {
-                myBytes[i] = socketAddress[i];
+                socketBytes[i] = socketAddress[i];
             }
 
-            return pinnedArray;
+            return pinnedSocketBytes;
         }
 
         /// <summary>
@@ -427,15 +427,15 @@ namespace VirtFsService.Crypto
                     throw new ArgumentOutOfRangeException("pSockaddrStructure", "Unknown address family");
             }
 
-            byte[] socketAddress = new byte[addressLength];
-            Marshal.Copy(pSockaddrStructure, socketAddress, 0, addressLength);
-            SocketAddress sockaddress = new SocketAddress(AddressFamily.Unknown, addressLength);
+            byte[] socketBytes = new byte[addressLength];
+            Marshal.Copy(pSockaddrStructure, socketBytes, 0, addressLength);
+            SocketAddress socketAddress = new SocketAddress(AddressFamily.Unknown, addressLength);
             for (int i = 0; i < addressLength; i++)
             {
-                sockaddress[i] = socketAddress[i];
+                socketAddress[i] = socketBytes[i];
             }
 
-            return (IPEndPoint)endpoint.Create(sockaddress);
+            return (IPEndPoint)endpoint.Create(socketAddress);
         }
 
         /// <summary>

@@ -86,8 +86,8 @@ namespace VirtFsService.Util.Native
 
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool EnumPrinterDrivers(string pName, string pEnvironment, UInt32 level,
-                                                   IntPtr pDriverInfo, UInt32 cdBuf,
-                                                   ref UInt32 pcbNeeded, ref UInt32 pcRetruned);
+                                                   IntPtr pDriverInfo, UInt32 cbBuf,
+                                                   ref UInt32 pcbNeeded, ref UInt32 pcReturned);
 
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool AddMonitor(IntPtr pName, UInt32 Level, ref MONITOR_INFO_2 pMonitors);
@@ -402,7 +402,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<PRINTER_INFO_2> EnumPrinters(PrinterEnumFlags Flags, out IntPtr bufferAddress)
         {
-            List<PRINTER_INFO_2> _printers = new List<PRINTER_INFO_2>();
+            List<PRINTER_INFO_2> printers = new List<PRINTER_INFO_2>();
             bufferAddress = IntPtr.Zero;
             UInt32 cbNeeded = 0;
             UInt32 cReturned = 0;
@@ -435,11 +435,11 @@ namespace VirtFsService.Util.Native
                     for (int i = 0; i < cReturned; i++)
                     {
                         PRINTER_INFO_2 result = (PRINTER_INFO_2)Marshal.PtrToStructure(new System.IntPtr(printerDetailOffset), typePRINTER_INFO_2);
-                        _printers.Add(result);
+                        printers.Add(result);
                         printerDetailOffset += structSize;
                     }
 
-                    return _printers;
+                    return printers;
                 }
 
                 lastError = Marshal.GetLastWin32Error();
@@ -456,7 +456,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<PRINTPROCESSOR_INFO_1> EnumPrintProcessors()
         {
-            List<PRINTPROCESSOR_INFO_1> _processors = new List<PRINTPROCESSOR_INFO_1>();
+            List<PRINTPROCESSOR_INFO_1> processors = new List<PRINTPROCESSOR_INFO_1>();
             UInt32 cbNeeded = 0;
             UInt32 cReturned = 0;
             // Empty strings are passed for the server and the environment. Success on the sizing
@@ -477,7 +477,7 @@ namespace VirtFsService.Util.Native
                     for (int i = 0; i < cReturned; i++)
                     {
                         PRINTPROCESSOR_INFO_1 result = (PRINTPROCESSOR_INFO_1)Marshal.PtrToStructure(new System.IntPtr(printerDetailOffset), typePRINTPROCESSOR_INFO_1);
-                        _processors.Add(result);
+                        processors.Add(result);
                         printerDetailOffset += structSize;
                     }
                 }
@@ -490,7 +490,7 @@ namespace VirtFsService.Util.Native
             {
                 throw new Win32Exception(lastError);
             }
-            return _processors;
+            return processors;
         }
 
         /// <summary>
@@ -499,7 +499,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<MONITOR_INFO_2> GetMonitors()
         {
-            List<MONITOR_INFO_2> _monitors = new List<MONITOR_INFO_2>();
+            List<MONITOR_INFO_2> monitors = new List<MONITOR_INFO_2>();
             uint needed = 0, returned = 0;
 
             // A sizing call that succeeds with no buffer is treated as unexpected and raises an
@@ -517,7 +517,7 @@ namespace VirtFsService.Util.Native
                     IntPtr offset = buffer;
                     for (int i = 0; i < (int)returned; i++)
                     {
-                        _monitors.Add((MONITOR_INFO_2)Marshal.PtrToStructure(offset, typeof(MONITOR_INFO_2)));
+                        monitors.Add((MONITOR_INFO_2)Marshal.PtrToStructure(offset, typeof(MONITOR_INFO_2)));
                         offset = (IntPtr)((Int64)offset + Marshal.SizeOf(typeof(MONITOR_INFO_2)));
                     }
 
@@ -525,7 +525,7 @@ namespace VirtFsService.Util.Native
                     // point, so the returned list does not depend on the freed buffer.
                     Marshal.FreeHGlobal(buffer);
 
-                    return _monitors;
+                    return monitors;
                 }
 
                 int error = Marshal.GetLastWin32Error();
@@ -542,7 +542,7 @@ namespace VirtFsService.Util.Native
         /// <returns></returns>
         public static List<PORT_INFO_2> GetPorts()
         {
-            List<PORT_INFO_2> _ports = new List<PORT_INFO_2>();
+            List<PORT_INFO_2> ports = new List<PORT_INFO_2>();
             uint needed = 0, returned = 0;
             if (EnumPorts(null, 2, IntPtr.Zero, 0, ref needed, ref returned))
             {
@@ -560,13 +560,13 @@ namespace VirtFsService.Util.Native
                 for (int i = 0; i < (int)returned; i++)
                 {
                     PORT_INFO_2 portInfo = (PORT_INFO_2)Marshal.PtrToStructure(offset, typeof(PORT_INFO_2));
-                    _ports.Add(portInfo);
+                    ports.Add(portInfo);
                     offset = (IntPtr)((Int64)offset + Marshal.SizeOf(typeof(PORT_INFO_2)));
                 }
 
                 Marshal.FreeHGlobal(buffer);
 
-                return _ports;
+                return ports;
             }
 
             error = Marshal.GetLastWin32Error();
@@ -577,7 +577,7 @@ namespace VirtFsService.Util.Native
         public static List<DRIVER_INFO_8> GetDrivers(out IntPtr bufferAddress)
         {
             bufferAddress = IntPtr.Zero;
-            List<DRIVER_INFO_8> _printerDrivers = new List<DRIVER_INFO_8>();
+            List<DRIVER_INFO_8> printerDrivers = new List<DRIVER_INFO_8>();
             uint needed = 0, returned = 0;
             if (EnumPrinterDrivers(null, null, 8, IntPtr.Zero, 0, ref needed, ref returned))
             {
@@ -590,14 +590,14 @@ namespace VirtFsService.Util.Native
             if (EnumPrinterDrivers(null, null, 8, buffer, needed, ref needed, ref returned))
             {
                 Int64 printerDriverOffset = buffer.ToInt64();
-                Type typePRINTER_DRIVER_INFO_8 = typeof(DRIVER_INFO_8);
-                long structSize = Marshal.SizeOf(typePRINTER_DRIVER_INFO_8);
+                Type typeDRIVER_INFO_8 = typeof(DRIVER_INFO_8);
+                long structSize = Marshal.SizeOf(typeDRIVER_INFO_8);
                 // Level 8 is requested for both calls, so the record stride has to be the
                 // DRIVER_INFO_8 size.
                 for (int i = 0; i < returned; i++)
                 {
-                    DRIVER_INFO_8 printerDriverInfo = (DRIVER_INFO_8)Marshal.PtrToStructure(new System.IntPtr(printerDriverOffset), typePRINTER_DRIVER_INFO_8);
-                    _printerDrivers.Add(printerDriverInfo);
+                    DRIVER_INFO_8 printerDriverInfo = (DRIVER_INFO_8)Marshal.PtrToStructure(new System.IntPtr(printerDriverOffset), typeDRIVER_INFO_8);
+                    printerDrivers.Add(printerDriverInfo);
                     printerDriverOffset += structSize;
                 }
 
@@ -605,7 +605,7 @@ namespace VirtFsService.Util.Native
                 // after reading the drivers, because the list holds data that pointed into it.
                 bufferAddress = buffer;
 
-                return _printerDrivers;
+                return printerDrivers;
             }
 
             error = Marshal.GetLastWin32Error();
@@ -735,8 +735,7 @@ namespace VirtFsService.Util.Native
                 // info as a raw pointer.
                 driverInfoPointer = Marshal.AllocHGlobal(Marshal.SizeOf(driverInfo));
                 Marshal.StructureToPtr(driverInfo, driverInfoPointer, false);
-                // 0x18 is APD_COPY_NEW_FILES (0x08) combined with APD_COPY_FROM_DIRECTORY (0x10).
-                if (!AddPrinterDriverEx(IntPtr.Zero, 6, driverInfoPointer, 0x00000018))
+                if (!AddPrinterDriverEx(IntPtr.Zero, 6, driverInfoPointer, APD_COPY_NEW_FILES | APD_COPY_FROM_DIRECTORY))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
@@ -781,7 +780,7 @@ namespace VirtFsService.Util.Native
         /// <param name="portName"></param>
         public static int AddLocalPort(string portName, string monitorName)
         {
-            PRINTER_DEFAULTS pd = new PRINTER_DEFAULTS
+            PRINTER_DEFAULTS printerDefaults = new PRINTER_DEFAULTS
             {
                 pDatatype = IntPtr.Zero,
                 pDevMode = IntPtr.Zero,
@@ -804,9 +803,9 @@ namespace VirtFsService.Util.Native
 
             // Opening ",XcvMonitor <name>" gives a handle on the port monitor itself rather than
             // on a printer, and XcvData needs that kind of handle.
-            string monitorXport = ",XcvMonitor " + monitorName;
-            Logger.Debug("Getting monitor handle for: " + monitorXport);
-            if (!OpenPrinter(monitorXport, out IntPtr handle, ref pd))
+            string xcvMonitorName = ",XcvMonitor " + monitorName;
+            Logger.Debug("Getting monitor handle for: " + xcvMonitorName);
+            if (!OpenPrinter(xcvMonitorName, out IntPtr handle, ref printerDefaults))
             {
                 return Marshal.GetLastWin32Error();
             }
@@ -815,7 +814,7 @@ namespace VirtFsService.Util.Native
             // The status starts at 13 so that, if XcvData never writes it, the caller gets a
             // non-zero result rather than a false success; zero is only returned when the monitor
             // reports it.
-            uint xx, returnVal = 13;
+            uint outputNeeded, returnVal = 13;
             if (!netPort)
             {
                 // The local monitor's AddPort takes the port name as a null-terminated UTF-16
@@ -830,7 +829,7 @@ namespace VirtFsService.Util.Native
                 // filled to bufLen with nothing left over.
                 Marshal.Copy(portName.ToCharArray(), 0, buf, portName.Length);
                 Logger.Debug("Issuing add port call.");
-                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out xx, out returnVal);
+                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out outputNeeded, out returnVal);
                 Logger.Debug("Port addition call result: " + returnVal + ".");
                 // The Xcv handle is closed only after XcvData has returned, because the call runs
                 // through that handle.
@@ -858,14 +857,13 @@ namespace VirtFsService.Util.Native
                 // The monitor reads cbSize from inside the structure, so it must hold the
                 // marshaled size; it is set after the struct is built because SizeOf needs the
                 // finished layout.
-                uint fSize = (uint)Marshal.SizeOf(portData);
-                portData.cbSize = fSize;
-                uint bufLen = fSize;
+                uint bufLen = (uint)Marshal.SizeOf(portData);
+                portData.cbSize = bufLen;
                 IntPtr buf = Marshal.AllocHGlobal((int)bufLen);
                 // fDeleteOld is true, so StructureToPtr first frees whatever the marshaler thinks
                 // sits in the fresh AllocHGlobal block before writing the new data.
                 Marshal.StructureToPtr(portData, buf, true);
-                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out xx, out returnVal);
+                XcvData(handle, "AddPort", buf, bufLen, IntPtr.Zero, 0, out outputNeeded, out returnVal);
                 Logger.Debug("Network port add result: " + returnVal + ".");
                 ClosePrinter(handle);
                 Marshal.FreeHGlobal(buf);
