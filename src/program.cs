@@ -35,7 +35,7 @@ namespace VirtFsService {
 		                         + ex + " Stack: " + ex.StackTrace);
 		        };
 
-            SetupMappings();
+            SetupLogging();
 		    LogHeader();
 
             // Switches match case-insensitively, so /DEBUG works too. Debug mode runs the console
@@ -78,8 +78,8 @@ namespace VirtFsService {
 				    // Any exception from building the kernel or running under the service
 				    // controller falls back to the interactive console host, with the working
 				    // directory set first.
-				    var ninj = NinjectLoader.CreateKernel();
-                    using (var service = ninj.Get<VirtFsService>()) {
+				    var kernel = NinjectLoader.CreateKernel();
+                    using (var service = kernel.Get<VirtFsService>()) {
 						ServiceBase.Run(service);
 					}
 				}
@@ -123,7 +123,7 @@ namespace VirtFsService {
 	    /// <summary>
 	    /// Sends every log line to the console and to logs/VirtFsService.log beside the exe.
 	    /// </summary>
-	    private static void SetupMappings()
+	    private static void SetupLogging()
 	    {
 	        var layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
 	        layout.ActivateOptions();
