@@ -177,8 +177,7 @@ namespace VirtFsService
                         _fsManager.DeleteReparseDirectory(path);
                         _logger.Debug("Redirect for: " + path + " has been removed.");
 
-                        string currSid;
-                        _profileCache.TryRemove(changeDescription.SessionId, out currSid);
+                        _profileCache.TryRemove(changeDescription.SessionId, out _);
                     }
                     else
                     {
@@ -275,7 +274,7 @@ namespace VirtFsService
 
             foreach (var userApp in userApps)
             {
-                _logger.Debug($"Issuing request to clear application: " + userApp.Item2.DisplayName +
+                _logger.Debug("Issuing request to clear application: " + userApp.Item2.DisplayName +
                               " for user SID: " + userApp.Item1 + ".");
 
                 var appList = new System.Collections.Generic.List<Application>() {userApp.Item2};
