@@ -36,8 +36,7 @@ namespace VirtFsService.Tasks
             {
                 foreach (var path in _tasks.Keys)
                 {
-                    Task task;
-                    _tasks.TryRemove(path, out task);
+                    _tasks.TryRemove(path, out _);
                     try
                     {
                         ts.RootFolder.DeleteTask(path, false);
