@@ -8,7 +8,7 @@ using log4net;
 namespace VirtFsService.EventSource
 {
     /// <summary>
-    /// Watches kernel process start and stop events and raises ProcessStarted for both; Created
+    /// Watches kernel process start and stop events and raises ProcessChanged for both; Created
     /// tells the two apart.
     /// </summary>
     public class ProcessTracker : IDisposable
@@ -27,7 +27,7 @@ namespace VirtFsService.EventSource
         }
 
         public delegate void ProcessTrackerEventHandler(object sender, ProcessTrackerEventArgs args);
-        public event ProcessTrackerEventHandler ProcessStarted;
+        public event ProcessTrackerEventHandler ProcessChanged;
 
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace VirtFsService.EventSource
                 _traceSession.Source.Kernel.ProcessStart += delegate (Microsoft.Diagnostics.Tracing.Parsers.Kernel.ProcessTraceData data)
                 {
                     Logger.Debug("New process started" + " Name: " + data.ProcessName + ". Image file: " + data.ImageFileName + ". Command line: " + data.CommandLine + ". Image file: " + data.ImageFileName + ".");
-                    ProcessStarted?.Invoke(this, new ProcessTrackerEventArgs()
+                    ProcessChanged?.Invoke(this, new ProcessTrackerEventArgs()
                     {
                         Created = true,
                         ImageFileName = data.ImageFileName,
@@ -69,8 +69,8 @@ namespace VirtFsService.EventSource
                 _traceSession.Source.Kernel.ProcessStop += delegate (Microsoft.Diagnostics.Tracing.Parsers.Kernel.ProcessTraceData data)
                 {
                     Logger.Debug($"Process terminated Name: {data.ProcessName}. PID: {data.ProcessID}.");
-                    // Stops are raised through ProcessStarted as well, with Created false.
-                    ProcessStarted?.Invoke(this, new ProcessTrackerEventArgs()
+                    // Stops are raised through ProcessChanged as well, with Created false.
+                    ProcessChanged?.Invoke(this, new ProcessTrackerEventArgs()
                     {
                         Created = false,
                         ImageFileName = data.ImageFileName,
