@@ -15,7 +15,7 @@ namespace VirtFsService.Notification
     /// </summary>
     internal class ProcessMonitorManager : IProcessMonitorManager
     {
-        private readonly ILogger _logManager;
+        private readonly ILogger _logger;
         private readonly IServiceManager _serviceManager;
 
         private const string DriverFile = "\\\\.\\ProcObsrv"; // driver name
@@ -58,9 +58,9 @@ namespace VirtFsService.Notification
 
         public event EventHandler<ProcessChangedEventArgs> ProcessChanged;
 
-        public ProcessMonitorManager(ILogger logManager, IServiceManager serviceManager)
+        public ProcessMonitorManager(ILogger logger, IServiceManager serviceManager)
         {
-            _logManager = logManager;
+            _logger = logger;
             _serviceManager = serviceManager;
         }
 
@@ -72,7 +72,7 @@ namespace VirtFsService.Notification
         {
             try
             {
-                _logManager.Debug("ProcessMonitorManager.Start");
+                _logger.Debug("ProcessMonitorManager.Start");
                 AssertRequiredServiceAndDriverState();
                 StartStop(true);
                 Listen();
@@ -80,8 +80,8 @@ namespace VirtFsService.Notification
             }
             catch (Exception ex)
             {
-                _logManager.Debug("ProcessMonitorManager.Start exception");
-                _logManager.Error("Error in starting process monitor manager.", ex);
+                _logger.Debug("ProcessMonitorManager.Start exception");
+                _logger.Error("Error in starting process monitor manager.", ex);
                 throw;
             }
         }
@@ -92,12 +92,12 @@ namespace VirtFsService.Notification
             {
                 if (_started)
                 {
-                    _logManager.Debug("ProcessMonitorManager.Stop");
+                    _logger.Debug("ProcessMonitorManager.Stop");
                     StopListening();
                 }
                 else
                 {
-                    _logManager.Debug("ProcessMonitorManager.Stop Skipping, not started");
+                    _logger.Debug("ProcessMonitorManager.Stop Skipping, not started");
                 }
 
                 // Cleared even when already false, and skipped if StopListening throws.
@@ -105,8 +105,8 @@ namespace VirtFsService.Notification
             }
             catch (Exception ex)
             {
-                _logManager.Debug("ProcessMonitorManager.Stop exception");
-                _logManager.Error("Error in stopping process monitor manager.", ex);
+                _logger.Debug("ProcessMonitorManager.Stop exception");
+                _logger.Error("Error in stopping process monitor manager.", ex);
                 throw;
             }
         }
@@ -399,13 +399,13 @@ namespace VirtFsService.Notification
                     _serviceManager.GetServiceStatus(requiredServiceName) !=
                         Common.ServiceState.Running)
                     {
-                        _logManager.Debug("ProcessMonitorManager service not running!:" + requiredServiceName);
+                        _logger.Debug("ProcessMonitorManager service not running!:" + requiredServiceName);
                         throw new Exception("lwluserapp service is not running");
                     }
             }
             else
             {
-                _logManager.Debug("ProcessMonitorManager service not installed!:" + requiredServiceName);
+                _logger.Debug("ProcessMonitorManager service not installed!:" + requiredServiceName);
                 throw new Exception("lwluserapp service is not installed");
             }
 
@@ -416,13 +416,13 @@ namespace VirtFsService.Notification
                     _serviceManager.GetServiceStatus(requiredDriverName) !=
                         Common.ServiceState.Running)
                     {
-                        _logManager.Debug("ProcessMonitorManager driver not running!:" + requiredDriverName);
+                        _logger.Debug("ProcessMonitorManager driver not running!:" + requiredDriverName);
                         throw new Exception("brisatec_proc_info driver is not running");
                     }
             }
             else
             {
-                _logManager.Debug("ProcessMonitorManager driver not installed!:" + requiredDriverName);
+                _logger.Debug("ProcessMonitorManager driver not installed!:" + requiredDriverName);
                 throw new Exception("brisatec_proc_info driver is not installed");
             }
         }
@@ -450,15 +450,15 @@ namespace VirtFsService.Notification
             IntPtr pInBuffer = IntPtr.Zero;
             try
             {
-                _logManager.Debug("ProcessMonitorManager.StartStop start: " + start);
-                _logManager.Debug("ProcessMonitorManager.StartStop GetDriveHandle");
+                _logger.Debug("ProcessMonitorManager.StartStop start: " + start);
+                _logger.Debug("ProcessMonitorManager.StartStop GetDriveHandle");
                 driveHandle = GetDriverHandle();
                 if (driveHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                _logManager.Debug("ProcessMonitorManager.StartStop DeviceIoControl");
+                _logger.Debug("ProcessMonitorManager.StartStop DeviceIoControl");
                 var activateInfo = new ActivateInfo {bActivate = start};
                 pInBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ActivateInfo)));
                 Marshal.StructureToPtr(activateInfo, pInBuffer, true);
@@ -475,12 +475,12 @@ namespace VirtFsService.Notification
                     throw new Exception("Failed to activate/deactivate monitoring. Error: " +
                                                 new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                _logManager.Debug("ProcessMonitorManager.StartStop end");
+                _logger.Debug("ProcessMonitorManager.StartStop end");
             }
             catch (Exception ex)
             {
-                _logManager.Debug("ProcessMonitorManager.StartStop exception");
-                _logManager.Error("Error starting or stopping process monitoring.", ex);
+                _logger.Debug("ProcessMonitorManager.StartStop exception");
+                _logger.Error("Error starting or stopping process monitoring.", ex);
                 throw;            
             }
             finally
@@ -510,7 +510,7 @@ namespace VirtFsService.Notification
             IntPtr pOutBuffer = IntPtr.Zero;
             try
             {
-                _logManager.Debug("ProcessMonitorManager.Listen CreateEvent stopMonitoringEvent");
+                _logger.Debug("ProcessMonitorManager.Listen CreateEvent stopMonitoringEvent");
                 // Leftover stop and activity events from an earlier run are closed first, so their
                 // handles are not lost when the fields are replaced.
                 if (_stopMonitoringEvent != IntPtr.Zero)
@@ -529,7 +529,7 @@ namespace VirtFsService.Notification
                     throw new Exception("Unable to create stop monitoring event. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                _logManager.Debug("ProcessMonitorManager.Listen CreateEvent activityEvent");
+                _logger.Debug("ProcessMonitorManager.Listen CreateEvent activityEvent");
                 // The timestamp makes the event name unique per Listen call. A
                 // millisecond-resolution name can still repeat if two calls fall in the same
                 // millisecond.
@@ -540,20 +540,20 @@ namespace VirtFsService.Notification
                     throw new Exception("Failed to create activity event. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                _logManager.Debug("ProcessMonitorManager.Listen GetDriveHandle");
+                _logger.Debug("ProcessMonitorManager.Listen GetDriveHandle");
                 driveHandle = GetDriverHandle();
                 if (driveHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                _logManager.Debug("ProcessMonitorManager.Listen DeviceIoControl");
+                _logger.Debug("ProcessMonitorManager.Listen DeviceIoControl");
                 // The driver opens the event by its kernel object name, so the user-mode "Global\"
                 // name gets the \BaseNamedObjects\ prefix. For example, 18 + 7 + 23 = 48
                 // characters, which is well within the 128-character field. Longer names would be
                 // cut at 128.
                 var kernEventName = @"\BaseNamedObjects\" + eventName;
-                _logManager.Debug("ProcessMonitorManager.Listen kernEventName: " + kernEventName);
+                _logger.Debug("ProcessMonitorManager.Listen kernEventName: " + kernEventName);
                 var clientInfo = new ClientInfo {EventName = new char[128]};
                 var eventNameChars = kernEventName.ToCharArray();
                 Array.Copy(eventNameChars, clientInfo.EventName, Math.Min(eventNameChars.Length, 128));
@@ -578,14 +578,14 @@ namespace VirtFsService.Notification
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
                 _clientIndex = (uint) Marshal.ReadInt32(pOutBuffer);
-                _logManager.Debug("ProcessMonitorManager.Listen _clientIndex: " + _clientIndex);
+                _logger.Debug("ProcessMonitorManager.Listen _clientIndex: " + _clientIndex);
                 _monitorThread = new Thread(MonitorThreadDoWork) {Priority = ThreadPriority.Highest};
                 _monitorThread.Start();
             }
             catch (Exception ex)
             {
-                _logManager.Debug("ProcessMonitorManager.Listen exception");
-                _logManager.Error("Error listening for processes.", ex);
+                _logger.Debug("ProcessMonitorManager.Listen exception");
+                _logger.Error("Error listening for processes.", ex);
                 throw;
             }
             finally
@@ -612,7 +612,7 @@ namespace VirtFsService.Notification
         /// </summary>
         private void MonitorThreadDoWork()
         {
-            _logManager.Debug("ProcessMonitorManager.MonitorThreadOnDoWork Started");
+            _logger.Debug("ProcessMonitorManager.MonitorThreadOnDoWork Started");
 
             // The order of the handles sets which wait result means stop (0) and which means
             // activity (1).
@@ -627,13 +627,13 @@ namespace VirtFsService.Notification
                     uint waitResult = WaitForMultipleObjects(2, waitObjects, false, uint.MaxValue);
                     if (waitResult == uint.MaxValue)
                     {
-                        _logManager.Debug("ProcessMonitorManager.MonitorThreadOnDoWork WAIT_FAILED.  Error: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
+                        _logger.Debug("ProcessMonitorManager.MonitorThreadOnDoWork WAIT_FAILED.  Error: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
                         break; // stop monitoring
                     }
 
                     if (waitResult == 0)
                     {
-                        _logManager.Debug("ProcessMonitorManager.MonitorThreadOnDoWork Stop monitoring message received.");
+                        _logger.Debug("ProcessMonitorManager.MonitorThreadOnDoWork Stop monitoring message received.");
                         break; // stop monitoring
                     }
 
@@ -644,16 +644,16 @@ namespace VirtFsService.Notification
                     }
                     else
                     {
-                        _logManager.Debug("ProcessMonitorManager.MonitorThreadOnDoWork unknown waitResult: " + waitResult);   
+                        _logger.Debug("ProcessMonitorManager.MonitorThreadOnDoWork unknown waitResult: " + waitResult);   
                     }
                 }
                 catch (Exception ex)
                 {
-                    _logManager.Debug("ProcessMonitorManager.MonitorThreadOnDoWork exception");
-                    _logManager.Error("Error on thread do work.", ex);
+                    _logger.Debug("ProcessMonitorManager.MonitorThreadOnDoWork exception");
+                    _logger.Error("Error on thread do work.", ex);
                 }
             }
-            _logManager.Debug("ProcessMonitorManager.MonitorThreadOnDoWork Stopped");
+            _logger.Debug("ProcessMonitorManager.MonitorThreadOnDoWork Stopped");
         }
 
 
@@ -744,7 +744,7 @@ namespace VirtFsService.Notification
                         else
                         {
                             ProcessIdToSessionId(((uint) processId), out sessionId);
-                            _logManager.Debug("unable to find session id, was not in cache, attempting to retrieve from closed process.  session id = " + sessionId);
+                            _logger.Debug("unable to find session id, was not in cache, attempting to retrieve from closed process.  session id = " + sessionId);
                         }
                         // Dropped on exit so a later process reusing the same id does not inherit
                         // this session.
@@ -775,8 +775,8 @@ namespace VirtFsService.Notification
             }
             catch (Exception ex)
             {
-                _logManager.Debug("ProcessMonitorManager.Listen exception");
-                _logManager.Error("Error listening for process change events.", ex);
+                _logger.Debug("ProcessMonitorManager.Listen exception");
+                _logger.Error("Error listening for process change events.", ex);
             }
             finally
             {
@@ -827,7 +827,7 @@ namespace VirtFsService.Notification
             {
                 if (_stopMonitoringEvent != IntPtr.Zero)
                 {
-                        _logManager.Debug("ProcessMonitorManager.StopListening Stopping the process notification thread.");
+                        _logger.Debug("ProcessMonitorManager.StopListening Stopping the process notification thread.");
                         SetEvent(_stopMonitoringEvent);
                         // The wait is capped at 10 seconds, so stopping continues even if a read
                         // never completes.
@@ -836,17 +836,17 @@ namespace VirtFsService.Notification
                         _stopMonitoringEvent = IntPtr.Zero;
                 }
 
-                _logManager.Debug("ProcessMonitorManager.StopListening GetDriveHandle");
+                _logger.Debug("ProcessMonitorManager.StopListening GetDriveHandle");
                 driveHandle = GetDriverHandle();
                 if (driveHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                _logManager.Debug("ProcessMonitorManager.StopListening DeviceIoControl");
+                _logger.Debug("ProcessMonitorManager.StopListening DeviceIoControl");
                 pInBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof (uint)));
                 Marshal.WriteInt32(pInBuffer, (int) _clientIndex);
-                _logManager.Debug("ProcessMonitorManager.StopListening _clientIndex: " + _clientIndex);
+                _logger.Debug("ProcessMonitorManager.StopListening _clientIndex: " + _clientIndex);
                 uint returned = 0;
                 if (!DeviceIoControl(driveHandle,
                     IOCTL_PROCOBSRV_REM_CLIENT,
@@ -863,8 +863,8 @@ namespace VirtFsService.Notification
             }
             catch (Exception ex)
             {
-                _logManager.Debug("ProcessMonitorManager.StopListening exception");
-                _logManager.Error("Error in stopping listening.", ex);
+                _logger.Debug("ProcessMonitorManager.StopListening exception");
+                _logger.Error("Error in stopping listening.", ex);
                 throw;
             }
             finally
