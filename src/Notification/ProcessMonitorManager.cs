@@ -446,14 +446,14 @@ namespace VirtFsService.Notification
         /// </summary>
         private void StartStop(bool start)
         {
-            IntPtr driveHandle = IntPtr.Zero;
+            IntPtr driverHandle = IntPtr.Zero;
             IntPtr pInBuffer = IntPtr.Zero;
             try
             {
                 _logger.Debug("ProcessMonitorManager.StartStop start: " + start);
                 _logger.Debug("ProcessMonitorManager.StartStop GetDriveHandle");
-                driveHandle = GetDriverHandle();
-                if (driveHandle == IntPtr.Zero)
+                driverHandle = GetDriverHandle();
+                if (driverHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
@@ -463,7 +463,7 @@ namespace VirtFsService.Notification
                 pInBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(ActivateInfo)));
                 Marshal.StructureToPtr(activateInfo, pInBuffer, true);
                 uint returned = 0;
-                if (!DeviceIoControl(driveHandle,
+                if (!DeviceIoControl(driverHandle,
                     IOCTL_PROCOBSRV_ACTIVATE_MONITORING,
                     pInBuffer,
                     Marshal.SizeOf(typeof(ActivateInfo)),
@@ -485,9 +485,9 @@ namespace VirtFsService.Notification
             }
             finally
             {
-                if (driveHandle != IntPtr.Zero)
+                if (driverHandle != IntPtr.Zero)
                 {
-                    CloseHandle(driveHandle);
+                    CloseHandle(driverHandle);
                 }
                 if (pInBuffer != IntPtr.Zero)
                 {
@@ -505,7 +505,7 @@ namespace VirtFsService.Notification
         /// </summary>
         private void Listen()
         {
-            IntPtr driveHandle = IntPtr.Zero;
+            IntPtr driverHandle = IntPtr.Zero;
             IntPtr pInBuffer = IntPtr.Zero;
             IntPtr pOutBuffer = IntPtr.Zero;
             try
@@ -541,8 +541,8 @@ namespace VirtFsService.Notification
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
                 _logger.Debug("ProcessMonitorManager.Listen GetDriveHandle");
-                driveHandle = GetDriverHandle();
-                if (driveHandle == IntPtr.Zero)
+                driverHandle = GetDriverHandle();
+                if (driverHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
@@ -564,7 +564,7 @@ namespace VirtFsService.Notification
                 // Cleared before registering, so a failed registration leaves 0 rather than the
                 // index from an earlier run.
                 _clientIndex = 0;
-                if (!DeviceIoControl(driveHandle,
+                if (!DeviceIoControl(driverHandle,
                     IOCTL_PROCOBSRV_ADD_CLIENT,
                     pInBuffer,
                     Marshal.SizeOf(typeof(ClientInfo)),
@@ -590,9 +590,9 @@ namespace VirtFsService.Notification
             }
             finally
             {
-                if (driveHandle != IntPtr.Zero)
+                if (driverHandle != IntPtr.Zero)
                 {
-                    CloseHandle(driveHandle);
+                    CloseHandle(driverHandle);
                 }
                 if (pInBuffer != IntPtr.Zero)
                 {
@@ -664,7 +664,7 @@ namespace VirtFsService.Notification
         /// </summary>
         private void ActivityThreadDoWork()
         {
-            IntPtr driveHandle = IntPtr.Zero;
+            IntPtr driverHandle = IntPtr.Zero;
             IntPtr pInBuffer = IntPtr.Zero;
             IntPtr pOutBuffer = IntPtr.Zero;
             IntPtr pInOutBuffer = IntPtr.Zero;
@@ -672,8 +672,8 @@ namespace VirtFsService.Notification
             _resetEvent.Increment();
             try
             {
-                driveHandle = GetDriverHandle();
-                if (driveHandle == IntPtr.Zero)
+                driverHandle = GetDriverHandle();
+                if (driverHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
@@ -698,7 +698,7 @@ namespace VirtFsService.Notification
                 pInOutBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Overlapped)));
                 Marshal.StructureToPtr(overlapped, pInOutBuffer, true);
                 uint returned = 0;
-                if (!DeviceIoControl(driveHandle,
+                if (!DeviceIoControl(driverHandle,
                     IOCTL_PROCOBSRV_GET_PROCINFO, 
                     pOutBuffer,
                     Marshal.SizeOf(typeof(uint)),  
@@ -711,7 +711,7 @@ namespace VirtFsService.Notification
                     throw new Exception("Failed to submit information request. Error: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
                 uint numberOfBytesTransferred = 0;
-                if (!GetOverlappedResult(driveHandle, pInOutBuffer, ref numberOfBytesTransferred, true))
+                if (!GetOverlappedResult(driverHandle, pInOutBuffer, ref numberOfBytesTransferred, true))
                 {
                     throw new Exception("Failed to get overlapped result output. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
@@ -781,9 +781,9 @@ namespace VirtFsService.Notification
             finally
             {
                 _resetEvent.Set();
-                if (driveHandle != IntPtr.Zero)
+                if (driverHandle != IntPtr.Zero)
                 {
-                    CloseHandle(driveHandle);
+                    CloseHandle(driverHandle);
                 }
                 if (pInBuffer != IntPtr.Zero)
                 {
@@ -821,7 +821,7 @@ namespace VirtFsService.Notification
         /// </summary>
         private void StopListening()
         {
-            IntPtr driveHandle = IntPtr.Zero;
+            IntPtr driverHandle = IntPtr.Zero;
             IntPtr pInBuffer = IntPtr.Zero;
             try
             {
@@ -837,8 +837,8 @@ namespace VirtFsService.Notification
                 }
 
                 _logger.Debug("ProcessMonitorManager.StopListening GetDriveHandle");
-                driveHandle = GetDriverHandle();
-                if (driveHandle == IntPtr.Zero)
+                driverHandle = GetDriverHandle();
+                if (driverHandle == IntPtr.Zero)
                 {
                     throw new Exception("Failed to get driver handle. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
@@ -848,7 +848,7 @@ namespace VirtFsService.Notification
                 Marshal.WriteInt32(pInBuffer, (int) _clientIndex);
                 _logger.Debug("ProcessMonitorManager.StopListening _clientIndex: " + _clientIndex);
                 uint returned = 0;
-                if (!DeviceIoControl(driveHandle,
+                if (!DeviceIoControl(driverHandle,
                     IOCTL_PROCOBSRV_REM_CLIENT,
                     pInBuffer,
                     Marshal.SizeOf(typeof(uint)),
@@ -869,9 +869,9 @@ namespace VirtFsService.Notification
             }
             finally
             {
-                if (driveHandle != IntPtr.Zero)
+                if (driverHandle != IntPtr.Zero)
                 {
-                    CloseHandle(driveHandle);
+                    CloseHandle(driverHandle);
                 }
                 if (pInBuffer != IntPtr.Zero)
                 {
