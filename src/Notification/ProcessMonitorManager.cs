@@ -665,9 +665,9 @@ namespace VirtFsService.Notification
         private void ActivityThreadDoWork()
         {
             IntPtr driverHandle = IntPtr.Zero;
-            IntPtr pInBuffer = IntPtr.Zero;
-            IntPtr pOutBuffer = IntPtr.Zero;
-            IntPtr pInOutBuffer = IntPtr.Zero;
+            IntPtr pInfoBuffer = IntPtr.Zero;
+            IntPtr pIndexBuffer = IntPtr.Zero;
+            IntPtr pOverlapped = IntPtr.Zero;
             Overlapped overlapped = null;
             _resetEvent.Increment();
             try
@@ -687,37 +687,36 @@ namespace VirtFsService.Notification
                     throw new Exception("Unable to create stop overlapped event. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
-                // The buffer names are reversed from the request's direction. The client index
-                // goes in as input from pOutBuffer. The driver fills pInBuffer with the ClientInfo
-                // holding the changes.
-                pOutBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
-                Marshal.WriteInt32(pOutBuffer, (int) _clientIndex);
+                // The client index goes in as input from pIndexBuffer. The driver fills
+                // pInfoBuffer with the ClientInfo holding the changes.
+                pIndexBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
+                Marshal.WriteInt32(pIndexBuffer, (int) _clientIndex);
                 var processInfos = new ClientInfo();
-                pInBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof (ClientInfo)));
-                Marshal.StructureToPtr(processInfos, pInBuffer, true);
-                pInOutBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Overlapped)));
-                Marshal.StructureToPtr(overlapped, pInOutBuffer, true);
+                pInfoBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof (ClientInfo)));
+                Marshal.StructureToPtr(processInfos, pInfoBuffer, true);
+                pOverlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Overlapped)));
+                Marshal.StructureToPtr(overlapped, pOverlapped, true);
                 uint returned = 0;
                 if (!DeviceIoControl(driverHandle,
                     IOCTL_PROCOBSRV_GET_PROCINFO, 
-                    pOutBuffer,
+                    pIndexBuffer,
                     Marshal.SizeOf(typeof(uint)),  
-                    pInBuffer, 
+                    pInfoBuffer, 
                     Marshal.SizeOf(typeof(ClientInfo)),  
                     ref returned, 
-                    pInOutBuffer
+                    pOverlapped
                 ) && Marshal.GetLastWin32Error() != ERROR_IO_PENDING)
                 {
                     throw new Exception("Failed to submit information request. Error: " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
                 uint numberOfBytesTransferred = 0;
-                if (!GetOverlappedResult(driverHandle, pInOutBuffer, ref numberOfBytesTransferred, true))
+                if (!GetOverlappedResult(driverHandle, pOverlapped, ref numberOfBytesTransferred, true))
                 {
                     throw new Exception("Failed to get overlapped result output. Error: " +
                                         new Win32Exception(Marshal.GetLastWin32Error()).Message);
                 }
                 var index = 0;
-                processInfos = (ClientInfo)Marshal.PtrToStructure(pInBuffer, typeof(ClientInfo));
+                processInfos = (ClientInfo)Marshal.PtrToStructure(pInfoBuffer, typeof(ClientInfo));
                 var procInfo = processInfos.ProcInfo[index];
                 var processChanges = new List<ProcessChange>();
                 // Stops at the first empty entry or after MAX_INFO_LENGTH entries. An empty first
@@ -785,17 +784,17 @@ namespace VirtFsService.Notification
                 {
                     CloseHandle(driverHandle);
                 }
-                if (pInBuffer != IntPtr.Zero)
+                if (pInfoBuffer != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(pInBuffer);
+                    Marshal.FreeHGlobal(pInfoBuffer);
                 }
-                if (pOutBuffer != IntPtr.Zero)
+                if (pIndexBuffer != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(pOutBuffer);
+                    Marshal.FreeHGlobal(pIndexBuffer);
                 }
-                if (pInOutBuffer != IntPtr.Zero)
+                if (pOverlapped != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(pInOutBuffer);
+                    Marshal.FreeHGlobal(pOverlapped);
                 }
                 if (overlapped != null && overlapped.hEvent != IntPtr.Zero)
                 {
