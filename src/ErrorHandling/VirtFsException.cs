@@ -3,7 +3,7 @@ using System;
 namespace VirtFsService.ErrorHandling
 {
     /// <summary>
-    /// Exception type for configuration errors raised by this service.
+    /// Exception type for errors raised by this service.
     /// </summary>
     public class VirtFsException : Exception
     {
