@@ -18,9 +18,9 @@ public static class ProcessExtension
     /// </summary>
     /// <param name="process"></param>
     /// <returns></returns>
-    public static string GetMainModuleFileName(this Process process, int buffer = 1024)
+    public static string GetMainModuleFileName(this Process process, int capacity = 1024)
     {
-        var fileNameBuilder = new StringBuilder(buffer);
+        var fileNameBuilder = new StringBuilder(capacity);
         // The size passed in counts characters. On success the API writes back the length it used.
         var bufferSize = (uint)fileNameBuilder.Capacity + 1;
         // Returns null when the query fails, for example when the buffer is too small for the
