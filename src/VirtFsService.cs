@@ -438,10 +438,10 @@ namespace VirtFsService
             {
                 // Nothing changes when GetDirectoryName returns null, such as for a path with no
                 // directory part.
-                var procPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-                if (procPath != null)
+                var exeDir = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+                if (exeDir != null)
                 {
-                    Directory.SetCurrentDirectory(procPath);
+                    Directory.SetCurrentDirectory(exeDir);
                 }
             }
 
