@@ -1,25 +1,38 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using VirtFsService.Api;
 
 namespace VirtFsService.VirtualFs.DiskShadow
 {
     /// <summary>
-    /// A block's cache key and its bytes.
+    /// Composite is listed beside the single-backend kinds.
     /// </summary>
-    public class BlockBufferItem
+    public enum DiskShadowKinds
     {
-        public string BlockKey { get; set; }
-        public byte[] Data { get; set; }
+        S3, AzureBlob, GoogleCloud, Cifs, Composite
     }
 
-    /// <summary>
-    /// Outcome of one I/O call: the bytes read, and counts of bytes read or written.
-    /// </summary>
-    public class ShadowIoResults
+    public interface IDiskShadow
     {
-        public byte[] Data { get; set; }
-
-        public long ReadCount { get; set; }
-        public long WriteCount { get; set; }
-
+        List<DiskShadowSpec> AssociatedShadowSpecs { get; set; }
+        string BucketName { get; }
+        string HashKey { get; }
+        string Id { get; }
+        DiskShadowKinds Kind { get; }
+        long LastModifiedTicks { get; }
+        string LocalPath { get; }
+        string RemotePath { get; }
+        string Region { get; }
+        long RemoteSize { get; }
+        /// <summary>
+        /// The pid of the sentinel process tied to this shadow.
+        /// </summary>
+        int SentinelPid { get; }
+        /// <summary>
+        /// bytesToRead is an int, so each read is capped at int.MaxValue bytes.
+        /// </summary>
+        Task<ShadowIoResults> ReadAsync(long position, int bytesToRead);
+        Task<ShadowIoResults> WriteAsync(byte[] writeBuffer, long position, int bytesToWrite);
+        void ClearCache();
     }
 }
