@@ -44,12 +44,12 @@ namespace VirtFsService.VirtualFs.DiskShadow
             return $"{_hashKey}{position}{bytesToRead}";
         }
 
-        public GoogleCloudDiskShadow(IFileCacheManager cacheManager, string credentialJson, string localPath, string bucketNameName, string remoteKey)
+        public GoogleCloudDiskShadow(IFileCacheManager cacheManager, string credentialJson, string localPath, string bucketName, string remoteKey)
         {
             var credential = GoogleCredential.FromJson(credentialJson);
             // The builder takes the emulator (STORAGE_EMULATOR_HOST) when one is set.
             _client = new StorageClientBuilder { GoogleCredential = credential, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
-            BucketName = bucketNameName;
+            BucketName = bucketName;
             _localPath = localPath;
             _key = remoteKey;
 

@@ -48,7 +48,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
         /// <summary>
         /// The region defaults to us-east-1 and must be a valid system name for RegionEndpoint.
         /// </summary>
-        public S3DiskShadow(IFileCacheManager cacheManager, AWSCredentials credentials, string localPath, string bucketNameName, string remoteKey, string region="us-east-1")
+        public S3DiskShadow(IFileCacheManager cacheManager, AWSCredentials credentials, string localPath, string bucketName, string remoteKey, string region="us-east-1")
         {
             var regionEndpoint = RegionEndpoint.GetBySystemName(region);
             var config = new AmazonS3Config
@@ -56,7 +56,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 RegionEndpoint = regionEndpoint
             };
             _client = new AmazonS3Client(credentials, config);
-            BucketName = bucketNameName;
+            BucketName = bucketName;
             _localPath = localPath;
             _key = remoteKey;
 
