@@ -107,12 +107,12 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 Logger.Debug($"Returning remote azure blob length: {cachedLength} from cache.");
                 return cachedLength;
             }
-            var getRequest = _client.GetObject(BucketName, RemotePath);
+            var remoteObject = _client.GetObject(BucketName, RemotePath);
             // Size can be null in the object metadata; then 0 is returned and nothing is cached,
             // so the next construction asks again.
-            if (getRequest.Size != null)
+            if (remoteObject.Size != null)
             {
-                var size = getRequest.Size.Value;
+                var size = remoteObject.Size.Value;
                 Logger.Debug($"Remote object: {_key}. Content-Length: {size}");
                 _fileCacheManager.Cache[cacheKey] = BitConverter.GetBytes(size);
                 return (long)size;

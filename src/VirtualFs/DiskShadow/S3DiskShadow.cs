@@ -83,14 +83,14 @@ namespace VirtFsService.VirtualFs.DiskShadow
         {
             return await Task.Run(() => ShadowBlockFetcher.ReadRemoteBlock(_fileCacheManager, (rangeStart, rangeEnd) =>
             {
-                var getObjectRequestObj = new GetObjectRequest
+                var getObjectRequest = new GetObjectRequest
                 {
                     BucketName = BucketName,
                     Key = _key,
                     ByteRange = new ByteRange(rangeStart, rangeEnd)
                 };
 
-                using (var getObjectResponse = _client.GetObject(getObjectRequestObj))
+                using (var getObjectResponse = _client.GetObject(getObjectRequest))
                 {
                     Logger.Debug($"Request completed. Opening read stream.");
                     using (var stream = getObjectResponse.ResponseStream)
