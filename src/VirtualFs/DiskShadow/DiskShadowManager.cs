@@ -74,8 +74,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
             if (!File.Exists(shadow.LocalPath))
             {
                 Logger.Debug("Creating stub file at path: " + shadow.LocalPath);
-                var create = File.Create(shadow.LocalPath);
-                create.Dispose();
+                File.Create(shadow.LocalPath).Dispose();
                 Logger.Debug("Stub file created.");
             }
 

@@ -120,11 +120,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 Logger.Debug($"Initiate upload request status code: {initResponse.HttpStatusCode}");
 
                 // The whole buffer goes as one part numbered 1 and marked last.
-                int bytesInChunk = bytesToWrite;
-
                 var request = new UploadPartRequest
                 {
-                    PartSize = bytesInChunk,
+                    PartSize = bytesToWrite,
                     BucketName = BucketName,
                     Key = _key,
                     UploadId = initResponse.UploadId,
