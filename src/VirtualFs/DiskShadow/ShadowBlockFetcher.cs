@@ -35,10 +35,10 @@ namespace VirtFsService.VirtualFs.DiskShadow
             long position,
             int bytesToRead)
         {
-            int bytesRead;
+            int bytesRemaining;
             try
             {
-                bytesRead = bytesToRead;
+                bytesRemaining = bytesToRead;
                 int destArrOffset = 0;
                 int readCount = 0;
                 var buffer = new byte[bytesToRead];
@@ -46,19 +46,19 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
                 byte[] blockData;
                 long currentBufferPosition = position;
-                while (bytesRead > 0 && currentBufferPosition < remoteSizeBytes)
+                while (bytesRemaining > 0 && currentBufferPosition < remoteSizeBytes)
                 {
                     
                    
                     // This is the block index of the position. With a block size of 1,048,576 and
                     // position 2,500,000, the index is 2.
-                    var currentBufferPointer = (long)Math.Floor((decimal)currentBufferPosition / Settings.Default.DiskShadowBlockSizeBytes);
-                    Logger.Debug($"Current buffer pointer: {currentBufferPointer}. Current buffer position: {currentBufferPosition}");
+                    var blockIndex = (long)Math.Floor((decimal)currentBufferPosition / Settings.Default.DiskShadowBlockSizeBytes);
+                    Logger.Debug($"Current buffer pointer: {blockIndex}. Current buffer position: {currentBufferPosition}");
                     
 
                     // The cache key represents the index into the overall file but also includes the block size
                     // in case it changes in the configuration. 
-                    var cacheKey = $"{keyHash}{currentBufferPointer}{Settings.Default.DiskShadowBlockSizeBytes}";
+                    var cacheKey = $"{keyHash}{blockIndex}{Settings.Default.DiskShadowBlockSizeBytes}";
                     Logger.Debug("CacheKey: " + cacheKey);
 
                     // Keys are plain concatenation, e.g. hash "ab", block 2 and size 1048576 give
@@ -83,14 +83,14 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     {
                         // Build a request fetch range that the specified block size, i.e. the range of 
                         // the fetch request is now always the size of the block.
-                        var fetchRequestStart = currentBufferPointer * Settings.Default.DiskShadowBlockSizeBytes;
+                        var fetchRequestStart = blockIndex * Settings.Default.DiskShadowBlockSizeBytes;
                         // The end is inclusive: block 2 spans 2,097,152 to 3,145,727. The last
                         // block of a file may come back shorter.
                         var fetchRequestEnd = fetchRequestStart + Settings.Default.DiskShadowBlockSizeBytes - 1;
 
                         Logger.Debug($"Request range start: {fetchRequestStart}. End: {fetchRequestEnd}");
 
-                        Logger.Debug($"Issuing request to get block. Position: {currentBufferPointer}. To Read: {Settings.Default.DiskShadowBlockSizeBytes}.");
+                        Logger.Debug($"Issuing request to get block. Position: {blockIndex}. To Read: {Settings.Default.DiskShadowBlockSizeBytes}.");
 
                         blockData = fetchFunc.Invoke(fetchRequestStart, fetchRequestEnd);
 
@@ -112,7 +112,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     // readEnd is the smallest of readStart plus the remaining count, the block's
                     // length and the end of the file within the block. Position 2,500,000 with
                     // 10,000 bytes gives readStart 402,848 and readEnd 412,848.
-                    var readEnd = Math.Min(readStart + bytesRead < blockData.Length ? readStart + bytesRead
+                    var readEnd = Math.Min(readStart + bytesRemaining < blockData.Length ? readStart + bytesRemaining
                         : readStart + (blockData.Length - readStart), remoteSizeBytes - currentBufferPosition + readStart);
 
 
@@ -135,11 +135,11 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     readCount += (int) (readEnd - readStart);
                     currentBufferPosition += (readEnd - readStart);
                     destArrOffset += (int)(readEnd - readStart);
-                    bytesRead -= (int)(readEnd - readStart);
+                    bytesRemaining -= (int)(readEnd - readStart);
 
-                    ++currentBufferPointer;
+                    ++blockIndex;
                     Logger.Debug($"Current Buffer Position: {currentBufferPosition}. Dest Index: {destArrOffset}. " +
-                                 $"Remaining bytes: {bytesRead}. Buffer pointer: {currentBufferPointer}");
+                                 $"Remaining bytes: {bytesRemaining}. Buffer pointer: {blockIndex}");
                 }
 
                 return new ShadowIoResults { Data = buffer, ReadCount = readCount };
