@@ -85,19 +85,19 @@ namespace VirtFsService.VirtualFs.DiskShadow
             ShadowIoResults result;
             while (true)
             {
-                var readSelector = GetShadow();
-                if (readSelector == null)
+                var backing = GetShadow();
+                if (backing == null)
                     throw new VirtFsException("Could not find any available disk shadow which could handle I/O " +
                                               "operation. Unable to proceed.");
                 try
                 {
-                    result = await readSelector.ReadAsync(position, bytesToRead);
+                    result = await backing.ReadAsync(position, bytesToRead);
                 }
                 catch (Exception e)
                 {
-                    Logger.Error($"Failed to read from backing: [{readSelector.Kind}] [{readSelector.RemotePath}]. " +
+                    Logger.Error($"Failed to read from backing: [{backing.Kind}] [{backing.RemotePath}]. " +
                                  $"Failing over to other backing if present. Error: {e}");
-                    _failedIoShadows.TryAdd(readSelector, readSelector);
+                    _failedIoShadows.TryAdd(backing, backing);
                     continue;
                 }
                 break;
@@ -167,15 +167,15 @@ namespace VirtFsService.VirtualFs.DiskShadow
         public async Task<ShadowIoResults> WriteAsync(byte[] writeBuffer, long position, int bytesToWrite)
         {
             ShadowIoResults result = null;
-            foreach (var readSelector in Backings.Where(b => !_failedIoShadows.ContainsKey(b)))
+            foreach (var backing in Backings.Where(b => !_failedIoShadows.ContainsKey(b)))
             {
                 try
                 {
-                    result =  await readSelector.WriteAsync(writeBuffer, position, bytesToWrite);
+                    result =  await backing.WriteAsync(writeBuffer, position, bytesToWrite);
                 }
                 catch (Exception e)
                 {
-                    Logger.Error($"Failed to write to backing: [{readSelector.Kind}] [{readSelector.RemotePath}]. " +
+                    Logger.Error($"Failed to write to backing: [{backing.Kind}] [{backing.RemotePath}]. " +
                                  $"Error: {e}");
                     throw;
                 }
