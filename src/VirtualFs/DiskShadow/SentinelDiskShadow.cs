@@ -31,7 +31,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
         /// <summary>
         /// Counts respawns over the object's whole life and is never reset.
         /// </summary>
-        private int RespawnCount = 0;
+        private int _respawnCount = 0;
 
         private const int MaxRespawnCount = 10;
 
@@ -301,7 +301,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
                     // With a limit of 10, respawns happen while the count is 0 through 10, i.e. 11
                     // times. The exit after that stops here and clears the process.
-                    if (RespawnCount > MaxRespawnCount)
+                    if (_respawnCount > MaxRespawnCount)
                     {
                         Logger.Error("Maximum respawn count reached for I/O sentinel. " +
                                      "Please check logs and environment to determine the issue.");
@@ -319,7 +319,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                         SentinelProcess.Dispose();
                         SentinelProcess = null;
 
-                        ++RespawnCount;
+                        ++_respawnCount;
 
                         RunSentinel();
                     }

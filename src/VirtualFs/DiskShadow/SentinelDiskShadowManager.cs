@@ -24,7 +24,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         private readonly ConcurrentDictionary<string, IDiskShadow> _diskShadows = new ConcurrentDictionary<string, IDiskShadow>(StringComparer.OrdinalIgnoreCase);
 
-        private bool disposedValue = false;
+        private bool _disposedValue = false;
 
         public bool Add(IDiskShadow shadow)
         {
@@ -224,7 +224,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         protected virtual void Dispose(bool disposing)
         {
-            if (!disposedValue)
+            if (!_disposedValue)
             {
                 if (disposing)
                 {
@@ -239,7 +239,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                         });
                 }
 
-                disposedValue = true;
+                _disposedValue = true;
             }
         }
     }
