@@ -53,7 +53,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
             RemoteSize = 0;
             // An unknown kind string leaves the enum's default value.
-            DiskShadowKinds.TryParse(inputSpec.Kind, out DiskShadowKinds kind);
+            Enum.TryParse(inputSpec.Kind, out DiskShadowKinds kind);
             Kind = kind;
             Region = inputSpec.Region;
             Id = this.NewId();
@@ -95,7 +95,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
         public void ClearCache()
         {
-            throw new System.NotSupportedException();
+            throw new NotSupportedException();
         }
 
         public void Dispose()
