@@ -170,19 +170,19 @@ namespace VirtFsService.VirtualFs
             // The last match of the user name within the profile path's length is used, so a name
             // that also appears earlier in the path, or again under the profile, does not shift the
             // cut. Index 0 is treated as not found.
-            int index = fileName.ToLower().LastIndexOf(profileInformation.UserName, Math.Min(fileName.Length, profileInformation.ProfilePath.Length) - 1, StringComparison.OrdinalIgnoreCase);
-            if (index > 0)
+            int userNameIndex = fileName.ToLower().LastIndexOf(profileInformation.UserName, Math.Min(fileName.Length, profileInformation.ProfilePath.Length) - 1, StringComparison.OrdinalIgnoreCase);
+            if (userNameIndex > 0)
             {
-                string tmp2 = fileName.Substring(index);
-                int index2 = tmp2.IndexOf('\\');
+                string fromUserName = fileName.Substring(userNameIndex);
+                int slashIndex = fromUserName.IndexOf('\\');
 
-                if (index2 > 0)
+                if (slashIndex > 0)
                 {
                     //Take the substring from this location and move it to user 'Folders'.
-                    string tmp3 = tmp2.Substring(index2);
+                    string pathUnderUser = fromUserName.Substring(slashIndex);
                     // Keeps the part after the user name folder, starting with its backslash. For
                     // example, ...\Users\bob\AppData\x becomes RedirectPath + \AppData\x.
-                    args.NewFileName = RegistryPath.Combine(profileInformation.RedirectPath, tmp3);
+                    args.NewFileName = RegistryPath.Combine(profileInformation.RedirectPath, pathUnderUser);
 
                     if (Logger.IsDebugEnabled)
                     {
@@ -240,12 +240,12 @@ namespace VirtFsService.VirtualFs
             // exception reaches the caller.
             string userName = securityIdentifier.Translate(typeof(NTAccount)).Value;
 
-            string[] tmp = userName.Split('\\');
+            string[] accountParts = userName.Split('\\');
             // Drops the DOMAIN\ prefix, because ReparseFileName searches for the bare name in the
             // path.
-            if (tmp.Length > 1)
+            if (accountParts.Length > 1)
             {
-                userName = tmp[1];
+                userName = accountParts[1];
                 //Modify profile information to have username without user domain if we can.
                 profileInformation.UserName = userName;
             }
@@ -290,11 +290,11 @@ namespace VirtFsService.VirtualFs
 
             // Owner Administrators, group SYSTEM. The DACL is protected from inheritance and gives
             // full access to SYSTEM, Administrators and the user.
-            const string sddling = "O:BAG:SYD:PAI(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)(A;OICI;FA;;;{0})";
+            const string sddlFormat = "O:BAG:SYD:PAI(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)(A;OICI;FA;;;{0})";
             string sddl = String.Empty;
 
             //The sddl should be the same for all directories.
-            sddl = String.Format(sddling, profileInformation.UserSid);
+            sddl = String.Format(sddlFormat, profileInformation.UserSid);
 
             Logger.Debug("AppV target path: " + appVTargetPath + ".");
             profileInformation.AppVTargetPath = appVTargetPath;
