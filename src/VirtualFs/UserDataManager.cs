@@ -258,8 +258,7 @@ namespace VirtFsService.VirtualFs
 
             Logger.Debug("Username resolved to be: " + userName + ".");
 
-            string systemDrive = "%systemdrive%";
-            systemDrive = Environment.ExpandEnvironmentVariables(systemDrive) + "\\";
+            string systemDrive = Environment.ExpandEnvironmentVariables("%systemdrive%") + "\\";
             Logger.Debug("System drive resolved to be: " + systemDrive + ".");
             profileInformation.SystemDrive = systemDrive;
             string systemDriveVolume = VolumeUtil.GetVolumeName(systemDrive);
@@ -291,10 +290,9 @@ namespace VirtFsService.VirtualFs
             // Owner Administrators, group SYSTEM. The DACL is protected from inheritance and gives
             // full access to SYSTEM, Administrators and the user.
             const string sddlFormat = "O:BAG:SYD:PAI(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)(A;OICI;FA;;;{0})";
-            string sddl = String.Empty;
 
             //The sddl should be the same for all directories.
-            sddl = String.Format(sddlFormat, profileInformation.UserSid);
+            string sddl = String.Format(sddlFormat, profileInformation.UserSid);
 
             Logger.Debug("AppV target path: " + appVTargetPath + ".");
             profileInformation.AppVTargetPath = appVTargetPath;
