@@ -8,7 +8,7 @@ namespace VirtFsService.VirtualFs
     public class CachedAttributes
     {
         public DateTime CreationTime { get; set; }
-        public DateTime LastAcessTime { get; set; }
+        public DateTime LastAccessTime { get; set; }
         public DateTime LastWriteTime { get; set; }
         public long EndOfFile { get; set; }
         public uint FileAttributes { get; set; }

@@ -492,7 +492,7 @@ namespace VirtFsService.VirtualFs
                 return new CachedAttributes
                 {
                     CreationTime = target.CreationTime,
-                    LastAcessTime = target.LastAccessTime,
+                    LastAccessTime = target.LastAccessTime,
                     LastWriteTime = target.LastWriteTime,
                     EndOfFile = target.Exists ? target.Length : 0,
                     FileAttributes = (uint) target.Attributes
