@@ -205,11 +205,11 @@ namespace VirtFsService.VirtualFs
             // together.
             lock (this)
             {
-                string cleanFilePath = StringUtil.CleanTrailingSpecAndSlash(sourcePath);
-                Logger.Debug("Adding enumerate directory handler for path: " + cleanFilePath + ".");
+                string cleanPath = StringUtil.CleanTrailingSpecAndSlash(sourcePath);
+                Logger.Debug("Adding enumerate directory handler for path: " + cleanPath + ".");
 
                 if (
-                    !(_filter.AddFilterRule(cleanFilePath, 0, (long) Operations.Enum,
+                    !(_filter.AddFilterRule(cleanPath, 0, (long) Operations.Enum,
                         0)))
                 {
                     return false;
@@ -217,10 +217,10 @@ namespace VirtFsService.VirtualFs
 
                 // Record only after the filter accepts the rule. A failure later can leave the
                 // long rule without its short one.
-                _knownRules.TryAdd(cleanFilePath, cleanFilePath);
+                _knownRules.TryAdd(cleanPath, cleanPath);
 
-                cleanFilePath = StringUtil.CleanTrailingSpecAndSlash(cleanFilePath);
-                string shortPath = FsPath.GetShortPath(cleanFilePath);
+                cleanPath = StringUtil.CleanTrailingSpecAndSlash(cleanPath);
+                string shortPath = FsPath.GetShortPath(cleanPath);
 
                 if (String.IsNullOrEmpty(shortPath))
                 {
@@ -237,7 +237,7 @@ namespace VirtFsService.VirtualFs
 
                 _knownRules.TryAdd(shortPath, shortPath);
 
-                Logger.Debug("Filter rule handling completed successfully for path: " + cleanFilePath + ".");
+                Logger.Debug("Filter rule handling completed successfully for path: " + cleanPath + ".");
 
                 return true;
             }
