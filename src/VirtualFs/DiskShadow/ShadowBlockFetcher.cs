@@ -19,7 +19,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
             MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
-        /// Static, so shared by every shadow, and it keeps only the most recent block per keyHash.
+        /// Static, so shared by every shadow, and it keeps only the most recent block per hashKey.
         /// </summary>
         private static readonly ConcurrentDictionary<string, BlockBufferItem> _lastBlockCache = new ConcurrentDictionary<string, BlockBufferItem>();
 
@@ -30,7 +30,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
         public static ShadowIoResults ReadRemoteBlock(
             IFileCacheManager cacheManager,
             Func<long, long, byte[]> fetchFunc,
-            string keyHash,
+            string hashKey,
             long remoteSizeBytes,
             long position,
             int bytesToRead)
@@ -58,12 +58,12 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
                     // The cache key represents the index into the overall file but also includes the block size
                     // in case it changes in the configuration. 
-                    var cacheKey = $"{keyHash}{blockIndex}{Settings.Default.DiskShadowBlockSizeBytes}";
+                    var cacheKey = $"{hashKey}{blockIndex}{Settings.Default.DiskShadowBlockSizeBytes}";
                     Logger.Debug("CacheKey: " + cacheKey);
 
                     // Keys are plain concatenation, e.g. hash "ab", block 2 and size 1048576 give
                     // "ab21048576". The memo hits only when the same block is read again.
-                    _lastBlockCache.TryGetValue(keyHash, out BlockBufferItem lastItem);
+                    _lastBlockCache.TryGetValue(hashKey, out BlockBufferItem lastItem);
                     if (lastItem != null && lastItem.BlockKey == cacheKey)
                     {
                         Logger.Debug("Got block from last request cache.");
@@ -76,7 +76,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                     else if ((blockData = cacheManager.Cache.GetCacheItem(cacheKey)?.Value as byte[]) != null)
                     {
                         Logger.Debug($"Returning {Settings.Default.DiskShadowBlockSizeBytes} bytes from cache.");
-                        _lastBlockCache[keyHash] = new BlockBufferItem() { BlockKey = cacheKey, Data = blockData };
+                        _lastBlockCache[hashKey] = new BlockBufferItem() { BlockKey = cacheKey, Data = blockData };
 
                     }
                     else
@@ -96,7 +96,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
 
                         Logger.Debug($"Request completed. Read: {blockData.Length} bytes from remote storage.");
                         cacheManager.Cache[cacheKey] = blockData;
-                        _lastBlockCache[keyHash] = new BlockBufferItem() { BlockKey = cacheKey, Data = blockData };
+                        _lastBlockCache[hashKey] = new BlockBufferItem() { BlockKey = cacheKey, Data = blockData };
                     }
 
                     // This section determines what the currentBufferPosition's read end
