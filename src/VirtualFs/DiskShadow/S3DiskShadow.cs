@@ -48,7 +48,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
         /// <summary>
         /// The region defaults to us-east-1 and must be a valid system name for RegionEndpoint.
         /// </summary>
-        public S3DiskShadow(IFileCacheManager cacheManager, AWSCredentials credentials, string localPath, string bucketNameName, string remoteKey, string region="us-east-1")
+        public S3DiskShadow(IFileCacheManager cacheManager, AWSCredentials credentials, string localPath, string bucketName, string remoteKey, string region="us-east-1")
         {
             var regionEndpoint = RegionEndpoint.GetBySystemName(region);
             var config = new AmazonS3Config
@@ -56,7 +56,7 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 RegionEndpoint = regionEndpoint
             };
             _client = new AmazonS3Client(credentials, config);
-            BucketName = bucketNameName;
+            BucketName = bucketName;
             _localPath = localPath;
             _key = remoteKey;
 
@@ -83,14 +83,14 @@ namespace VirtFsService.VirtualFs.DiskShadow
         {
             return await Task.Run(() => ShadowBlockFetcher.ReadRemoteBlock(_fileCacheManager, (rangeStart, rangeEnd) =>
             {
-                var getObjectRequestObj = new GetObjectRequest
+                var getObjectRequest = new GetObjectRequest
                 {
                     BucketName = BucketName,
                     Key = _key,
                     ByteRange = new ByteRange(rangeStart, rangeEnd)
                 };
 
-                using (var getObjectResponse = _client.GetObject(getObjectRequestObj))
+                using (var getObjectResponse = _client.GetObject(getObjectRequest))
                 {
                     Logger.Debug($"Request completed. Opening read stream.");
                     using (var stream = getObjectResponse.ResponseStream)
@@ -120,11 +120,9 @@ namespace VirtFsService.VirtualFs.DiskShadow
                 Logger.Debug($"Initiate upload request status code: {initResponse.HttpStatusCode}");
 
                 // The whole buffer goes as one part numbered 1 and marked last.
-                int bytesInChunk = bytesToWrite;
-
                 var request = new UploadPartRequest
                 {
-                    PartSize = bytesInChunk,
+                    PartSize = bytesToWrite,
                     BucketName = BucketName,
                     Key = _key,
                     UploadId = initResponse.UploadId,
